@@ -1,0 +1,40 @@
+using Nito.AsyncEx.Synchronous;
+using ElleZo.UserInterface.Config;
+using ElleZo.UserInterface.Helpers.DeepLink;
+using ElleZo.UserInterface.Services.NetworkProfile;
+using System;
+using System.Collections.Specialized;
+using System.Web;
+
+namespace ElleZo.UserInterface.DeepLinks
+{
+    public sealed class DeepLinkParser : IDeepLinkParser
+    {
+        public bool TryParseDeepLink(string text, out DeepLinkResult result)
+        {
+            if(string.IsNullOrEmpty(text) || 
+                !Uri.TryCreate(text, UriKind.Absolute, out var uri) ||
+                uri is null || !uri.IsAbsoluteUri ||
+                !uri.Scheme.Equals("ellezo") || !uri.Host.Equals("configuration") ||
+                uri.Query is null)
+            {
+                result = null;
+                return false;
+            }
+
+            NameValueCollection parseQueryString = HttpUtility.ParseQueryString(uri.Query);
+            string portText = parseQueryString.Get("port");
+            var isValidPort = ushort.TryParse(portText, out var port);
+            var deepLinkResult = new DeepLinkResult()
+            {
+                ProfileName = parseQueryString.Get("desc"),
+                Server = parseQueryString.Get("server"),
+                Port = isValidPort ? port : string.IsNullOrWhiteSpace(portText) ? null : ushort.MinValue,
+                Username = parseQueryString.Get("user"),
+                AlsoTrustAndAllowNameMismatchForCertificateWithSha256HashHexadecimal = parseQueryString.Get("alsoTrustCertificateSha256")
+            };
+            result = deepLinkResult;
+            return true;
+        }
+    }
+}
