@@ -73,7 +73,7 @@ namespace ElleZo.Shared.Framing.Calls
                 {
                     try
                     {
-                        outgoingCalls.TryRemove(guid, out _);
+                        outgoingCalls.TryRemove(guid, out var _);
                         await callStreamFramer
                             .WriteCallOperation(guid, CallOperationTypeCode.RequestCancel, null, CancellationToken.None).ConfigureAwait(false);
                     }
