@@ -1,10 +1,8 @@
-using CommunityToolkit.WinUI.Notifications;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using NLog;
 using ElleZo.Shared.Framing;
 using ElleZo.Shared.Framing.Calls;
-using ElleZo.Shared.Framing.StreamFraming.Rpc;
 using ElleZo.UserInterface.Dependencies;
 using System;
 using System.Collections.Concurrent;
@@ -20,8 +18,6 @@ using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Nito.AsyncEx;
 using ElleZo.Common.Logging;
-using ElleZo.Shared.Framing.Calls.Types.BoundaryDataHandling;
-using ElleZo.Shared.Framing.Calls.Types.Ping;
 using ElleZo.Shared.Framing.StreamFraming;
 using ElleZo.Shared.Native;
 using ElleZo.Shared.Native.TaskbarList;
@@ -29,21 +25,17 @@ using ElleZo.UserInterface.Config;
 using ElleZo.UserInterface.FrontGuiCommunication;
 using ElleZo.UserInterface.FrontGuiCommunication.ConnectionProgress;
 using ElleZo.UserInterface.FrontGuiCommunication.Credentials;
-using ElleZo.UserInterface.FrontGuiCommunication.DeviceSwitching;
-using ElleZo.UserInterface.FrontGuiCommunication.State;
 using ElleZo.UserInterface.FrontGuiCommunication.WindowManagement;
 using ElleZo.UserInterface.Gui.Rpc;
 using ElleZo.UserInterface.Models.ConnectionProgress;
 using ElleZo.UserInterface.Pipes;
 using ElleZo.UserInterface.Services;
 using ElleZo.UserInterface.Services.Dialogs;
-using ElleZo.UserInterface.Utilities;
 using ElleZo.UserInterface.View;
 using WinRT.Interop;
 using Windows.ApplicationModel;
 using Windows.Storage;
 using ElleZo.UserInterface.Extensions;
-using ElleZo.UserInterface.RunAs;
 using ElleZo.UserInterface.TunnelCommunication;
 
 namespace ElleZo.UserInterface
@@ -140,7 +132,7 @@ namespace ElleZo.UserInterface
             {
                 // The process is the window process unless some argument matches
                 // /InitFrontCommunication, ignoring case.
-                var isGuiProcess = Environment.GetCommandLineArgs().All(x => !string.Equals("/InitFrontCommunication", x, StringComparison.OrdinalIgnoreCase));
+                var isGuiProcess = ApplicationArguments.IsGuiProcess(Environment.GetCommandLineArgs());
 
                 var mutexName = isGuiProcess ? MutexNameGuiProcess : MutexNameFrontCommunicationProcess;
 

@@ -1,7 +1,5 @@
 using Nito.AsyncEx.Synchronous;
 using ElleZo.UserInterface.Config;
-using ElleZo.UserInterface.Helpers.DeepLink;
-using ElleZo.UserInterface.Services.NetworkProfile;
 using System;
 using System.Collections.Specialized;
 using System.Web;

@@ -83,6 +83,27 @@ namespace ElleZo.UserInterface.Dtls
             cancellationTokenSource.Cancel();
         }
 
+        /// <summary>
+        /// Runs once, on cancellation: tells the peer the session ends, then frees the session and
+        /// the context, whichever of them was created.
+        /// </summary>
+        private void DisposeInternal()
+        {
+            lock (lockObject)
+            {
+                if (wolfSslSession != IntPtr.Zero)
+                {
+                    WolfSsl.Shutdown(wolfSslSession);
+                    WolfSsl.Free(wolfSslSession);
+                }
+
+                if (wolfSslContext != IntPtr.Zero)
+                {
+                    WolfSsl.CtxFree(wolfSslContext);
+                }
+            }
+        }
+
         public void SetCipherList(string cipherSuites)
         {
             ArgumentNullException.ThrowIfNull(cipherSuites);
@@ -140,7 +161,7 @@ namespace ElleZo.UserInterface.Dtls
         public void EnqueueRawReceivedPacket(ByteArrayPool buffer)
         {
             receiveBuffers.Enqueue(buffer);
-            _ = rawPacketReceived.Set();
+            rawPacketReceived.Set();
         }
 
         public async Task ConnectAsync(CancellationToken cancellationToken)

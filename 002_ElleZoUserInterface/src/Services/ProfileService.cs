@@ -13,7 +13,6 @@ using NLog;
 using ElleZo.Common.Config;
 using ElleZo.Common.Enums;
 using ElleZo.Common.Extensions;
-using ElleZo.Common.Helpers;
 using ElleZo.Shared.Native.RasPhonePbk;
 using ElleZo.UserInterface.Helpers;
 using ElleZo.UserInterface.Services.Settings;
@@ -178,7 +177,7 @@ namespace ElleZo.UserInterface.Services
             profileUpdateOrNew.CustomConfiguration = new ElleZoConfig
             {
                 TransportType = profileToSave.TcpOnly ? TransportTypes.TcpOnly : TransportTypes.PreferUdp,
-                CrlCheckingMode = profileToSave.EnableCrlChecking ? profileToSave.ForceRealtimeCrlChecking ? CrlCheckingMode.Synchronous : CrlCheckingMode.Enabled : CrlCheckingMode.Disabled,
+                CrlCheckingMode = profileToSave.EnableCrlChecking ? profileToSave.ForceRealtimeCrlChecking ? CrlCheckingMode.ForceDownload : CrlCheckingMode.CacheOnly : CrlCheckingMode.Disable,
                 AlsoTrustAndAllowNameMismatchForCertificateWithSha256HashHexadecimal = profileToSave.AlsoTrustAndAllowNameMismatchForCertificateWithSha256HashHexadecimal,
                 AppCreated = profileToSave.AppCreated
             }.ToXml();

@@ -35,7 +35,7 @@ namespace ElleZo.UserInterface.TunnelCommunication
 
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
-        protected override async Task<(System.IO.Pipes.PipeStream controlNamedPipeStream, System.IO.Pipes.PipeStream dataNamedPipeStream)>
+        protected override async Task<(System.IO.Pipes.PipeStream, System.IO.Pipes.PipeStream)>
             CreateAndConnectNamedPipeStreams(CancellationToken cancellationToken)
         {
             // A new factory is taken for each connection attempt.

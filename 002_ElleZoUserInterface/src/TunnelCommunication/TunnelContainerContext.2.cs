@@ -1,19 +1,21 @@
+using System;
+using System.Collections.Generic;
 using System.IO.Pipes;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IdentityModel.Tokens.Jwt;
 using NLog;
 using ElleZo.Common;
-using ElleZo.UserInterface.CustomProtocolServer;
 using ElleZo.UserInterface.Services.Credentials;
 using ElleZo.UserInterface.Services.Dialogs;
 using Windows.Security.Credentials;
 using System.Net.Security;
 using System.Net.Http.Headers;
-using ElleZo.UserInterface.SharedDialogs;
 using IdentityModel.OidcClient;
 using ElleZo.Shared.Framing.WrappedTypes;
-using ElleZo.UserInterface.NativeLibrary.WolfSSL;
 using System.Net.Sockets;
 using System.Buffers;
 using System.Buffers.Binary;
@@ -27,24 +29,12 @@ using ElleZo.Common.Config;
 using ElleZo.Common.Enums;
 using ElleZo.Shared.Framing;
 using ElleZo.Shared.Framing.LowLevel;
-using ElleZo.UserInterface.Assets.ServerSelection;
 using ElleZo.UserInterface.Dtls;
-using ElleZo.UserInterface.Models.ConnectionProgress.Settings;
 using System.Security.Authentication;
-using ElleZo.Common.Transport;
 using ElleZo.Common.Streams;
-using ElleZo.UserInterface.NativeLibrary;
 using ElleZo.UserInterface.Models.ConnectionProgress;
-using ElleZo.UserInterface.Models.ConnectionProgress.Config;
-using ElleZo.UserInterface.Models.TunnelCommunicationData.Config;
-using ElleZo.UserInterface.Models.TunnelCommunicationData.Authentication;
-using ElleZo.UserInterface.Models.ConnectionProgress.Config.BrowserAuth;
-using ElleZo.UserInterface.Models.ConnectionProgress.Tunnel;
-using ElleZo.UserInterface.TunnelCommunication.ConfigRequesters;
 using Windows.Security.ExchangeActiveSyncProvisioning;
-using CommunityToolkit.WinUI.Notifications;
 using ElleZo.UserInterface.Services.Notification;
-using ElleZo.UserInterface.HelperProcessCommunication;
 using Windows.System;
 
 namespace ElleZo.UserInterface.TunnelCommunication
@@ -123,33 +113,7 @@ namespace ElleZo.UserInterface.TunnelCommunication
                 isDisconnecting = true;
                 try
                 {
-                    var oldUdpConnectionProgress = UdpConnectionProgressSteps.Disconnected;
-                    // The previous datagram state is captured while it is reset, so disconnect
-                    // packets are queued only if a datagram session was connected or handshaking.
-                    await UpdateConnectionStatus(connectionStatus =>
-                    {
-                        oldUdpConnectionProgress = connectionStatus.UdpConnectionProgress;
-                        connectionStatus.UdpConnectionProgress = UdpConnectionProgressSteps.Disconnected;
-                    })
-                        .ConfigureAwait(false);
-
-                    async Task QueueDisconnectPackets()
-                    {
-                        if (oldUdpConnectionProgress is UdpConnectionProgressSteps.Connected or UdpConnectionProgressSteps.Handshaking)
-                        {
-                            // A disconnect packet is queued for each transport affinity, 0 and 1.
-                            await QueueDisconnectPacket(0, cancellationToken).ConfigureAwait(false);
-                            await QueueDisconnectPacket(1, cancellationToken).ConfigureAwait(false);
-                        }
-                    }
-
-                    Task DisconnectTransports() =>
-                        Task.WhenAll(TryCancelReadControlChannel(), RouteClientTransport?.DisconnectAsync(cancellationToken) ?? Task.CompletedTask);
-
-                    // The disconnect packets are queued at the same time as the transports are
-                    // torn down, so one does not wait for the other.
-                    await Task.WhenAll(QueueDisconnectPackets(), DisconnectTransports())
-                        .ConfigureAwait(false);
+                    await DisconnectTransports(cancellationToken).ConfigureAwait(false);
                 }
                 finally
                 {
@@ -216,241 +180,13 @@ namespace ElleZo.UserInterface.TunnelCommunication
         }
 
 
-        #region Tunnel restart
-        private async Task TryRestartTunnel()
-        {
-            TaskCompletionSource<object?> taskCompletionSource = new();
-            // Finishing the task from a pool work item makes the caller resume on a thread-pool
-            // thread, not on the thread that called it.
-            ThreadPool.QueueUserWorkItem(state =>
-                ((TaskCompletionSource<object?>)state!).TrySetResult(null), taskCompletionSource);
-            await taskCompletionSource.Task.ConfigureAwait(false);
-        }
-        #endregion
-
-        #region Tunnel disconnect
-        private async Task TryDisconnectTunnel(string? message)
-        {
-            try
-            {
-                // Disconnect with failed error message
-                await UpdateConnectionStatus(connectionStatus =>
-                {
-                    // A null message is recorded as "Unknown", so the status always carries a
-                    // failure text.
-                    connectionStatus.FailedErrorMessage = message ?? "Unknown";
-                }).ConfigureAwait(false);
-
-                await Disconnect(cancellationToken).ConfigureAwait(false);
-            }
-            catch
-            {
-                // Ignore all errors here
-            }
-        }
-        #endregion
-
-        #region Dead peer detection (DPD)
-        /// <summary>
-        /// The method is async void, so every exception has to be caught here or it would end the
-        /// process. The same holds for the other Run loops. A cancelled delay is hidden so that the
-        /// next loop check ends the loop.
-        /// </summary>
-        private async void RunDpdLoop()
-        {
-            // One DpdContext lasts for the whole loop, so the elapsed time it tracks carries from
-            // one iteration to the next.
-            DpdContext dpdContext = new();
-
-            try
-            {
-                while (!cancellationToken.IsCancellationRequested)
-                {
-                    await Task.Delay(DpdLoopInterval, cancellationToken).HideException();
-
-                    await RunDpdLoopInternal(dpdContext, cancellationToken).ConfigureAwait(false);
-                }
-            }
-            catch
-            {
-            }
-        }
-        #endregion
-
-        #region Encapsulation/Decapsulation
-
-        public async ValueTask HandleEncapsulateRequest((int transportAffinity, FramingOperationCode framingCode, Stream stream, CancellationToken cancellationToken) parameters, CancellationToken cancellationToken)
-        {
-            await (RouteClientTransport?.HandleEncapsulateRequest(parameters, parameters.cancellationToken) ?? ValueTask.CompletedTask).ConfigureAwait(false);
-        }
-
-        private async void RunEncapsulateLoop()
-        {
-            try
-            {
-                var framePool = ArrayPool<byte>.Shared;
-
-                var toWrite = new List<(ByteArrayPool buffer, WrappedVpnPacketBufferHeader bufferHeader, Memory<byte> data)>();
-
-                var lastFlushTime = Stopwatch.GetTimestamp();
-                void RunFlushLoop()
-                {
-                    while (!cancellationToken.IsCancellationRequested)
-                    {
-                        Thread.Sleep(50);
-
-                        // A flush runs only when frames are pending and at least 50 ms have passed
-                        // since the last flush or enqueue. The elapsed ticks are turned into
-                        // milliseconds through Stopwatch.Frequency.
-                        if (toWrite.Count <= 0 || (Stopwatch.GetTimestamp() - lastFlushTime) * 1000.0 / Stopwatch.Frequency < 50)
-                        {
-                            continue;
-                        }
-                        lastFlushTime = Stopwatch.GetTimestamp();
-
-                        try
-                        {
-                            FlushDecapsulatedPackets(toWrite).Wait(cancellationToken);
-                            toWrite.Clear();
-
-                            lastFlushTime = Stopwatch.GetTimestamp();
-                        }
-                        catch (Exception e)
-                        {
-                            if (cancellationToken.IsCancellationRequested)
-                            {
-                                return;
-                            }
-
-                            AnotarLogger.Error(e, "Exception in RunFlushLoop");
-                        }
-                    }
-                }
-
-                // The flush loop sleeps on its own thread, so it runs as a long-running task and
-                // does not hold a pool thread. It shares toWrite with this loop without a lock.
-                var flushTask = Task.Factory.StartNew(RunFlushLoop, cancellationToken, TaskCreationOptions.LongRunning, TaskScheduler.Current);
-
-                while (!cancellationToken.IsCancellationRequested)
-                {
-                    var (decryptedData, bufferPool) = await packetsToDecapsulateChannel.Reader.ReadAsync(cancellationToken).ConfigureAwait(false);
-
-                    receivedEncapsulatedTcpPackets.Enqueue(decryptedData, cancellationToken);
-                    bufferPool.ReturnToPool();
-
-                    do
-                    {
-                        var toSend = framePool.Rent(frameSize);
-                        var sentBytes = 0;
-                        // TryTake pulls at most 8 packets, and fewer when frameSize / mtu is
-                        // smaller. For example, a frameSize of 14000 with an mtu of 1400 allows 8,
-                        // and one of 4200 allows 3. The frame is used only when both the take and
-                        // the payload extraction succeed.
-                        var gotBytesSuccessfully = receivedEncapsulatedTcpPackets.TryTake(toSend, Math.Min(8, frameSize / mtu), out var dataPartLength, false) &&
-                                                   TryTakePayloadFromStream(toSend, out sentBytes, out dataPartLength);
-
-                        if (!gotBytesSuccessfully)
-                        {
-                            framePool.Return(toSend);
-                            // In a do-while, continue jumps to the TryPeek condition, so the loop
-                            // keeps going while queued bytes remain and ends when the queue is
-                            // empty.
-                            continue;
-                        }
-
-                        ByteArrayPool? backingArrayPool = null;
-                        try
-                        {
-                            (ByteArrayPool?, WrappedVpnPacketBufferHeader, Memory<byte>) packet;
-
-                            var vpnPacketBufferHeader = PacketHeaderHelpers.BorrowWrappedVpnPacketBufferHeader();
-                            vpnPacketBufferHeader.PayloadType = PayloadType.Data;
-                            vpnPacketBufferHeader.Capacity = (int)GetMaxOutputSizeForDataChannel().Item1;
-                            vpnPacketBufferHeader.Length = sentBytes;
-
-                            // Only an established datagram session carries the frame's real bytes;
-                            // in any other state a one-byte placeholder is queued instead, with no
-                            // backing pool to return.
-                            if (GetStatus() == DtlsSession.DtlsSocketState.Established)
-                            {
-                                // The backing pool here is always null, so the finally block
-                                // returns only the rented frame; the queued Memory still points
-                                // into that returned array, so its bytes may be reused before the
-                                // flush writes them.
-                                packet = (backingArrayPool, vpnPacketBufferHeader, toSend.AsMemory()[..sentBytes]); //data portion of packet
-                            }
-                            else
-                            {
-                                packet = (null, vpnPacketBufferHeader, new byte[] { 1 });
-                            }
-
-                            // Frames whose data part is at most 1024 bytes are batched for the
-                            // flush loop; a larger one first flushes everything pending and then
-                            // starts a new batch holding only itself.
-                            const int maxValueForLittleEndianTransport = 1024;
-                            if (dataPartLength is <= maxValueForLittleEndianTransport)
-                            {
-                                toWrite.Add(packet);
-                            }
-                            else
-                            {
-                                await FlushDecapsulatedPackets(toWrite).ConfigureAwait(false);
-
-                                toWrite.Clear();
-                                toWrite.Add(packet);
-                            }
-                        }
-                        finally
-                        {
-                            backingArrayPool?.ReturnToPool();
-                            framePool.Return(toSend);
-                        }
-
-                        // Each frame added pushes the timed flush back, so a steady stream is sent
-                        // by the size-triggered flush above rather than by the timer.
-                        lastFlushTime = Stopwatch.GetTimestamp();
-                    } while (receivedEncapsulatedTcpPackets.TryPeek(out _));
-                }
-
-                // Wait for the flush task to respond to the cancellation
-                await flushTask.ConfigureAwait(false);
-            }
-            catch
-            {
-            }
-        }
-        #endregion
-
         #region Internal workings
-
-        private async void RunControlChannelReadLoop(Stream stream)
-        {
-            try
-            {
-                while (!cancellationToken.IsCancellationRequested)
-                {
-                    var (opCode, innerOpCode, buffer) = await GetPacketHeaderAsync(stream, FramingOperationCode.TunnelUserDataResponse, cancellationToken).ConfigureAwait(false);
-
-                    if (opCode == FramingOperationCode.HandleUserData)
-                    {
-                        await ReceivedEncapsulatedResponseFromControlChannel(
-                            ByteArrayPool.Clone(buffer,
-                                memory =>
-                                    FramingHelpers.ReadExactlyAtOffsetAsync(stream, memory, buffer.Capacity,
-                                        cancellationToken)), innerOpCode, cancellationToken);
-                    }
-                }
-            }
-            catch
-            {
-            }
-        }
 
         /// <summary>
         /// Writes the fixed 8-byte CSTP header. Any other buffer length throws, so callers must
         /// slice exactly 8 bytes.
         /// </summary>
-        private static void WriteCstpHeader(Span<byte> buffer, PayloadType type, ushort dataLength)
+        internal static void WriteCstpHeader(Span<byte> buffer, PayloadType type, ushort dataLength)
         {
             // Head is:
             // @offset 4 - 2b (BE) payload length
@@ -476,7 +212,7 @@ namespace ElleZo.UserInterface.TunnelCommunication
         #endregion
 
         #region Helpers
-        private (uint minimumConstraintsMtuSize, uint outputMaxSizeFromMtu) GetMaxOutputSizeForControlChannel()
+        internal (uint minimumConstraintsMtuSize, uint outputMaxSizeFromMtu) GetMaxOutputSizeForControlChannel()
         {
             // The control-channel unit is capped at 1400, and the output limit is ten units. For
             // example, a configured MTU of 1500 gives (1400, 14000).
@@ -529,158 +265,6 @@ namespace ElleZo.UserInterface.TunnelCommunication
             }
         }
 
-        private async void RunDataChannelReadLoop(UdpClient udpClient)
-        {
-            try
-            {
-                while (!cancellationToken.IsCancellationRequested)
-                {
-                    // A new completion source per datagram lets either a transport cancel or the
-                    // token interrupt a pending receive. The handler is always removed in finally
-                    // so that handlers do not pile up.
-                    TaskCompletionSource cts = new();
-                    void Cancelling(object? sender, ConnectionCancelingEventArgs args)
-                    {
-                        cts.TrySetCanceled(args.CancellationToken);
-                    }
-
-                    RouteClientTransport!.Canceling += Cancelling;
-                    try
-                    {
-                        using var cancellationTokenRegistration = cancellationToken.Register(s => cts.TrySetCanceled((CancellationToken)s!), cancellationToken);
-
-                        // The buffer is sized 10 bytes above the largest tunnel MTU so that it can
-                        // hold a full datagram with its header.
-                        var buffer = ByteArrayPool.Rent(Constants.MaximumTunnelMtu + 10, out _);
-                        var buffer2 = buffer.ByteArray.AsMemory();
-
-                        var receiveTask = udpClient.ReceiveAsync(cancellationToken).AsTask();
-                        if (await Task.WhenAny(receiveTask, cts.Task).ConfigureAwait(false) != receiveTask)
-                        {
-                            await cts.Task.ConfigureAwait(false);
-                        }
-
-                        var received = await receiveTask.ConfigureAwait(false);
-                        var receivedSize = received.Buffer.Length;
-                        received.Buffer.CopyTo(buffer2);
-                        // Byte 6 of the datagram is the payload type field of the CSTP header.
-                        var packetType = Framing.FramingOperationCodeFromOperationCode(buffer2.Span[6]);
-
-                        buffer = buffer[..receivedSize];
-
-                        // Only get the status from the TLS parent connection when the datagram is handled
-                        await ReceivedEncapsulatedResponseFromDataChannel(buffer, packetType, cancellationToken).ConfigureAwait(false);
-                    }
-                    finally
-                    {
-                        RouteClientTransport!.Canceling -= Cancelling;
-                    }
-                }
-            }
-            catch
-            {
-            }
-        }
-
-        private async void RunDataChannelWriteLoop()
-        {
-            try
-            {
-                while (!cancellationToken.IsCancellationRequested)
-                {
-                    var packet = await udpPacketsToSend.Reader.ReadAsync(cancellationToken).ConfigureAwait(false);
-                    try
-                    {
-                        var currentTcpDecapsulatedTask = receivedEncapsulatedTcpPackets.CanReadAsync(cancellationToken);
-                        var receivedSize = packet.ByteArray.Length;
-                        // Writing repeats until the whole packet has been sent. Setting
-                        // receivedSize to -1 ends the loop early on a timeout.
-                        while (receivedSize > 0)
-                        {
-                            var status = GetStatus();
-                            switch (status)
-                            {
-                                case DtlsSession.DtlsSocketState.Established:
-                                {
-                                    var header1 = new byte[8];
-                                    WriteCstpHeader(header1, PayloadType.Data, (ushort)packet.Capacity);
-
-                                    var usedMemoryPool = packet.BackingArrayPool.Memory[..(receivedSize > int.MaxValue ? int.MaxValue : receivedSize)];
-
-                                    var (status1, bytesWritten) =
-                                        await dtlsSession!.WritePacketquest(UdpConnectionAttemptTimeout, header1, usedMemoryPool, cancellationToken).ConfigureAwait(false);
-
-                                    // A successful write while the tunnel is still connecting
-                                    // moves progress to Connected. Disconnected is excluded so
-                                    // that a late write cannot bring a torn-down tunnel back.
-                                    if ((bytesWritten > 0 || status1 == DtlsSession.DtlsSocketState.Established)
-                                        && connectionStatus.ConnectionProgress is not ConnectionProgressSteps.Connected and not ConnectionProgressSteps.Disconnected)
-                                    {
-                                        await UpdateConnectionStatus(status => status.ConnectionProgress = ConnectionProgressSteps.Connected).ConfigureAwait(false);
-                                    }
-
-                                    receivedSize -= bytesWritten;
-
-                                    break;
-                                }
-                                case DtlsSession.DtlsSocketState.Timeout:
-                                    {
-                                        receivedSize = -1;
-
-                                        await TryDisconnectTunnel("UDP Period Timeout").ConfigureAwait(false);
-
-                                        break;
-                                    }
-                                default:
-                                    {
-                                        // When the session is not established, a downgrade is
-                                        // tried only after stream data becomes readable. Otherwise
-                                        // it waits 50 ms and checks again.
-                                        if ((await Task.WhenAny(Task.Delay(50), currentTcpDecapsulatedTask).ConfigureAwait(false)) == currentTcpDecapsulatedTask)
-                                        {
-                                            currentTcpDecapsulatedTask = receivedEncapsulatedTcpPackets.CanReadAsync(cancellationToken);
-
-                                            var (status1, bytesWritten) = await dtlsSession!.TryDowngradeConnection(cancellationToken).ConfigureAwait(false);
-
-                                            receivedSize = status1 == DtlsSession.DtlsSocketState.Timeout ? -1 : receivedSize - bytesWritten;
-                                        }
-
-                                        // DTLS connection is closed, queue DPD to establish connection
-                                        if (dtlsSession!.IsInDowngradedState)
-                                        {
-                                            var dpdPacket = await CreateDpdRequestPacket(dtlsSession!, cancellationToken).ConfigureAwait(false);
-
-                                            QueueUdpPacketToSend(dpdPacket);
-                                        }
-
-                                        break;
-                                    }
-                            }
-                        }
-
-                        packet.ReturnToPool();
-                    }
-                    catch (OperationCanceledException)
-                    {
-                        // On cancellation the packet is queued again instead of being dropped. The
-                        // one-second delay keeps this from turning into a tight retry loop.
-                        QueueUdpPacketToSend(packet);
-
-                        await Task.Delay(1000, cancellationToken);
-                    }
-                }
-            }
-            catch (Exception e)
-            {
-                if (cancellationToken.IsCancellationRequested)
-                {
-                    return;
-                }
-
-                AnotarLogger.Error(e, "Exception in RunDataChannelWriteLoop");
-            }
-        }
-
         /// <summary>
         /// The session is cleared under the lock and disposed outside it, so other threads never
         /// see a session that is being disposed.
@@ -697,7 +281,7 @@ namespace ElleZo.UserInterface.TunnelCommunication
             closingDtlsSession?.Dispose();
         }
 
-        private (uint outputMaxSizeFromMtu, uint minimumConstraintsMtuSize) GetMaxOutputSizeForDataChannel()
+        internal (uint outputMaxSizeFromMtu, uint minimumConstraintsMtuSize) GetMaxOutputSizeForDataChannel()
         {
             DtlsSession? closingDtlsSession;
             lock (lockObject)

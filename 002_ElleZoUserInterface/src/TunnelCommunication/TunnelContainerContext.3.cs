@@ -10,22 +10,11 @@ namespace ElleZo.UserInterface.TunnelCommunication
     using System.Threading.Tasks;
     using Nito.AsyncEx;
     using ElleZo.Common;
-    using ElleZo.UserInterface.Credentials;
-    using ElleZo.UserInterface.Exceptions;
-    using ElleZo.UserInterface.LocalSocketIpc;
-    using ElleZo.UserInterface.Managers;
-    using ElleZo.UserInterface.Managers.InterTunnelMonitoring;
-    using ElleZo.UserInterface.Managers.WfpRulesets;
     using ElleZo.UserInterface.Models.ConnectionProgress;
-    using ElleZo.UserInterface.Models.DerEncodedReceivedDataPacketsLogger;
-    using ElleZo.UserInterface.Models.UIConfiguration;
     using ElleZo.UserInterface.Services;
     using ElleZo.Shared.Framing;
     using ElleZo.Shared.Framing.WrappedTypes;
     using ElleZo.Shared.Native;
-    using ElleZo.Shared.Native.HighQualityTimers;
-    using ElleZo.UserInterface.Tunnel.Tasks;
-    using ElleZo.UserInterface.WinUI.Services;
     using Timer = System.Timers.Timer;
     using Windows.Networking.Vpn;
     using NLog;
@@ -34,7 +23,7 @@ namespace ElleZo.UserInterface.TunnelCommunication
     {
         private static Logger AnotarLogger = LogManager.GetLogger("ElleZo.UserInterface.TunnelCommunication.TunnelContainerContext");
 
-        private async ValueTask<bool> AuthenticateAndHandshake(Uri serverUri, string? myAppsUrlFromIdToken, CancellationToken cancellationToken)
+        private async ValueTask<bool> HandshakeTunnel(HttpClient httpClient, Uri serverUri, string? myAppsUrlFromIdToken, CancellationToken cancellationToken)
         {
             var tunnelUrl = new Uri(serverUri, "/CSCOSSLC/tunnel");
             var request = new HttpRequestMessage(new HttpMethod("CONNECT"), tunnelUrl);
@@ -105,77 +94,7 @@ namespace ElleZo.UserInterface.TunnelCommunication
             return true;
         }
 
-        /// <summary>
-        /// Each resource is released in its own try block, so one failing Stop or Dispose is logged
-        /// and does not stop the remaining sockets and streams from being released.
-        /// </summary>
-        private void ResetSockets()
-        {
-            try
-            {
-                this.loopbackTcpListener?.Stop();
-            }
-            catch (Exception ex)
-            {
-                AnotarLogger.ErrorException("Failed to stop the TCP loopback listener", ex);
-            }
-
-            try
-            {
-                this.controlChannelTcpClient?.Dispose();
-            }
-            catch (Exception ex)
-            {
-                AnotarLogger.ErrorException("Failed to dispose the TCP control channel socket", ex);
-            }
-
-            try
-            {
-                this.controlChannelTcpClientStream?.Dispose();
-            }
-            catch (Exception ex)
-            {
-                AnotarLogger.ErrorException("Failed to dispose the TCP control channel stream", ex);
-            }
-
-            try
-            {
-                this.controlChannelTlsStream?.Dispose();
-            }
-            catch (Exception ex)
-            {
-                AnotarLogger.ErrorException("Failed to dispose the control channel TLS stream", ex);
-            }
-
-            try
-            {
-                this.controlChannelTlsStreamBufferedWrite?.Dispose();
-            }
-            catch (Exception ex)
-            {
-                AnotarLogger.ErrorException("Failed to dispose the control channel buffered write TLS stream", ex);
-            }
-
-            try
-            {
-                this.controlChannelTlsStreamBufferedRead?.Dispose();
-            }
-            catch (Exception ex)
-            {
-                AnotarLogger.ErrorException("Failed to dispose the control channel buffered read TLS stream", ex);
-            }
-
-            try
-            {
-                this.dataChannelUdpClient?.Dispose();
-            }
-            catch (Exception ex)
-            {
-                AnotarLogger.ErrorException("Failed to dispose the UDP data channel socket", ex);
-            }
-        }
-
-        private async Task Disconnect(CancellationToken cancellationToken)
+        private async Task DisconnectTransports(CancellationToken cancellationToken)
         {
             // Holds the UDP progress as read inside the status update. The DTLS branch decides
             // from this value whether a disconnect notice is worth sending.
@@ -262,67 +181,6 @@ namespace ElleZo.UserInterface.TunnelCommunication
                     AnotarLogger.WarnException($"The server may not have received the TLS disconnect request", ex);
                 }
             }
-        }
-
-        public async Task CloseTunnel(CancellationToken cancellationToken, bool shouldFail = false, Exception? ex = null)
-        {
-            AnotarLogger.Info($"retryNumber = {retryNumber} CloseTunnel()");
-
-            // Makes the method idempotent. A second call during or after closing, or after a
-            // failure has begun, returns without sending another disconnect.
-            if (oldConnectionProgress is ConnectionProgressSteps.AwaitingClosing or ConnectionProgressSteps.Disconnecting
-                or ConnectionProgressSteps.ConnectFailedBegun or ConnectionProgressSteps.Disconnected)
-            {
-                return;
-            }
-
-            // Marks the close in progress before any await, so any call that arrives after this
-            // point sees AwaitingClosing and returns early.
-            oldConnectionProgress = ConnectionProgressSteps.AwaitingClosing;
-            retryNumber = 0;
-
-            isTunnelActive = false;
-
-            try
-            {
-                // WhenAny returns as soon as the disconnect or the status update finishes, so the
-                // log reset below can run while the other task is still going. A fault in the
-                // losing task is not observed here.
-                await Task.WhenAny(
-                    this.Disconnect(cancellationToken),
-                    this.UpdateConnectionStatus(connectionStatus =>
-                    {
-                        connectionStatus.ClearStatistics();
-                        connectionStatus.OneTouchMessage = null;
-
-                        if (shouldFail)
-                        {
-                            connectionStatus.FailedErrorMessage = ex?.Message;
-                            connectionStatus.ConnectionProgress = ConnectionProgressSteps.ConnectFailedBegun;
-                        }
-                        else
-                        {
-                            connectionStatus.FailedErrorMessage = null;
-                            connectionStatus.ConnectionProgress = ConnectionProgressSteps.Disconnecting;
-                        }
-
-                        connectionStatus.UdpConnectionProgress = UdpConnectionProgressSteps.Disconnected;
-                    }).AsTask());
-                        
-                this.RawLogger.ResetLogFile();
-                this.DerLogger.ResetLogFile();
-            }
-            catch (Exception closeTunnelException)
-            { 
-                AnotarLogger.WarnException($"Failed to close tunnel gracefully", closeTunnelException);
-            }
-
-            // Always runs, even if the graceful close threw, so the final state is ConnectFailed
-            // when shouldFail is set and Disconnected otherwise.
-            await this.UpdateConnectionStatus(connectionStatus =>
-                connectionStatus.ConnectionProgress = shouldFail
-                    ? ConnectionProgressSteps.ConnectFailed
-                    : ConnectionProgressSteps.Disconnected).ConfigureAwait(false);
         }
 
         // ReSharper disable once UnusedParameter.Local

@@ -25,22 +25,11 @@ using Windows.ApplicationModel;
 using Windows.Security.ExchangeActiveSyncProvisioning;
 using Windows.System.Profile;
 using System.Text;
-using AnotarNetRedactor.ReflectionAndAutomatedMethods;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.WindowsRuntime;
 using wolfSSL.CSharp;
 using System.Diagnostics.CodeAnalysis;
-using ElleZo.Frontend.Services.Credentials;
-using ElleZo.Frontend.Services.SavedCredentials;
-using ElleZo.Frontend.Models;
 using Microsoft.UI.Xaml;
-using ElleZo.UserInterface.Controls;
-using ElleZo.UserInterface.Services.ElleZo;
-using ElleZo.Shared.Framing.ConnectMessageTypes;
-using ElleZo.UserInterface.Dialogs;
-using static ElleZo.UserInterface.TunnelCommunication.TunnelServerInfo;
-using ElleZo.Common.Core;
-using ElleZo.UserInterface.ElleZo.PreloginInfo;
 
 namespace ElleZo.UserInterface.TunnelCommunication;
 
@@ -104,8 +93,8 @@ public sealed partial class TunnelContainerContext : IDisposable
                     WolfSSLVersion = WolfSsl.GetWolfSslVersion() ?? "Unknown",
                     OperatingSystemInformation = Environment.OSVersion.VersionString,
                     OperatingSystemArchitecture = RuntimeInformation.OSArchitecture.ToString(),
-                    IsAVEnable = antivirusStatus.IsAvEnabled,
-                    IsAVUpdated = antivirusStatus.IsAvUpdated,
+                    IsAVEnable = antivirusStatus.antivirusIsInstalled,
+                    IsAVUpdated = antivirusStatus.antivirusIsUpToDate,
                     UID = sb.ToString()
                 };
 
@@ -137,7 +126,7 @@ public sealed partial class TunnelContainerContext : IDisposable
                     AnotarLogger.Info($"Session token found and used");
                     var cookieHeaderName = "Cookie";
                     useragent.Add(cookieHeaderName, $"webvpn={currentSessionToken}");
-                    var success = await SendAndReceiveControlMessage().ConfigureAwait(false);
+                    var success = await SendAndReceiveControlMessage(httpClient).ConfigureAwait(false);
 
                     if (success && TunnelConfiguration.IsValidForConnection())
                     {
@@ -212,14 +201,13 @@ public sealed partial class TunnelContainerContext : IDisposable
                         // Get credentials
                         case Authenticator.Password:
                             {
-                                parameters = xmlResponse.Parameters;
                                 message = xmlResponse.Message;
                                 await UpdateConnectionStatus(cs => cs.ConnectionProgress = ConnectionProgressSteps.AuthenticatingWaitingForCredentials);
 
                                 var credentialGetterResult = await credentialsBackend!.GetCredentials(new CredentialsServiceQueryParameters
                                 {
                                     ProfileName = profileName,
-                                    Parameters = parameters,
+                                    Parameters = xmlResponse.Parameters,
                                     TryGetSavedCredentials = saveCredentials,
                                     UsernameForStoredCredentials = usedUsernameWasSaved,
                                     MessageFromServer = message
@@ -305,7 +293,7 @@ public sealed partial class TunnelContainerContext : IDisposable
                     await passwordService!.RemoveAllCredentialsExceptUsernameForProfile(profileName, usedUsernameWasSaved, cancellationToken).ConfigureAwait(false);
                     await UpdateConnectionStatus(cs => cs.ConnectionProgress = ConnectionProgressSteps.HandshakingTunnel);
 
-                    var success = await SendAndReceiveControlMessage().ConfigureAwait(false);
+                    var success = await SendAndReceiveControlMessage(httpClient).ConfigureAwait(false);
                     if (success && TunnelConfiguration.IsValidForConnection())
                     {
                         // sessionToken may still be null here if the success reply carried no
@@ -329,14 +317,10 @@ public sealed partial class TunnelContainerContext : IDisposable
             elleZoMessageHandler.Dispose();
         }
 
-        async ValueTask<bool> SendAndReceiveControlMessage()
+        async ValueTask<bool> SendAndReceiveControlMessage(HttpClient httpClient)
         {
-            // The connect message must wait until the preconnect message has finished. It is built
-            // from the current TunnelConfiguration, so changes to it before this point are
-            // included.
-            await AwaitPreconnectMessageCompletion();
-            var connectMessage = ConnectMessageFactory.CreateMessageFrom(TunnelConfiguration);
-            var success = await SendControlMessage(connectMessage, waitForResponse: true);
+            // The CONNECT request fills the current TunnelConfiguration from the server's headers.
+            var success = await HandshakeTunnel(httpClient, serverUri, myAppsUrlFromIdToken, cancellationToken);
             return success;
         }
     }

@@ -24,7 +24,7 @@ public sealed partial class TunnelContainerContext : IDisposable
 
             udpConnected = false;
 
-            await UpdateConnectionStatus((status) => status.Step = ConnectToTunnelStep.DtlsClientSetup);
+            await UpdateConnectionStatus((status) => status.UdpConnectionProgress = UdpConnectionProgressSteps.Connecting);
 
             DtlsSession newDtlsSession;
 
@@ -98,7 +98,7 @@ public sealed partial class TunnelContainerContext : IDisposable
 
             await newDtlsSession.ConnectAsync(cts.Token);
 
-            await UpdateConnectionStatus((status) => status.Step = ConnectToTunnelStep.DtlsClientHandshake);
+            await UpdateConnectionStatus((status) => status.UdpConnectionProgress = UdpConnectionProgressSteps.Connected);
 
             // Set only after the handshake completes, so a failure anywhere earlier leaves it
             // false and traffic stays on TCP.
@@ -108,7 +108,7 @@ public sealed partial class TunnelContainerContext : IDisposable
         {
             initialSetupDoneTaskCompletionSource.TrySetException(exceptionFromInitialSetup);
 
-            await UpdateConnectionStatus((status) => status.Step = ConnectToTunnelStep.DtlsClientHandshakeFailureFallbackToTcp);
+            await UpdateConnectionStatus((status) => status.UdpConnectionProgress = UdpConnectionProgressSteps.ConnectionFailed);
 
             AnotarLogger.WarnException($"Failed to connect DTLS (UDP), falling back to only using TCP", exceptionFromInitialSetup);
         }

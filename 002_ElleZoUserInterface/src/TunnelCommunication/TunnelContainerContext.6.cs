@@ -6,6 +6,7 @@ using System.Security.Authentication;
 using System.Threading;
 using System.Threading.Tasks;
 using ElleZo.Common;
+using ElleZo.Shared.Framing;
 using ElleZo.Shared.Framing.LowLevel;
 using ElleZo.Shared.Framing.WrappedTypes;
 using ElleZo.UserInterface.Extensions;
@@ -16,7 +17,7 @@ namespace ElleZo.UserInterface.TunnelCommunication;
 
 public sealed partial class TunnelContainerContext : IDisposable
 {
-    private async ValueTask HandleEncapsulateRequest(
+    public async ValueTask HandleEncapsulateRequest(
         (int dataLength, FramingOperationCode operationCode, Stream stream, CancellationToken cancellationToken) parameters,
         CancellationToken cancellationToken)
     {

@@ -1,4 +1,3 @@
-using Anotar.NLog;
 using ElleZo.Common;
 using ElleZo.Common.Enums;
 using ElleZo.Shared.Framing.LowLevel;
@@ -17,7 +16,7 @@ namespace ElleZo.UserInterface.TunnelCommunication;
 public sealed partial class TunnelContainerContext : IDisposable
 {
     // Decapsulate thread; takes data from receivedEncapsulatedPackets and decapsulates; puts into receivedTunnelPackets
-    private protected async void RunDecapsulateLoop()
+    internal async void RunDecapsulateLoop()
     {
       var flushTask = Task.CompletedTask;
 
@@ -70,7 +69,7 @@ public sealed partial class TunnelContainerContext : IDisposable
               }
               catch (Exception ex)
               {
-                LogTo.Error(ex, $"Failed to decapsulate packet from channel; {byteArrayPool.ActualLength} bytes");
+                AnotarLogger.Error(ex, $"Failed to decapsulate packet from channel; {byteArrayPool.ActualLength} bytes");
               }
             }
 
@@ -119,7 +118,7 @@ public sealed partial class TunnelContainerContext : IDisposable
                 );
                 if (headerResult != headerByteArrayPool.ActualLength)
                 {
-                  LogTo.Trace($"Not enough data yet (got {headerResult} bytes, need {headerByteArrayPool.ActualLength} bytes)");
+                  AnotarLogger.Trace($"Not enough data yet (got {headerResult} bytes, need {headerByteArrayPool.ActualLength} bytes)");
                 }
                 else
                 {
@@ -153,7 +152,7 @@ public sealed partial class TunnelContainerContext : IDisposable
                   var neededEntirePacketSize = payloadLength + 8;
                   if (!receivedEncapsulatedTcpPackets.CanReadAtLeast(neededEntirePacketSize))
                   {
-                    LogTo.Trace($"Not enough data yet (need {neededEntirePacketSize} bytes)");
+                    AnotarLogger.Trace($"Not enough data yet (need {neededEntirePacketSize} bytes)");
                   }
                   else
                   {
@@ -274,29 +273,29 @@ public sealed partial class TunnelContainerContext : IDisposable
                       break;
                   }
 
-                  LogTo.Warn($"Got disconnect message with reason: {reason} ({disconnectMessage})");
+                  AnotarLogger.Warn($"Got disconnect message with reason: {reason} ({disconnectMessage})");
                   await TryDisconnectTunnel(disconnectMessage);
                   break;
 
                 case PayloadType.AC_PKT_COMPRESSED:
-                  LogTo.Warn("Unsupported compressed data");
+                  AnotarLogger.Warn("Unsupported compressed data");
                   break;
 
                 case PayloadType.AC_PKT_TERM:
-                  LogTo.Warn("Got terminate message");
+                  AnotarLogger.Warn("Got terminate message");
                   break;
 
                 case PayloadType.AC_PKT_KEEPALIVE:
                   break;
 
                 default:
-                  LogTo.Info($"Unknown payload type: {payloadType.Value}");
+                  AnotarLogger.Info($"Unknown payload type: {payloadType.Value}");
                   break;
               }
             }
             catch (Exception ex)
             {
-              LogTo.Error(ex, $"Failed to process decapsulated packet; Payload type: {payloadType!.Value}");
+              AnotarLogger.Error(ex, $"Failed to process decapsulated packet; Payload type: {payloadType!.Value}");
             }
             finally
             {
@@ -317,11 +316,11 @@ public sealed partial class TunnelContainerContext : IDisposable
       }
       catch (OperationCanceledException ex) when (cancellationToken.IsCancellationRequested)
       {
-        LogTo.Debug(ex, $"Operation cancelled");
+        AnotarLogger.Debug(ex, $"Operation cancelled");
       }
       catch (Exception ex)
       {
-        LogTo.Error(ex, $"Unhandled exception");
+        AnotarLogger.Error(ex, $"Unhandled exception");
         // Any other failure ends the loop, so the tunnel restart is the only recovery.
         await TryRestartTunnel();
       }
@@ -335,7 +334,7 @@ public sealed partial class TunnelContainerContext : IDisposable
         }
         catch (Exception ex)
         {
-          LogTo.Error(ex, $"Unhandled exception while doing final flush");
+          AnotarLogger.Error(ex, $"Unhandled exception while doing final flush");
         }
       }
     }
@@ -425,7 +424,7 @@ public sealed partial class TunnelContainerContext : IDisposable
             }
             catch (Exception ex)
             {
-              LogTo.Error(ex, "Failed to send data channel UDP packet");
+              AnotarLogger.Error(ex, "Failed to send data channel UDP packet");
               // A short pause after a failure keeps a broken socket from spinning this loop.
               await Task.Delay(TimeSpan.FromMilliseconds(100), cancellationToken); // Prevent thrashing
             }
@@ -443,11 +442,11 @@ public sealed partial class TunnelContainerContext : IDisposable
       }
       catch (OperationCanceledException ex) when (cancellationToken.IsCancellationRequested)
       {
-        LogTo.Debug(ex, $"Operation cancelled");
+        AnotarLogger.Debug(ex, $"Operation cancelled");
       }
       catch (Exception ex)
       {
-        LogTo.Fatal(ex, $"Unhandled exception");
+        AnotarLogger.Fatal(ex, $"Unhandled exception");
       }
     }
 }

@@ -14,9 +14,7 @@ namespace ElleZo.UserInterface.TunnelCommunication
 {
     public sealed partial class TunnelContainerContext : IDisposable
     {
-        private static NLog.Logger AnotarLogger = NLog.LogManager.GetLogger(typeof(TunnelContainerContext).FullName);
-
-        async void RunDpdLoop()
+        internal async void RunDpdLoop()
         {
             try
             {

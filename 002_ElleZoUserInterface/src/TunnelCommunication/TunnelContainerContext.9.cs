@@ -25,21 +25,8 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NLog;
 using ElleZo.Common;
-using ElleZo.Service.Generated;
 using ElleZo.Shared;
-using ElleZo.Shared.Diagnostics;
 using ElleZo.Shared.Framing;
-using ElleZo.Shared.Models.Configuration;
-using ElleZo.Shared.Native.CsWin32;
-using ElleZo.Shared.Native.NetworkManagement.Ndis;
-using ElleZo.Shared.Native.NetworkManagement.Ndis.ElleZo;
-using ElleZo.UserInterface.Legacy.UI.VPN;
-using ElleZo.UserInterface.Native.Wfp;
-using ElleZo.UserInterface.Pages;
-using ElleZo.UserInterface.TunnelCommunication.Diagnostics;
-using ElleZo.UserInterface.ViewModels;
-using ConnectionStatus = ElleZo.Service.Generated.ConnectionStatus;
-using Helpers = ElleZo.Shared.Helpers;
 using IPAddress = System.Net.IPAddress;
 
 namespace ElleZo.UserInterface.TunnelCommunication;
@@ -297,7 +284,7 @@ public sealed partial class TunnelContainerContext : IDisposable
                     restart();
                     await vpnManagementAgentWrapper.CloseTunnelOnProfile(internalProfile)
                         .ConfigureAwait(false);
-                    ThreadPool.QueueUserWorkItem(_ => NavigateAndConnect());
+                    ThreadPool.QueueUserWorkItem(TryRestartTunnel);
                 }
             }
         }
@@ -307,6 +294,4 @@ public sealed partial class TunnelContainerContext : IDisposable
             AnotarLogger.Error(e, history);
         }
     }
-        
-    private static Logger AnotarLogger = LogManager.GetCurrentClassLogger();
 }

@@ -7,32 +7,15 @@ using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
-using Anotar.NLog;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Nito.AsyncEx;
-using ElleZo.Common.BufferLayouts.Uplink;
-using ElleZo.Common.Debugging;
 using ElleZo.Common.Enums;
-using ElleZo.Common.Shared.Proto;
 using ElleZo.Common.Extensions;
-using ElleZo.Common.Interfaces;
-using ElleZo.Common.Linq;
-using ElleZo.Common.Net;
-using ElleZo.Common.Security;
-using ElleZo.Common.Security.Oidc;
 using ElleZo.Common.Streams;
-using ElleZo.Common.Support;
-using ElleZo.Common.Timers;
-using ElleZo.Common.WolfSsl;
-using ElleZo.Common.WolfSsl.Extensions;
-using ElleZo.Common.Logger;
 using ElleZo.Shared;
 using ElleZo.Shared.Framing.Calls.VpnCalls;
 using ElleZo.Shared.Framing.WrappedTypes;
-using ElleZo.Shared.Native.Requests;
-using ElleZo.Shared.Native.Responses;
 using ElleZo.UserInterface.Helpers;
-using ElleZo.UserInterface.Helpers.Installation.Certificates;
 using ElleZo.UserInterface.Models.ConnectionProgress;
 using ElleZo.UserInterface.WrappedTypes;
 using ElleZo.UserInterface.WrappedTypes.Extensions;
@@ -90,7 +73,7 @@ namespace ElleZo.UserInterface.TunnelCommunication {
 					// The second login passes no session token, so it does a fresh authentication.
 					// Its reset flag is ignored, so a connection is reset at most once.
 					if (shouldResetConnection) {
-						LogTo.Info("Reset connection to reconnect to firewall");
+						AnotarLogger.Info("Reset connection to reconnect to firewall");
 						
 						(remoteIpAddress, username, _) = await SetupAndAuthenticate(serverUri, null, cancellationToken).ConfigureAwait(false);
 					}
@@ -117,9 +100,9 @@ namespace ElleZo.UserInterface.TunnelCommunication {
 					var (mtu, frameSize) = GetMaxOutputSizeForControlChannel();
 					
 					// Have to try connect to data channel here so we have correct mtu and framesize before sending tunnel configuration to driver.
-					var tryConnectToTheUdpChannel = TunnelConfiguration.IsDataChannelEnabled() && elleZoConfiguration.TransportType == TransportTypes.Udp && TunnelConfiguration.DtlsPort != null;
+					var tryConnectToTheUdpChannel = TunnelConfiguration.IsDataChannelEnabled() && elleZoConfiguration.TransportType == TransportTypes.PreferUdp && TunnelConfiguration.DtlsPort != null;
 					if (tryConnectToTheUdpChannel) {
-						LogTo.Info("Try connect UDP channel");
+						AnotarLogger.Info("Try connect UDP channel");
 						
 						var taskCompletionSource = new TaskCompletionSource();
 						BeginConnectUdp(remoteIpAddress!, taskCompletionSource, cancellationToken);
@@ -137,7 +120,7 @@ namespace ElleZo.UserInterface.TunnelCommunication {
 					this.mtu = (int) mtu;
 					this.frameSize = (int) frameSize;
 
-					LogTo.Info($"Tunnel connected, but not configured yet. Will udp try to connect: {tryConnectToTheUdpChannel}; MTU: {mtu}; Frame Size: {frameSize}");
+					AnotarLogger.Info($"Tunnel connected, but not configured yet. Will udp try to connect: {tryConnectToTheUdpChannel}; MTU: {mtu}; Frame Size: {frameSize}");
 					// The handshake is marked done before the driver starts the tunnel, while
 					// IsConnected stays false until the start call has returned.
 					this.HasDoneHandshake = true;
@@ -180,11 +163,11 @@ namespace ElleZo.UserInterface.TunnelCommunication {
 					// Reset sockets
 					ResetSockets();
 
-					LogTo.ErrorException($"Failed to connect tunnel. Reconnect: {isReconnect}", ex);
+					AnotarLogger.ErrorException($"Failed to connect tunnel. Reconnect: {isReconnect}", ex);
 
 					await UpdateConnectionStatus(connectionStatus => {
 						connectionStatus.FailedErrorMessage = ex.GetShortMessage();
-						connectionStatus.Errors.Add(ex.Message);
+						connectionStatus.Errors.Add(ConnectionStatusError.Unknown);
 					});
 
 					// During connection we didn't have time to disconnect the tunnel, so we disconnect it upon error
@@ -199,14 +182,14 @@ namespace ElleZo.UserInterface.TunnelCommunication {
 							}, CancellationToken.None).ConfigureAwait(false);
 						}
 						catch (Exception ex2) {
-							LogTo.ErrorException($"Failed to stop tunnel during error handling. Reconnect: {isReconnect}", ex2);
+							AnotarLogger.ErrorException($"Failed to stop tunnel during error handling. Reconnect: {isReconnect}", ex2);
 						}
 					}
 					finally {
 						// This sits in a finally block, so the final progress step is set even if
 						// the stop request throws something the inner catch misses. A real failure
-						// leaves SoftStop, while a cancellation leaves Stopped.
-						await UpdateConnectionStatus(connectionStatus => connectionStatus.ConnectionProgress = shouldFail ? ConnectionProgressSteps.SoftStop : ConnectionProgressSteps.Stopped);
+						// leaves ConnectFailed, while a cancellation leaves Disconnected.
+						await UpdateConnectionStatus(connectionStatus => connectionStatus.ConnectionProgress = shouldFail ? ConnectionProgressSteps.ConnectFailed : ConnectionProgressSteps.Disconnected);
 					}
 
 					// On the error path this is the authenticated username if login got that far,

@@ -1,5 +1,3 @@
-using Anotar.NLog;
-using CommunityToolkit.WinUI.Notifications;
 using Nito.AsyncEx;
 using Nito.AsyncEx.Synchronous;
 using ElleZo.Common;
@@ -47,13 +45,13 @@ public sealed partial class TunnelContainerContext : IDisposable
 {
  private readonly CancellationToken cancellationToken;
  private readonly CancellationTokenSource cancellationTokenSource;
- private int frameSize;
+ internal int frameSize;
  private bool hasDoneHandshake;
  private bool isConnected;
  private TcpListener loopbackTcpListener;
  private int mtu;
  private WrappedVpnPacketBufferHeader nextEncapsulateRequestPacketHeader;
- private ElleZoConfig elleZoConfiguration;
+ internal ElleZoConfig elleZoConfiguration;
  private VpnPlugInProfile profile;
  private IVpnManagementAgentWrapper vpnManagementAgentWrapper;
  private readonly ConcurrentDictionary<CancellationTokenSource, object> currentConnectCancellationTokenSources = new();
@@ -70,7 +68,7 @@ public sealed partial class TunnelContainerContext : IDisposable
  private readonly IPasswordService passwordService;
  private readonly INotificationService notificationService;
  private readonly System.Diagnostics.Stopwatch connectedForStopwatch = new();
- private readonly Channel<(byte, ByteArrayPool)> packetsToDecapsulateChannel = Channel.CreateBounded<(byte, ByteArrayPool)>(new BoundedChannelOptions(2048)
+ internal readonly Channel<(byte, ByteArrayPool)> packetsToDecapsulateChannel = Channel.CreateBounded<(byte, ByteArrayPool)>(new BoundedChannelOptions(2048)
  {
   AllowSynchronousContinuations = false,
   SingleReader = true,
@@ -80,12 +78,12 @@ public sealed partial class TunnelContainerContext : IDisposable
  private readonly ManualResetEventSlim packetsToDecapsulateChannelEvent = new(false, 1);
  private ITunnelCommunicationManager tunnelCommunicationManager;
  private readonly DpdContext[] dpdContexts = new DpdContext[] { new(), new() };
- private static readonly TimeSpan DpdLoopInterval;
- private static readonly TimeSpan DpdSendInterval;
- private static readonly TimeSpan DpdConsiderDeadTimeout;
+ private static readonly TimeSpan DpdLoopInterval = TimeSpan.FromSeconds(1);
+ private static readonly TimeSpan DpdSendInterval = TimeSpan.FromSeconds(1);
+ private static readonly TimeSpan DpdConsiderDeadTimeout = TimeSpan.FromSeconds(10);
  private Action restartAction;
  private Func<Func<(Stream, CancellationToken), ValueTask>, CancellationToken, ValueTask> writeDataOperation;
- private readonly Channel<(WrappedVpnPacketBufferHeader, ByteArrayPool, Memory<byte>)> packetsToEncapsulateChannel = Channel.CreateBounded<(WrappedVpnPacketBufferHeader, ByteArrayPool, Memory<byte>)>(new BoundedChannelOptions(2048)
+ internal readonly Channel<(WrappedVpnPacketBufferHeader, ByteArrayPool, Memory<byte>)> packetsToEncapsulateChannel = Channel.CreateBounded<(WrappedVpnPacketBufferHeader, ByteArrayPool, Memory<byte>)>(new BoundedChannelOptions(2048)
  {
   AllowSynchronousContinuations = false,
   SingleReader = true,
@@ -98,10 +96,11 @@ public sealed partial class TunnelContainerContext : IDisposable
  private TcpClient controlChannelTcpClient;
  private NetworkStream controlChannelTcpClientStream;
  private SslStream controlChannelTlsStream;
+ private HttpResponseMessage httpResponse;
  private BufferedStream controlChannelTlsStreamBufferedRead;
  private BufferedStream controlChannelTlsStreamBufferedWrite;
  private const int CstpHeaderLength = 8;
- private static readonly TimeSpan UdpConnectionAttemptTimeout;
+ private static readonly TimeSpan UdpConnectionAttemptTimeout = TimeSpan.FromSeconds(10);
  private UdpClient dataChannelUdpClient;
  private IPEndPoint dataChannelUdpClientRemoteEndpoint;
  private readonly Channel<ByteArrayPool> udpPacketsToSend = Channel.CreateBounded<ByteArrayPool>(new BoundedChannelOptions(2048)
@@ -113,7 +112,7 @@ public sealed partial class TunnelContainerContext : IDisposable
  });
  private readonly ManualResetEventSlim udpPacketsToSendEvent = new(false, 1);
  private bool isDisconnecting;
- private DtlsSession dtlsSession;
+ internal DtlsSession dtlsSession;
  private bool udpConnected;
  public TunnelContainerContext(IVpnManagementAgentWrapper vpnManagementAgentWrapper, ICredentialsService credentialsBackend, ISavedCredentialsService savedCredentialsService, IBadgesService badgesService, IRasPhonePbkReader rasPhonePbkReader, IPasswordService passwordService, INotificationService notificationService)
  {
@@ -184,11 +183,11 @@ public sealed partial class TunnelContainerContext : IDisposable
   {
    // Any failure, including a missing SecurityCenter2 namespace, reports antivirus as not
    // installed and not up to date.
-   LogTo.Info($"Failed to fetch antivirus", ex);
+   AnotarLogger.Info($"Failed to fetch antivirus", ex);
   }
   return (antivirusIsInstalled, antivirusIsUpToDate);
  }
- private static async Task<HttpResponseMessage> SendUserCredentialAsync(HttpClient httpClient, Uri authUri, IEnumerable<(string Name, string Value)> parameters, Authenticator authenticator, CancellationToken cancellationToken)
+ internal static async Task<HttpResponseMessage> SendUserCredentialAsync(HttpClient httpClient, Uri authUri, IEnumerable<(string Name, string Value)> parameters, Authenticator authenticator, CancellationToken cancellationToken)
  {
   var httpRequest = new HttpRequestMessage(HttpMethod.Post, authUri);
   ConfigAuthXml configAuthXml = new ConfigAuthXml(parameters?.Select(parameter => new ConfigAuthXmlParameter()
@@ -247,7 +246,7 @@ public sealed partial class TunnelContainerContext : IDisposable
     }
     catch (Exception ex)
     {
-     Nlog.ExceptionMethod("Exception on TcpListener stop/dispose", ex);
+     AnotarLogger.ErrorException("Exception on TcpListener stop/dispose", ex);
     }
    });
   if (controlChannelTcpClient != null)
@@ -259,7 +258,7 @@ public sealed partial class TunnelContainerContext : IDisposable
     }
     catch (Exception ex)
     {
-     Nlog.ExceptionMethod("Exception on TcpClient dispose", ex);
+     AnotarLogger.ErrorException("Exception on TcpClient dispose", ex);
     }
    });
   if (controlChannelTcpClientStream != null)
@@ -271,7 +270,7 @@ public sealed partial class TunnelContainerContext : IDisposable
     }
     catch (Exception ex)
     {
-     Nlog.ExceptionMethod("Exception on NetworkStream dispose", ex);
+     AnotarLogger.ErrorException("Exception on NetworkStream dispose", ex);
     }
    });
   if (controlChannelTlsStream != null)
@@ -283,7 +282,7 @@ public sealed partial class TunnelContainerContext : IDisposable
     }
     catch (Exception ex)
     {
-     Nlog.ExceptionMethod("Exception on SslStream dispose", ex);
+     AnotarLogger.ErrorException("Exception on SslStream dispose", ex);
     }
    });
   if (controlChannelTlsStreamBufferedWrite != null)
@@ -295,7 +294,7 @@ public sealed partial class TunnelContainerContext : IDisposable
     }
     catch (Exception ex)
     {
-     Nlog.ExceptionMethod("Exception on BufferedStream dispose", ex);
+     AnotarLogger.ErrorException("Exception on BufferedStream dispose", ex);
     }
    });
   if (controlChannelTlsStreamBufferedRead != null)
@@ -307,7 +306,7 @@ public sealed partial class TunnelContainerContext : IDisposable
     }
     catch (Exception ex)
     {
-     Nlog.ExceptionMethod("Exception on BufferedStream (for reading) dispose", ex);
+     AnotarLogger.ErrorException("Exception on BufferedStream (for reading) dispose", ex);
     }
    });
   if (dataChannelUdpClient != null)
@@ -319,7 +318,7 @@ public sealed partial class TunnelContainerContext : IDisposable
     }
     catch (Exception ex)
     {
-     Nlog.ExceptionMethod("Exception on UdpClient dispose", ex);
+     AnotarLogger.ErrorException("Exception on UdpClient dispose", ex);
     }
    });
  }
@@ -332,7 +331,7 @@ public sealed partial class TunnelContainerContext : IDisposable
    dataChannelTcpClientRemoteEndpoint = new IPEndPoint(dataChannelTcpClientRemoteEndpoint.Address.MapToIPv4(), dataChannelTcpClientRemoteEndpoint.Port);
   return dataChannelTcpClientRemoteEndpoint;
  }
- private bool ValidateServerCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslpolicyerrors)
+ internal bool ValidateServerCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslpolicyerrors)
  {
   if (certificate == null)
   {
@@ -388,7 +387,7 @@ public sealed partial class TunnelContainerContext : IDisposable
    }
    catch (Exception ex)
    {
-    LogTo.WarnException("Failed to convert from hexadecimal to bytes", ex);
+    AnotarLogger.WarnException("Failed to convert from hexadecimal to bytes", ex);
     return false;
    }
    // A SHA-256 hash is always 32 bytes; if the hash cannot be computed, or fewer bytes are
@@ -396,7 +395,7 @@ public sealed partial class TunnelContainerContext : IDisposable
    var certificateHash = new byte[32];
    if (!certificate.TryGetCertHash(HashAlgorithmName.SHA256, certificateHash, out var bytesWritten) || bytesWritten != certificateHash.Length)
    {
-    LogTo.Warn("Failed to calculate SHA-256 hash for certificate");
+    AnotarLogger.Warn("Failed to calculate SHA-256 hash for certificate");
     return false;
    }
    return trustedHash.SequenceEqual(certificateHash);
@@ -492,7 +491,7 @@ public sealed partial class TunnelContainerContext : IDisposable
   }
  }
  public VpnChannelReference CallerReference { get; set; }
- public TunnelConfiguration? TunnelConfiguration { get; private set; }
+ public TunnelConfiguration? TunnelConfiguration { get; internal set; }
  public event EventHandler<EventArgs>? IsConnectedChanged;
  public event EventHandler<EventArgs>? HasDoneHandshakeChanged;
  public event EventHandler<EventArgs>? ConnectionStatusChanged;
@@ -533,7 +532,7 @@ public sealed partial class TunnelContainerContext : IDisposable
  public void Dispose()
  {
   var s = "Dispose called";
-  LogTo.Info(s);
+  AnotarLogger.Info(s);
   this.cancellationTokenSource.Cancel();
  }
  private void DisposeInternal()

@@ -87,7 +87,7 @@ public sealed class TunnelContainerManager : ITunnelContainerManager
         // without this the garbage collector could free it and later log calls would fail.
         WolfSsl.SetLogging(wolfSslLoggingCallback = WolfSslLoggingCallback);
         int initResult = WolfSsl.Init();
-        if (initResult != (int) WolfSsl.SSL_SUCCESS)
+        if (initResult != WolfSsl.SUCCESS)
         {
             throw new InvalidOperationException("Failed to initialize WolfSSL, return value: " + initResult);
         }
@@ -124,7 +124,7 @@ public sealed class TunnelContainerManager : ITunnelContainerManager
     private void CleanupWolfSsl()
     {
         int cleanupResult = WolfSsl.Cleanup();
-        if (cleanupResult != (int) WolfSsl.SSL_SUCCESS)
+        if (cleanupResult != WolfSsl.SUCCESS)
         {
             throw new InvalidOperationException("Failed to cleanup WolfSSL, return value: " + cleanupResult);
         }

@@ -1,6 +1,4 @@
-using Anotar.NLog;
 using CommunityToolkit.Mvvm.Input;
-using CommunityToolkit.WinUI.UI;
 using Microsoft.UI;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
@@ -21,11 +19,14 @@ using ElleZo.UserInterface.Services;
 using ElleZo.UserInterface.ViewModel;
 using Microsoft.UI.Xaml.Navigation;
 using ElleZo.UserInterface.Helpers;
+using NLog;
 
 namespace ElleZo.UserInterface.View
 {
     public sealed partial class MainWindow : Window
     {
+        private static readonly Logger AnotarLogger = LogManager.GetLogger(typeof(MainWindow).FullName);
+
         public MainViewModel MainViewModel { get; }
 
         private readonly INavigationService navigationService;
@@ -124,6 +125,17 @@ namespace ElleZo.UserInterface.View
             appWindow.TitleBar.SetDragRectangles(dragRects);
         }
 
+        [DllImport("user32.dll")]
+        private static extern uint GetDpiForWindow(IntPtr hwnd);
+
+        /// <summary>
+        /// Physical pixels per effective pixel for the monitor the window is on (96 DPI is 1.0).
+        /// </summary>
+        private double GetScalingFactorForThisWindow()
+        {
+            return GetDpiForWindow(WindowNative.GetWindowHandle(this)) / 96.0;
+        }
+
         private void HandleActivated(object sender, WindowActivatedEventArgs args)
         {
             SetIcon();
@@ -171,7 +183,7 @@ namespace ElleZo.UserInterface.View
             }
             catch (Exception ex)
             {
-                LogTo.ErrorException("Failed to set window icon", ex);
+                AnotarLogger.ErrorException("Failed to set window icon", ex);
             }
         }
         private AppWindow? GetAppWindow()

@@ -3,9 +3,6 @@
  * a double-tap that runs the same Update command on the view model stored in the root grid's data
  * context.
  */
-using CommunityToolkit.WinUI;
-using CommunityToolkit.WinUI.UI;
-using CommunityToolkit.WinUI.UI.Controls;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;

@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using ElleZo.UserInterface.Util;
 
 namespace ElleZo.UserInterface.ViewModel
 {

@@ -1,20 +1,15 @@
 using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows.Input;
 
-using CommunityToolkit.WinUI.Notifications;
+using CommunityToolkit.Mvvm.Input;
 
 using NMF.Expressions;
 
-using ElleZo.Shared.Connector;
-using ElleZo.Shared.Connector.Models;
-using ElleZo.Shared.Connector.Telemetry;
-using ElleZo.Shared.Constants;
 using ElleZo.Shared.Native;
-using ElleZo.Shared.Util;
-using ElleZo.UserInterface.Code.Util;
 
 namespace ElleZo.UserInterface.ViewModel;
 
@@ -27,6 +22,19 @@ namespace ElleZo.UserInterface.ViewModel;
 /// Close and ClearCredentialsAndTryAgain events.
 /// </summary>
 public sealed class ConnectionProgressViewModel : INotifyPropertyChanged {
+    public ConnectionProgressViewModel() {
+        CredentialParameterRequestViewModels = new ObservableCollection<ConnectProgressCredentialParameterRequestViewModel>();
+        CancelCommand = new RelayCommand(OnCancelTriggered);
+        CloseCommand = new RelayCommand(OnCloseTriggered);
+        ContinueCommand = new RelayCommand(OnContinueTriggered);
+        ClearCredentialsAndTryAgainCommand = new RelayCommand(OnClearCredentialsAndTryAgainTriggered);
+
+        // Continue is offered while at least one credential field is waiting for input.
+        continueEnabledNotifyValue = Observable.Expression(() => CredentialParameterRequestViewModels.Any(x => x.IsEnabled && !x.IsMessage));
+        continueEnabledNotifyValue.ValueChanged += OnContinueEnabledValueChanged;
+        SetContinueEnabled();
+    }
+
     public ICommand CancelCommand { get; }
     public ICommand CloseCommand { get; }
     public ICommand ContinueCommand { get; }

@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using Nito.AsyncEx;
 using ElleZo.UserInterface.Models.ConnectionProgress;
 using ElleZo.UserInterface.Services;
-using ElleZo.UserInterface.Util;
 
 namespace ElleZo.UserInterface.ViewModel
 {

@@ -6,18 +6,11 @@ using System.Windows.Input;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.UI.Xaml.Input;
 using ElleZo.Common.Config;
-using ElleZo.Common.DnsFetch;
 using ElleZo.UserInterface.Commands;
 using ElleZo.UserInterface.Config;
 using ElleZo.UserInterface.DeepLinks;
-using ElleZo.UserInterface.Markdown;
 using ElleZo.UserInterface.Resources;
 using ElleZo.UserInterface.Services;
-using Shared.Model;
-using Shared.Model.Connect;
-using Shared.Model.Connect.Activity;
-using Shared.Model.Service.Config;
-using Shared.Model.Service.Config.Response;
 
 namespace ElleZo.UserInterface.ViewModel;
 

@@ -7,7 +7,6 @@ using CommunityToolkit.Mvvm.Input;
 using ElleZo.Common;
 using ElleZo.UserInterface.Resources;
 using ElleZo.UserInterface.Services;
-using Shared.Model.Service.Config;
 using Windows.Networking.Vpn;
 
 namespace ElleZo.UserInterface.ViewModel;

@@ -313,11 +313,11 @@ namespace ElleZo.UserInterface.ViewModel
 				AlwaysOn = vpnPlugInProfile.AlwaysOn;
 
 				var configData = vpnPlugInProfile.CustomConfiguration.XmlToObject<ElleZoConfig>() ?? new ElleZoConfig();
-				TcpOnly = configData.TransportType == ElleZo.Common.Enums.TransportTypes.TCP;
+				TcpOnly = configData.TransportType == ElleZo.Common.Enums.TransportTypes.TcpOnly;
 				
 				SaveCredential = vpnPlugInProfile.RememberCredentials;
-				EnableCrlChecking = (configData.CrlCheckingMode & (ElleZo.Common.Enums.CrlCheckingMode.Normal | ElleZo.Common.Enums.CrlCheckingMode.Force)) != 0;
-				ForceRealtimeCrlChecking = configData.CrlCheckingMode.HasFlag(ElleZo.Common.Enums.CrlCheckingMode.Force);
+				EnableCrlChecking = (configData.CrlCheckingMode & (ElleZo.Common.Enums.CrlCheckingMode.CacheOnly | ElleZo.Common.Enums.CrlCheckingMode.ForceDownload)) != 0;
+				ForceRealtimeCrlChecking = configData.CrlCheckingMode.HasFlag(ElleZo.Common.Enums.CrlCheckingMode.ForceDownload);
 				AlsoTrustAndAllowNameMismatchForCertificateWithSha256HashHexadecimal = configData.AlsoTrustAndAllowNameMismatchForCertificateWithSha256HashHexadecimal;
 				AppCreated = configData.AppCreated;
 			}

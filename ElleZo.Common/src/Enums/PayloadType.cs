@@ -17,5 +17,6 @@ public enum PayloadType : byte
     Data = AC_PKT_DATA,
     Application = AC_PKT_DATA,
     Disconnect = AC_PKT_DISCONNECT,
-    ControlKeepAlive = AC_PKT_KEEPALIVE,
+    // The dead-peer probe: the peer answers it with AC_PKT_DPD_RESP.
+    ControlKeepAlive = AC_PKT_DPD_OUT,
 }

@@ -24,9 +24,9 @@ namespace ElleZo.UserInterface.Services.Activation
         /// <inheritdoc />
         public async Task AttemptActivation(CancellationToken cancellationToken)
         {
-            // Does not reconnect a dropped connection here; the call below then depends on the
-            // existing connection.
-            await this.frontCommunicationServerCaller.EnsureGuiConnected(reconnectIfDisconnected: false, cancellationToken).ConfigureAwait(false);
+            // Launches the window process without showing it when none is connected; the call
+            // below then asks it to show its window.
+            await this.frontCommunicationServerCaller.EnsureGuiConnected(showGui: false, cancellationToken).ConfigureAwait(false);
 
             // Asks the window side to bring its window forward and report its handle.
             var windowHandleResponse = await this.frontCommunicationServerCaller.Call<GetWindowHandleRequest, GetWindowHandleResponse>(new GetWindowHandleRequest

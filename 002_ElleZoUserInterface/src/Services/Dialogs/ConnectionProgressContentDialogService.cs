@@ -10,7 +10,6 @@ using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml.Controls;
 using ElleZo.Common;
 using ElleZo.Common.Enums;
-using ElleZo.UserInterface.Common;
 using ElleZo.UserInterface.Models.ConnectionProgress;
 using ElleZo.UserInterface.Models.Credentials;
 using ElleZo.UserInterface.ViewModel;

@@ -1,6 +1,6 @@
 using System;
 using NLog;
-using CommunityToolkit.WinUI.Notifications;
+using Microsoft.Toolkit.Uwp.Notifications;
 
 namespace ElleZo.UserInterface.Services.Notification;
 

@@ -1,0 +1,16 @@
+using ElleZo.Shared.Framing.WrappedTypes;
+
+namespace ElleZo.Shared.Framing.Calls.VpnCalls
+{
+    /// <summary>
+    /// The VPN plug-in asks the tunnel process to disconnect the channel.
+    /// </summary>
+    public sealed class VpnDisconnectRequest : CallBaseRequest
+    {
+        public VpnChannelReference ChannelReference { get; set; }
+    }
+
+    public sealed class VpnDisconnectResponse : CallBaseResponse
+    {
+    }
+}

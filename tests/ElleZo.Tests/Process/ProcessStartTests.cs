@@ -1,0 +1,147 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using DryIoc;
+using ElleZo.UserInterface.Config;
+using ElleZo.UserInterface.FrontGuiCommunication;
+using ElleZo.UserInterface.Services;
+using ElleZo.UserInterface.Services.Dialogs;
+using ElleZo.UserInterface.Services.Settings;
+using ElleZo.UserInterface.TunnelCommunication;
+using ElleZo.UserInterface.ViewModel;
+using ElleZo.UserInterface.VpnManagementAgentWrapper;
+using Windows.Networking.Vpn;
+using Xunit;
+
+namespace ElleZo.Tests.Process;
+
+public sealed class ProcessStartTests
+{
+    [Theory]
+    [InlineData(true, "ElleZo.exe")]
+    [InlineData(true, "ElleZo.exe", "/DoNotShow")]
+    [InlineData(false, "ElleZo.exe", "/InitFrontCommunication")]
+    [InlineData(false, "ElleZo.exe", "x", "/initfrontcommunication")]
+    public void RoleIsTheTunnelProcessOnlyWithInitFrontCommunication(bool expectedGuiProcess, params string[] commandLineArguments)
+    {
+        Assert.Equal(expectedGuiProcess, ApplicationArguments.IsGuiProcess(commandLineArguments));
+    }
+
+    /// <summary>
+    /// What the tunnel process resolves at start; everything registered checks out but what hangs on
+    /// the window (navigation and dialogs), whose classes are left out here.
+    /// </summary>
+    [Fact]
+    public async Task TunnelProcessStartResolvesThroughTheContainer()
+    {
+        var container = ProcessContainer.Create();
+
+        Assert.IsType<TunnelContainerManager>(container.Resolve<ITunnelContainerManager>());
+        var server = container.Resolve<IFrontCommunicationServer>();
+        try
+        {
+            Assert.IsType<FrontCommunicationServer>(server);
+            // The status pushes of App and the credentials requests of the services go through one server.
+            Assert.Same(server, container.Resolve<IFrontCommunicationServer>());
+
+            var errors = container.Validate().ToList();
+            Assert.All(errors, error => Assert.True(
+                error.Value.Message.Contains(nameof(INavigationService)) || error.Value.Message.Contains(nameof(IContentDialogService)),
+                error.Key + ": " + error.Value.Message));
+        }
+        finally
+        {
+            await ((IAsyncDisposable)server).DisposeAsync();
+        }
+    }
+
+    /// <summary>
+    /// The window process's client and the view model that decides whether the window shows, with fakes
+    /// for what stands before Windows-only hosts; GuiProcessLauncher starts a hidden window with /DoNotShow.
+    /// </summary>
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false, "/DoNotShow")]
+    [InlineData(true, "/donotshow")]
+    [InlineData(false, "elleZo://x", "/DoNotShow")]
+    public async Task WindowProcessResolvesItsClientAndPreProcessesArguments(bool expectedShow, params string[] commandLineArguments)
+    {
+        var container = ProcessContainer.Create();
+        container.Use<INavigationService>(new FakeNavigationService());
+        container.Use<IVpnManagementAgentWrapper>(new FakeVpnManagementAgentWrapper());
+        container.Use<ISettingsService>(new FakeSettingsService());
+        container.Use<IEnvironmentConfiguration>(new FakeEnvironmentConfiguration());
+
+        var client = container.Resolve<IGuiCommunicationClient>();
+        try
+        {
+            Assert.IsType<GuiCommunicationClient>(client);
+            Assert.Empty(container.Validate().Where(x => x.Key.ServiceType == typeof(MainViewModel) || x.Key.ServiceType == typeof(IGuiCommunicationClient)));
+
+            var result = container.Resolve<MainViewModel>().PreProcessArguments("", commandLineArguments);
+
+            Assert.Equal(expectedShow, result.ShouldActivateWindow);
+        }
+        finally
+        {
+            await ((IAsyncDisposable)client).DisposeAsync();
+        }
+    }
+
+    private sealed class FakeNavigationService : INavigationService
+    {
+        public void Navigate<T>(T viewModel) where T : class
+        {
+        }
+
+        public void NavigateOrReplace<T>(T viewModel, params Type[] replaceUntilNewParentIsTypeOrRoot) where T : class
+        {
+        }
+
+        public void GoBack<T>(T currentSourceViewModel) where T : class
+        {
+        }
+    }
+
+    private sealed class FakeVpnManagementAgentWrapper : IVpnManagementAgentWrapper
+    {
+        public Task<IReadOnlyList<VpnPlugInProfile>> GetProductProfiles(CancellationToken cancellationToken) =>
+            Task.FromResult<IReadOnlyList<VpnPlugInProfile>>(Array.Empty<VpnPlugInProfile>());
+
+        public Task CreateProfile(VpnPlugInProfile profile, CancellationToken cancellationToken) => Task.CompletedTask;
+
+        public Task UpdateProfile(VpnPlugInProfile profile, CancellationToken cancellationToken) => Task.CompletedTask;
+
+        public Task DeleteProfile(VpnPlugInProfile profile) => Task.CompletedTask;
+
+        public Task Connect(VpnPlugInProfile profile, CancellationToken cancellationToken) => Task.CompletedTask;
+
+        public Task CloseTunnelOnProfile(VpnPlugInProfile profile, CancellationToken cancellationToken = default) => Task.CompletedTask;
+    }
+
+    private sealed class FakeSettingsService : ISettingsService
+    {
+        private readonly Dictionary<string, object> values = new();
+
+        public void SetValue<TValue>(string key, TValue value) => values[key] = value;
+
+        public bool TryGetValue<TValue>(string key, out TValue value)
+        {
+            var found = values.TryGetValue(key, out var stored);
+            value = found ? (TValue)stored : default;
+            return found;
+        }
+    }
+
+    private sealed class FakeEnvironmentConfiguration : IEnvironmentConfiguration
+    {
+        public string CurrentProcessDirectory => AppContext.BaseDirectory;
+
+        public string PackageRootDirectory => AppContext.BaseDirectory;
+
+        public string LocalStateDirectory { get; } = Directory.CreateTempSubdirectory("ElleZo-test-").FullName;
+    }
+}
