@@ -9,7 +9,6 @@
  * queue.
  */
 using System;
-using System.Buffers.Binary;
 using System.Text;
 using System.Runtime.InteropServices;
 using System.Collections.Concurrent;
@@ -337,19 +336,19 @@ namespace wolfSSL.CSharp
         /// SetPreMasterSecret first copy the managed arrays into unmanaged memory.
         /// </summary>
         [DllImport(wolfssl_dll, CallingConvention = CallingConvention.Cdecl)]
-        static extern void wolfSSL_SESSION_free(IntPtr session);
+        static extern int ellezo_wolfSSL_SetSessionId(IntPtr ssl, IntPtr id, int sz);
         [DllImport(wolfssl_dll, CallingConvention = CallingConvention.Cdecl)]
-        static extern int wolfSSL_version(IntPtr ssl);
+        static extern int ellezo_wolfSSL_SetPreMasterSecret(IntPtr ssl, IntPtr secret, int sz);
         [DllImport(wolfssl_dll, CallingConvention = CallingConvention.Cdecl)]
-        static extern IntPtr wolfSSL_get_session(IntPtr ssl);
+        static extern int ellezo_wolfSSL_GetDtlsOverheadLen(IntPtr ssl);
         [DllImport(wolfssl_dll, CallingConvention = CallingConvention.Cdecl)]
-        static extern int wolfSSL_set_session(IntPtr ssl, IntPtr session);
-        [DllImport(wolfssl_dll, CallingConvention = CallingConvention.Cdecl)]
-        static extern unsafe int wolfSSL_i2d_SSL_SESSION(IntPtr session, byte** p);
-        [DllImport(wolfssl_dll, CallingConvention = CallingConvention.Cdecl)]
-        static extern unsafe IntPtr wolfSSL_d2i_SSL_SESSION(IntPtr session, byte** p, int len);
-        [DllImport(wolfssl_dll, CallingConvention = CallingConvention.Cdecl)]
-        static extern IntPtr wolfSSL_lib_version();
+        static extern uint ellezo_wolfSSL_GetWolfsslMaxMtu();
+        /// <summary>
+        /// Native code writes the version text into the builder, limited by versionSz, and the bool
+        /// result reports the outcome.
+        /// </summary>
+        [DllImport(wolfssl_dll, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
+        static extern bool ellezo_wolfSSL_GetWolfsslVersion([MarshalAs(UnmanagedType.LPStr)] StringBuilder version, int versionSz);
         [DllImport(wolfssl_dll, CallingConvention = CallingConvention.Cdecl)]
         static extern int wolfSSL_GetOutputSize(IntPtr ssl, int plaintextSize);
         [DllImport(wolfssl_dll, CallingConvention = CallingConvention.Cdecl)]
@@ -399,69 +398,6 @@ namespace wolfSSL.CSharp
         static extern void wolfSSL_SetLoggingCb(loggingCb loggingCb);
         [DllImport(wolfssl_dll, CallingConvention = CallingConvention.Cdecl)]
         static extern int wolfSSL_CTX_SetMinDhKey_Sz(IntPtr ctx, short size);
-
-        /// <summary>
-        /// The session id and secret go into the client session that the next Connect resumes.
-        /// wolfSSL exports no setters for them, so the session is serialised, changed and read
-        /// back. Serialised, a session is: side, bornOn and timeout (big-endian), id length, id,
-        /// the 48-byte master secret, the extended master secret flag, the alternate id flag, the
-        /// peer certificate count, the protocol version, and then parts this code leaves as they
-        /// are. Both return a negative value on failure.
-        /// </summary>
-        private static int SetResumeSessionId(IntPtr ssl, IntPtr id, int sz)
-        {
-            byte[] old = GetSessionBytes(ssl);
-            byte[] session = new byte[old.Length - old[9] + sz];
-            session[0] = 1; // client side
-            BinaryPrimitives.WriteUInt32BigEndian(session.AsSpan(1), (uint)DateTimeOffset.UtcNow.ToUnixTimeSeconds());
-            BinaryPrimitives.WriteUInt32BigEndian(session.AsSpan(5), 500);
-            session[9] = (byte)sz;
-            Marshal.Copy(id, session, 10, sz);
-            Array.Copy(old, 10 + old[9], session, 10 + sz, old.Length - 10 - old[9]);
-            // The client offers the extended master secret by default, and a fresh session has no
-            // alternate id and no peer certificates, so the version follows 3 bytes later.
-            int afterSecret = 10 + sz + 48;
-            session[afterSecret] = 1;
-            BinaryPrimitives.WriteUInt16BigEndian(session.AsSpan(afterSecret + 3), (ushort)wolfSSL_version(ssl));
-            return SetSessionBytes(ssl, session);
-        }
-
-        private static int SetResumeMasterSecret(IntPtr ssl, IntPtr secret, int sz)
-        {
-            byte[] session = GetSessionBytes(ssl);
-            Marshal.Copy(secret, session, 10 + session[9], Math.Min(sz, 48));
-            return SetSessionBytes(ssl, session);
-        }
-
-        private static unsafe byte[] GetSessionBytes(IntPtr ssl)
-        {
-            IntPtr session = wolfSSL_get_session(ssl);
-            byte[] bytes = new byte[wolfSSL_i2d_SSL_SESSION(session, null)];
-            fixed (byte* start = bytes)
-            {
-                byte* p = start;
-                wolfSSL_i2d_SSL_SESSION(session, &p);
-            }
-
-            return bytes;
-        }
-
-        private static unsafe int SetSessionBytes(IntPtr ssl, byte[] bytes)
-        {
-            fixed (byte* start = bytes)
-            {
-                byte* p = start;
-                IntPtr session = wolfSSL_d2i_SSL_SESSION(IntPtr.Zero, &p, bytes.Length);
-                if (session == IntPtr.Zero)
-                {
-                    return -1;
-                }
-
-                int ret = wolfSSL_set_session(ssl, session);
-                wolfSSL_SESSION_free(session);
-                return ret == SUCCESS ? 0 : -1;
-            }
-        }
 
         /// <summary>
         /// Reverses the GCHandle.ToIntPtr done in CtxDtlsNew. A zero pointer makes FromIntPtr
@@ -1068,7 +1004,7 @@ namespace wolfSSL.CSharp
             try
             {
                 Marshal.Copy(sessionId, 0, sessionIdPointer, sessionId.Length);
-                if (SetResumeSessionId(unwrappedSsl, sessionIdPointer, sessionId.Length) < 0)
+                if (ellezo_wolfSSL_SetSessionId(unwrappedSsl, sessionIdPointer, sessionId.Length) < 0)
                 {
                     throw new ArgumentException("SetSessionId error");
                 }
@@ -1099,7 +1035,7 @@ namespace wolfSSL.CSharp
             try
             {
                 Marshal.Copy(preMasterSecret, 0, preMasterSecretPointer, preMasterSecret.Length);
-                if (SetResumeMasterSecret(unwrappedSsl, preMasterSecretPointer, preMasterSecret.Length) < 0)
+                if (ellezo_wolfSSL_SetPreMasterSecret(unwrappedSsl, preMasterSecretPointer, preMasterSecret.Length) < 0)
                 {
                     throw new ArgumentException("SetPreMasterSecret error");
                 }
@@ -1124,15 +1060,13 @@ namespace wolfSSL.CSharp
                 throw new ArgumentException("GetDtlsOverheadSize ssl unwrap error");
             }
 
-            // The size of a record with no plaintext is the overhead; it is known once connected.
-            return wolfSSL_GetOutputSize(unwrappedSsl, 0);
+            return ellezo_wolfSSL_GetDtlsOverheadLen(unwrappedSsl);
         }
 
         public static uint GetMaxMtu()
         {
-            // A library-wide value that needs no session: wolfSSL's default MAX_MTU, which no
-            // call exports.
-            return 1400;
+            // A library-wide value that needs no session.
+            return ellezo_wolfSSL_GetWolfsslMaxMtu();
         }
 
         public static int GetErrorCode(IntPtr ssl)
@@ -1269,7 +1203,15 @@ namespace wolfSSL.CSharp
 
         public static string GetWolfSslVersion()
         {
-            return Marshal.PtrToStringAnsi(wolfSSL_lib_version());
+            // A 255-character builder is passed with its capacity as the limit for the native
+            // write.
+            StringBuilder stringBuilder = new StringBuilder(255);
+            if (!ellezo_wolfSSL_GetWolfsslVersion(stringBuilder, stringBuilder.Capacity))
+            {
+                return stringBuilder.ToString();
+            }
+
+            return null;
         }
     }
 }

@@ -1,19 +1,14 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using DryIoc;
 using ElleZo.UserInterface.Config;
+using ElleZo.UserInterface.DeepLinks;
 using ElleZo.UserInterface.FrontGuiCommunication;
 using ElleZo.UserInterface.Services;
 using ElleZo.UserInterface.Services.Dialogs;
-using ElleZo.UserInterface.Services.Settings;
 using ElleZo.UserInterface.TunnelCommunication;
 using ElleZo.UserInterface.ViewModel;
-using ElleZo.UserInterface.VpnManagementAgentWrapper;
-using Windows.Networking.Vpn;
 using Xunit;
 
 namespace ElleZo.Tests.Process;
@@ -59,8 +54,9 @@ public sealed class ProcessStartTests
     }
 
     /// <summary>
-    /// The window process's client and the view model that decides whether the window shows, with fakes
-    /// for what stands before Windows-only hosts; GuiProcessLauncher starts a hidden window with /DoNotShow.
+    /// The window process's client and the view model that decides whether the window shows.
+    /// GuiProcessLauncher starts a hidden window with /DoNotShow. Navigation (the window) and deep links
+    /// (the profiles, behind VpnManagementAgent and PasswordVault) are fakes.
     /// </summary>
     [Theory]
     [InlineData(true)]
@@ -71,15 +67,13 @@ public sealed class ProcessStartTests
     {
         var container = ProcessContainer.Create();
         container.Use<INavigationService>(new FakeNavigationService());
-        container.Use<IVpnManagementAgentWrapper>(new FakeVpnManagementAgentWrapper());
-        container.Use<ISettingsService>(new FakeSettingsService());
-        container.Use<IEnvironmentConfiguration>(new FakeEnvironmentConfiguration());
+        container.Use<IDeepLinkService>(new FakeDeepLinkService());
 
         var client = container.Resolve<IGuiCommunicationClient>();
         try
         {
             Assert.IsType<GuiCommunicationClient>(client);
-            Assert.Empty(container.Validate().Where(x => x.Key.ServiceType == typeof(MainViewModel) || x.Key.ServiceType == typeof(IGuiCommunicationClient)));
+            Assert.DoesNotContain(container.Validate(), x => x.Key.ServiceType == typeof(MainViewModel) || x.Key.ServiceType == typeof(IGuiCommunicationClient));
 
             var result = container.Resolve<MainViewModel>().PreProcessArguments("", commandLineArguments);
 
@@ -106,42 +100,8 @@ public sealed class ProcessStartTests
         }
     }
 
-    private sealed class FakeVpnManagementAgentWrapper : IVpnManagementAgentWrapper
+    private sealed class FakeDeepLinkService : IDeepLinkService
     {
-        public Task<IReadOnlyList<VpnPlugInProfile>> GetProductProfiles(CancellationToken cancellationToken) =>
-            Task.FromResult<IReadOnlyList<VpnPlugInProfile>>(Array.Empty<VpnPlugInProfile>());
-
-        public Task CreateProfile(VpnPlugInProfile profile, CancellationToken cancellationToken) => Task.CompletedTask;
-
-        public Task UpdateProfile(VpnPlugInProfile profile, CancellationToken cancellationToken) => Task.CompletedTask;
-
-        public Task DeleteProfile(VpnPlugInProfile profile) => Task.CompletedTask;
-
-        public Task Connect(VpnPlugInProfile profile, CancellationToken cancellationToken) => Task.CompletedTask;
-
-        public Task CloseTunnelOnProfile(VpnPlugInProfile profile, CancellationToken cancellationToken = default) => Task.CompletedTask;
-    }
-
-    private sealed class FakeSettingsService : ISettingsService
-    {
-        private readonly Dictionary<string, object> values = new();
-
-        public void SetValue<TValue>(string key, TValue value) => values[key] = value;
-
-        public bool TryGetValue<TValue>(string key, out TValue value)
-        {
-            var found = values.TryGetValue(key, out var stored);
-            value = found ? (TValue)stored : default;
-            return found;
-        }
-    }
-
-    private sealed class FakeEnvironmentConfiguration : IEnvironmentConfiguration
-    {
-        public string CurrentProcessDirectory => AppContext.BaseDirectory;
-
-        public string PackageRootDirectory => AppContext.BaseDirectory;
-
-        public string LocalStateDirectory { get; } = Directory.CreateTempSubdirectory("ElleZo-test-").FullName;
+        public ValueTask HandleDeepLink(DeepLinkResult deepLinkResult) => ValueTask.CompletedTask;
     }
 }
