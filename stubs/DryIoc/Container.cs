@@ -120,7 +120,7 @@ namespace DryIoc
             try
             {
                 var parameters = constructor.GetParameters()
-                    .Select(x => arguments.TryGetValue(x.ParameterType, out var argument) ? argument : Resolve(x.ParameterType, NoArguments, path))
+                    .Select(x => arguments.TryGetValue(x.ParameterType, out var argument) ? argument : TakesDefault(x) ? x.DefaultValue : Resolve(x.ParameterType, NoArguments, path))
                     .ToArray();
                 return constructor.Invoke(BindingFlags.DoNotWrapExceptions, null, parameters, null);
             }
@@ -134,6 +134,8 @@ namespace DryIoc
         {
             if (path.Contains(serviceType))
             {
+                // Reached again past a Func or Lazy, which makes it later: no recursion at resolve time.
+                if (path.Skip(path.IndexOf(serviceType)).Any(x => GetWrapper(x) != null)) return;
                 throw new ContainerException($"Recursive dependency: {string.Join(" -> ", path.Append(serviceType))}");
             }
 
@@ -151,7 +153,7 @@ namespace DryIoc
 
                     CheckDisposableTransient(serviceType, registration);
                     var constructor = SelectConstructor(registration.ImplementationType, argumentTypes, path);
-                    foreach (var parameter in constructor.GetParameters().Where(x => !argumentTypes.Contains(x.ParameterType)))
+                    foreach (var parameter in constructor.GetParameters().Where(x => !argumentTypes.Contains(x.ParameterType) && !TakesDefault(x)))
                         Check(parameter.ParameterType, Type.EmptyTypes, path);
                     return;
                 }
@@ -172,7 +174,9 @@ namespace DryIoc
             var wrappedType = genericArguments[^1];
             if (!path.Contains(wrappedType))
             {
-                Check(wrappedType, genericArguments[..^1], path);
+                path.Add(serviceType);
+                try { Check(wrappedType, genericArguments[..^1], path); }
+                finally { path.RemoveAt(path.Count - 1); }
             }
         }
 
@@ -189,7 +193,7 @@ namespace DryIoc
             {
                 try
                 {
-                    foreach (var parameter in constructor.GetParameters().Where(x => !argumentTypes.Contains(x.ParameterType)))
+                    foreach (var parameter in constructor.GetParameters().Where(x => !argumentTypes.Contains(x.ParameterType) && !TakesDefault(x)))
                         Check(parameter.ParameterType, Type.EmptyTypes, path.ToList());
                     return constructor;
                 }
@@ -200,6 +204,9 @@ namespace DryIoc
 
             throw new ContainerException($"Unable to resolve {implementationType}: no public constructor whose parameters can all be resolved");
         }
+
+        // As in DryIoc, an optional parameter of a type that is not registered takes its default value.
+        private bool TakesDefault(ParameterInfo parameter) => parameter.IsOptional && !registrations.ContainsKey(parameter.ParameterType);
 
         private static void CheckDisposableTransient(Type serviceType, Registration registration)
         {
