@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using DryIoc;
+using ElleZo.Tests.Profiles;
 using ElleZo.UserInterface.Config;
 using ElleZo.UserInterface.DeepLinks;
 using ElleZo.UserInterface.FrontGuiCommunication;
@@ -82,21 +83,6 @@ public sealed class ProcessStartTests
         finally
         {
             await ((IAsyncDisposable)client).DisposeAsync();
-        }
-    }
-
-    private sealed class FakeNavigationService : INavigationService
-    {
-        public void Navigate<T>(T viewModel) where T : class
-        {
-        }
-
-        public void NavigateOrReplace<T>(T viewModel, params Type[] replaceUntilNewParentIsTypeOrRoot) where T : class
-        {
-        }
-
-        public void GoBack<T>(T currentSourceViewModel) where T : class
-        {
         }
     }
 

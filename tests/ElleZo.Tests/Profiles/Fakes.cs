@@ -109,36 +109,10 @@ internal sealed class FakeProfileService : IProfileService
     private void Raise(string name) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
 }
 
-/// <summary>Stands for the pipe to the tunnel process.</summary>
-internal sealed class FakeFrontCommunicationServerCaller : IFrontCommunicationServerCaller
-{
-    public bool IsConnected => true;
-    public event EventHandler<EventArgs> IsConnectedChanged { add { } remove { } }
-
-    public Task<TResponse> Call<TRequest, TResponse>(TRequest request, CancellationToken cancellationToken)
-        where TRequest : CallBaseRequest where TResponse : CallBaseResponse => throw new NotSupportedException();
-
-    public ValueTask EnsureGuiConnected(bool showGui, CancellationToken cancellationToken) => default;
-}
-
-/// <summary>Stands for the Win32 taskbar.</summary>
-internal sealed class FakeTaskbarListWrapper : ITaskbarListWrapper
-{
-    public void SetWindowHandle(IntPtr windowHandle) { }
-    public void SetProgress(TaskbarProgressStatus status, (int chunk, int chunks) workDone) { }
-    public void SetCurrentOverlayIcon(string iconPath) { }
-}
-
-/// <summary>Stands for the tile badge.</summary>
-internal sealed class FakeBadgesService : IBadgesService
-{
-    public ValueTask SetBadgeValue(BadgeValue badgeValue, CancellationToken cancellationToken) => default;
-}
-
 internal static class ConnectPageParts
 {
     public static ConnectionStatusService NewConnectionStatusService() =>
-        new(new FakeFrontCommunicationServerCaller(), new SynchronizationContext(), new FakeTaskbarListWrapper(), new EnvironmentConfiguration(), new FakeBadgesService());
+        new(new FakeWindow(), new SynchronizationContext(), new RecordingTaskbar(), new EnvironmentConfiguration(), new RecordingBadges());
 
     public static void Push(this ConnectionStatusService service, ConnectionProgressSteps step) =>
         service.HandlePushConnectionProgress(new PushConnectionProgressRequest { ConnectionStatus = new ConnectionStatus { ConnectionProgress = step } });

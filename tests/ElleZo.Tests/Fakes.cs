@@ -12,7 +12,7 @@ using ElleZo.UserInterface.Services.Activation;
 using ElleZo.UserInterface.Services.Badges;
 using Windows.Security.Credentials;
 
-namespace ElleZo.Tests.Status;
+namespace ElleZo.Tests;
 
 /// <summary>Runs posted work at once, as the window's UI thread would in order.</summary>
 internal sealed class InlineSynchronizationContext : SynchronizationContext
