@@ -252,7 +252,8 @@ public sealed partial class TunnelContainerContext : IDisposable
 
                         if (httpResponse.StatusCode == HttpStatusCode.Unauthorized && authenticator == Authenticator.Password)
                         {
-                            await UpdateConnectionStatus(cs => cs.Errors.Add(ConnectionStatusError.AuthenticationFailed));
+                            // Saved credentials that fail are flagged, so the dialog offers to forget them.
+                            await UpdateConnectionStatus(cs => cs.Errors.Add(usedPasswordFromSaved ? ConnectionStatusError.AuthenticationFailed | ConnectionStatusError.InvalidCredentialsWasSaved : ConnectionStatusError.AuthenticationFailed));
                             throw new SecurityException("Wrong username or password");
                         }
 
