@@ -1,5 +1,3 @@
-using ElleZo.Shared.Framing.WrappedTypes;
-
 namespace ElleZo.Shared.Framing.Calls.VpnCalls
 {
     /// <summary>
@@ -7,7 +5,6 @@ namespace ElleZo.Shared.Framing.Calls.VpnCalls
     /// </summary>
     public sealed class VpnDisconnectRequest : CallBaseRequest
     {
-        public VpnChannelReference ChannelReference { get; set; }
     }
 
     public sealed class VpnDisconnectResponse : CallBaseResponse
