@@ -51,16 +51,16 @@ namespace ElleZo.UserInterface.Dtls
                         throw new OutOfMemoryException("WolfSSL context could not be created");
                     }
 
+                    // Server Diffie-Hellman parameters smaller than 2048 bits are set as the floor
+                    // on the context, before the session that copies it is made.
+                    short minDhKeySize = 2048;
+                    WolfSsl.CtxSetMinDhKeySize(wolfSslContext, minDhKeySize);
+
                     wolfSslSession = WolfSsl.NewSSl(wolfSslContext);
                     if (wolfSslSession == IntPtr.Zero)
                     {
                         throw new OutOfMemoryException("WolfSSL session could not be created");
                     }
-
-                    // Server Diffie-Hellman parameters smaller than 2048 bits are set as the floor
-                    // on the context, before any handshake runs.
-                    short minDhKeySize = 2048;
-                    WolfSsl.CtxSetMinDhKeySize(wolfSslContext, minDhKeySize);
                 }
 
                 success = true;
@@ -213,10 +213,12 @@ namespace ElleZo.UserInterface.Dtls
                         }
 
                         // Waits for whichever comes first: wolfSSL's current retransmit timeout or
-                        // a newly queued raw packet.
-                        Task wolfSslTimeoutTask = Task.Delay(wolfSslTimeout, cancellationToken);
+                        // a newly queued raw packet; the loser is ended with the pass.
+                        using var passTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+                        Task wolfSslTimeoutTask = Task.Delay(wolfSslTimeout, passTokenSource.Token);
 
-                        Task stopWaitingTask = await Task.WhenAny(wolfSslTimeoutTask, rawPacketReceived.WaitAsync(cancellationToken)).ConfigureAwait(false);
+                        Task stopWaitingTask = await Task.WhenAny(wolfSslTimeoutTask, rawPacketReceived.WaitAsync(passTokenSource.Token)).ConfigureAwait(false);
+                        passTokenSource.Cancel();
                         // On timeout the loop retries Connect, which lets wolfSSL retransmit,
                         // until the library reports the timeout is no longer valid.
                         if (wolfSslTimeoutTask == stopWaitingTask)

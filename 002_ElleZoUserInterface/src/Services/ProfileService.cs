@@ -297,6 +297,7 @@ namespace ElleZo.UserInterface.Services
 
                 // Forces an immediate poll so the change is seen without waiting for the 5 second
                 // interval.
+                forceUpdateEvent.Set();
                 await Task.WhenAny(taskComplete.Task, Task.Delay(TimeSpan.FromSeconds(15), cancellationTokenSource.Token)).ConfigureAwait(false);
             }
             finally

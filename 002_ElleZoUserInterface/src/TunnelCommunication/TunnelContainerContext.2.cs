@@ -276,6 +276,7 @@ namespace ElleZo.UserInterface.TunnelCommunication
             {
                 closingDtlsSession = dtlsSession;
                 dtlsSession = null;
+                udpConnected = false;
             }
 
             closingDtlsSession?.Dispose();

@@ -230,10 +230,10 @@ public sealed partial class TunnelContainerContext : IDisposable
                         if (attemptWriteSuccess)
                             break;
 
-                        // This resets udpPacketsToSendEvent, while the wait below uses
-                        // packetsToDecapsulateChannelEvent.
+                        // Reset on the first miss, so the wait below lasts until the decapsulate
+                        // loop makes room.
                         if (i == 0)
-                            udpPacketsToSendEvent.Reset();
+                            packetsToDecapsulateChannelEvent.Reset();
 
                         if (!Thread.Yield())
                             break;

@@ -37,7 +37,8 @@ public sealed partial class TunnelContainerContext : IDisposable
             var hadNoDtlsSession = false;
             // At most 512 packets are drained per round so decapsulation keeps pace with flushing;
             // anything left stays in the channel for the next WaitToReadAsync.
-            while (packetsToFlush.Count < 512 && packetsToDecapsulateChannel.Reader.TryRead(out var decapsulatePacket))
+            var packetsDrained = 0;
+            while (packetsDrained++ < 512 && packetsToDecapsulateChannel.Reader.TryRead(out var decapsulatePacket))
             {
               var (dataChannel, byteArrayPool) = decapsulatePacket;
 

@@ -98,7 +98,7 @@ public sealed partial class TunnelContainerContext : IDisposable
  private SslStream controlChannelTlsStream;
  private HttpResponseMessage httpResponse;
  private BufferedStream controlChannelTlsStreamBufferedRead;
- private BufferedStream controlChannelTlsStreamBufferedWrite;
+ internal BufferedStream controlChannelTlsStreamBufferedWrite;
  private const int CstpHeaderLength = 8;
  private static readonly TimeSpan UdpConnectionAttemptTimeout = TimeSpan.FromSeconds(10);
  private UdpClient dataChannelUdpClient;
@@ -113,7 +113,7 @@ public sealed partial class TunnelContainerContext : IDisposable
  private readonly ManualResetEventSlim udpPacketsToSendEvent = new(false, 1);
  private bool isDisconnecting;
  internal DtlsSession dtlsSession;
- private bool udpConnected;
+ internal bool udpConnected;
  public TunnelContainerContext(IVpnManagementAgentWrapper vpnManagementAgentWrapper, ICredentialsService credentialsBackend, ISavedCredentialsService savedCredentialsService, IBadgesService badgesService, IRasPhonePbkReader rasPhonePbkReader, IPasswordService passwordService, INotificationService notificationService)
  {
   this.vpnManagementAgentWrapper = vpnManagementAgentWrapper ?? throw new ArgumentNullException(nameof(vpnManagementAgentWrapper));

@@ -88,7 +88,7 @@ public class ProfileEditViewModel : INotifyPropertyChanged
         {
             // Deleting is allowed only when an existing profile was passed in; a new profile has
             // nothing to remove.
-            return working == false && profileViewModel != null;
+            return working == false && profileViewModel?.VpnPlugInProfile != null;
         }
 
         async void SaveAction()

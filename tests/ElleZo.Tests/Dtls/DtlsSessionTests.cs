@@ -38,11 +38,11 @@ public class DtlsSessionTests
     /// Drives the session over a connected UDP socket as TunnelContainerContext does: outgoing
     /// records are sent from the send callback, incoming datagrams are enqueued raw.
     /// </summary>
-    private static UdpClient Drive(DtlsSession session, int port, CancellationToken cancellationToken)
+    private static UdpClient Drive(DtlsSession session, int port, CancellationToken cancellationToken, string cipher = Cipher)
     {
         var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         udp.Connect(IPAddress.Loopback, port);
-        session.SetCipherList(Cipher);
+        session.SetCipherList(cipher);
         session.SetUdpPacketsToSendChannelWriter(packet =>
         {
             udp.Send(packet.ByteArray, packet.ActualLength);
@@ -61,6 +61,18 @@ public class DtlsSessionTests
         return udp;
     }
 
+    /// <summary>An openssl DTLS 1.2 server on 127.0.0.1 with a throwaway certificate, once it accepts.</summary>
+    private static async Task<System.Diagnostics.Process> StartServer(string directory, int port, string arguments, CancellationToken cancellationToken)
+    {
+        Run("req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -days 1 -subj /CN=localhost", directory);
+        var server = System.Diagnostics.Process.Start(new ProcessStartInfo("openssl", $"s_server -dtls1_2 -accept 127.0.0.1:{port} -cert cert.pem -key key.pem {arguments}") { WorkingDirectory = directory, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true })!;
+        while (await server.StandardOutput.ReadLineAsync(cancellationToken) != "ACCEPT")
+        {
+        }
+
+        return server;
+    }
+
     /// <summary>
     /// The tunnel gets a session id and master secret from the gateway and resumes that session
     /// over DTLS 1.2. Here an openssl client makes the session on an openssl DTLS server first;
@@ -70,16 +82,11 @@ public class DtlsSessionTests
     public async Task ResumesSessionAndExchangesDatagrams()
     {
         string directory = Directory.CreateTempSubdirectory().FullName;
-        Run("req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -days 1 -subj /CN=localhost", directory);
         int port = FreeUdpPort();
-        using var server = System.Diagnostics.Process.Start(new ProcessStartInfo("openssl", $"s_server -dtls1_2 -accept 127.0.0.1:{port} -cert cert.pem -key key.pem -no_ticket -cipher {Cipher}") { WorkingDirectory = directory, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true })!;
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        using var server = await StartServer(directory, port, $"-no_ticket -cipher {Cipher}", cts.Token);
         try
         {
-            while (await server.StandardOutput.ReadLineAsync(cts.Token) != "ACCEPT")
-            {
-            }
-
             Run($"s_client -dtls1_2 -connect 127.0.0.1:{port} -cipher {Cipher} -sess_out sess.pem", directory);
             string[] session = Run("sess_id -in sess.pem -text -noout", directory).Split('\n');
             byte[] Field(string name) => Convert.FromHexString(session.Single(l => l.Trim().StartsWith(name + ":")).Split(':')[1].Trim());
@@ -110,6 +117,37 @@ public class DtlsSessionTests
             }
 
             Assert.Equal("hello client\n", Encoding.ASCII.GetString(fromServer.Value.ByteArray, 0, fromServer.Value.ActualLength));
+        }
+        finally
+        {
+            cts.Cancel();
+            server.Kill();
+            server.WaitForExit();
+            Directory.Delete(directory, true);
+        }
+    }
+
+    /// <summary>
+    /// A full handshake with a server whose Diffie-Hellman group has fewer than 2048 bits does not
+    /// complete: the client ends it with a handshake failure alert.
+    /// </summary>
+    [Fact]
+    public async Task RefusesServerDiffieHellmanGroupsUnder2048Bits()
+    {
+        const string dheCipher = "DHE-RSA-AES128-GCM-SHA256";
+        string directory = Directory.CreateTempSubdirectory().FullName;
+        Run("dhparam -out dh1024.pem 1024", directory);
+        int port = FreeUdpPort();
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        using var server = await StartServer(directory, port, $"-dhparam dh1024.pem -cipher {dheCipher}:@SECLEVEL=0", cts.Token);
+        try
+        {
+            using var dtlsSession = new DtlsSession();
+            using var udp = Drive(dtlsSession, port, cts.Token, dheCipher);
+            await dtlsSession.ConnectAsync(cts.Token);
+
+            Assert.Equal("ERROR", await server.StandardError.ReadLineAsync(cts.Token));
+            Assert.Contains("alert handshake failure", await server.StandardError.ReadLineAsync(cts.Token));
         }
         finally
         {

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using ElleZo.UserInterface.Models.ConnectionProgress;
 using ElleZo.UserInterface.ViewModel;
@@ -58,11 +60,14 @@ public class ConnectViewModelTests
     }
 
     [Fact]
-    public async Task Connect_shows_cancel_until_the_connect_call_returns()
+    public async Task Connect_shows_cancel_and_polls_the_profiles_until_the_profile_leaves_disconnected()
     {
         var viewModel = NewViewModel();
-        profiles.SetActive(new ProfileViewModel { Name = "Office" }, VpnManagementConnectionStatus.Disconnected);
+        var office = new ProfileViewModel { Name = "Office" };
+        profiles.SetActive(office, VpnManagementConnectionStatus.Disconnected);
         profiles.PendingConnect = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var changed = new ConcurrentQueue<string>();
+        viewModel.PropertyChanged += (_, e) => changed.Enqueue(e.PropertyName);
 
         viewModel.ConnectCommand.Execute(null);
 
@@ -70,10 +75,16 @@ public class ConnectViewModelTests
         Assert.False(viewModel.ShowConnectButton);
         Assert.True(viewModel.ShowCancelConnectButton);
         Assert.Equal(ConnectionStatusOverviewState.Connecting, viewModel.ConnectionStatusOverviewState);
+        await WaitUntil(() => profiles.ForceUpdateCalls >= 2);
 
+        profiles.SetActive(office, VpnManagementConnectionStatus.Connected);
+        tunnel.Push(ConnectionProgressSteps.Connected);
         profiles.PendingConnect.SetResult();
-        await WaitUntil(() => viewModel.ShowConnectButton);
-        Assert.Equal(ConnectionStatusOverviewState.Disconnected, viewModel.ConnectionStatusOverviewState);
+        // The connect ends (the local flag is raised back) once polling sees the profile connected.
+        await WaitUntil(() => changed.Count(name => name == "ShowConnectButtonDueToNotConnecting") == 2);
+
+        Assert.True(viewModel.ShowDisconnectButton);
+        Assert.False(viewModel.ShowCancelConnectButton);
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -7,11 +8,13 @@ using ElleZo.Common;
 using ElleZo.Common.Enums;
 using ElleZo.Shared.Framing;
 using ElleZo.Shared.Framing.LowLevel;
+using ElleZo.UserInterface.Dtls;
 using ElleZo.UserInterface.TunnelCommunication;
 using Xunit;
 
 namespace ElleZo.Tests.Tunnel;
 
+[Collection("wolfSSL")]
 public class CstpFramingTests
 {
     [Fact]
@@ -87,5 +90,76 @@ public class CstpFramingTests
         var received = new byte[payloadLength];
         pipe.ReadExactly(received);
         Assert.Equal(payload, received);
+    }
+
+    /// <summary>
+    /// A round drains at most 512 queued packets, so 1000 waiting control-channel frames reach the
+    /// plug-in's data pipe in two flushes.
+    /// </summary>
+    [Fact]
+    public async Task DecapsulateLoop_DrainsAtMost512PacketsPerRound()
+    {
+        using var context = TunnelTestContext.Create();
+        context.frameSize = 1400;
+        context.IsConnected = true;
+        var packetsPerFlush = new ConcurrentQueue<int>();
+        context.SetWriteDataOperation(async (write, cancellationToken) =>
+        {
+            var pipe = new MemoryStream();
+            await write((pipe, cancellationToken));
+            pipe.Position = 0;
+            var packets = 0;
+            while (pipe.Position < pipe.Length)
+            {
+                var (length, code) = await FramingHelpers.ReadFramingHeaderAsync(pipe, cancellationToken);
+                pipe.Position += length;
+                packets += code == FramingOperationCode.HandleUserData ? 1 : 0;
+            }
+            packetsPerFlush.Enqueue(packets);
+        });
+        for (var i = 0; i < 1000; i++)
+        {
+            await context.packetsToDecapsulateChannel.Writer.WriteAsync((0, Frame(PayloadType.Data, [1, 2, 3])));
+        }
+
+        context.RunDecapsulateLoop();
+
+        var deadline = DateTime.UtcNow.AddSeconds(5);
+        while (packetsPerFlush.Sum() < 1000 && DateTime.UtcNow < deadline)
+        {
+            await Task.Delay(20);
+        }
+        Assert.Equal(new[] { 512, 488 }, packetsPerFlush);
+    }
+
+    /// <summary>
+    /// Once a tunnel that had a DTLS session is disconnected, a connection without UDP sends the
+    /// plug-in's packets as CSTP frames on the control channel.
+    /// </summary>
+    [Fact]
+    public async Task AfterDisconnectingADtlsSession_PacketsGoOutOnTheControlChannel()
+    {
+        using var context = TunnelTestContext.Create();
+        context.dtlsSession = new DtlsSession();
+        context.udpConnected = true; // as BeginConnectUdp leaves it after the DTLS handshake
+        await context.Disconnect(CancellationToken.None);
+
+        var controlChannel = new MemoryStream();
+        context.controlChannelTlsStreamBufferedWrite = new BufferedStream(controlChannel);
+        context.frameSize = 1400;
+        context.IsConnected = true;
+        context.RunProcessingLoops();
+        var header = PacketHeaderHelpers.BorrowWrappedVpnPacketBufferHeader();
+        header.PayloadType = PayloadType.Data;
+        header.Length = 3;
+        var payload = Frame(PayloadType.Data, [7, 8, 9]);
+        await context.packetsToEncapsulateChannel.Writer.WriteAsync((header, payload, payload.ByteArray.AsMemory(8, 3)));
+
+        var deadline = DateTime.UtcNow.AddSeconds(5);
+        while (controlChannel.Length < 11 && DateTime.UtcNow < deadline)
+        {
+            await Task.Delay(20);
+        }
+        Assert.Equal(new byte[] { (byte)'S', (byte)'T', (byte)'F', 1, 0, 3, 0, 0, 7, 8, 9 }, controlChannel.ToArray());
     }
 }
