@@ -35,6 +35,16 @@ public class CstpFramingTests
         return buffer;
     }
 
+    /// <summary>Returns once the condition holds, or after five seconds.</summary>
+    private static async Task WaitUntil(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(5);
+        while (!condition() && DateTime.UtcNow < deadline)
+        {
+            await Task.Delay(20);
+        }
+    }
+
     private static ByteArrayPool Part(ByteArrayPool whole, int offset, int length)
     {
         var part = new ByteArrayPool(length);
@@ -124,11 +134,7 @@ public class CstpFramingTests
 
         context.RunDecapsulateLoop();
 
-        var deadline = DateTime.UtcNow.AddSeconds(5);
-        while (packetsPerFlush.Sum() < 1000 && DateTime.UtcNow < deadline)
-        {
-            await Task.Delay(20);
-        }
+        await WaitUntil(() => packetsPerFlush.Sum() >= 1000);
         Assert.Equal(new[] { 512, 488 }, packetsPerFlush);
     }
 
@@ -155,11 +161,7 @@ public class CstpFramingTests
         var payload = Frame(PayloadType.Data, [7, 8, 9]);
         await context.packetsToEncapsulateChannel.Writer.WriteAsync((header, payload, payload.ByteArray.AsMemory(8, 3)));
 
-        var deadline = DateTime.UtcNow.AddSeconds(5);
-        while (controlChannel.Length < 11 && DateTime.UtcNow < deadline)
-        {
-            await Task.Delay(20);
-        }
+        await WaitUntil(() => controlChannel.Length >= 11);
         Assert.Equal(new byte[] { (byte)'S', (byte)'T', (byte)'F', 1, 0, 3, 0, 0, 7, 8, 9 }, controlChannel.ToArray());
     }
 }
