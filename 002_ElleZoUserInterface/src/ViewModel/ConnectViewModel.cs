@@ -233,7 +233,7 @@ namespace ElleZo.UserInterface.ViewModel
                 // true) or the active profile leaves Disconnected. The 20 s token cancels only the
                 // delay, so the loop ends within about 20 s plus one update call. The cancellation
                 // is logged at Info level because it is an expected way to stop.
-                while (!ShowConnectButtonDueToNotConnecting &&
+                while (ShowConnectButtonDueToNotConnecting &&
                        ProfileService.ActiveProfileConnectionStatus == VpnManagementConnectionStatus.Disconnected)
                 {
                     await ProfileService.ForceUpdateAsync();

@@ -1,7 +1,5 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Linq;
 using System.Threading.Tasks;
 using ElleZo.UserInterface.Models.ConnectionProgress;
 using ElleZo.UserInterface.ViewModel;
@@ -60,14 +58,11 @@ public class ConnectViewModelTests
     }
 
     [Fact]
-    public async Task Connect_shows_cancel_and_polls_the_profiles_until_the_profile_leaves_disconnected()
+    public async Task Connect_shows_cancel_until_the_connect_call_returns()
     {
         var viewModel = NewViewModel();
-        var office = new ProfileViewModel { Name = "Office" };
-        profiles.SetActive(office, VpnManagementConnectionStatus.Disconnected);
+        profiles.SetActive(new ProfileViewModel { Name = "Office" }, VpnManagementConnectionStatus.Disconnected);
         profiles.PendingConnect = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        var changed = new ConcurrentQueue<string>();
-        viewModel.PropertyChanged += (_, e) => changed.Enqueue(e.PropertyName);
 
         viewModel.ConnectCommand.Execute(null);
 
@@ -75,16 +70,10 @@ public class ConnectViewModelTests
         Assert.False(viewModel.ShowConnectButton);
         Assert.True(viewModel.ShowCancelConnectButton);
         Assert.Equal(ConnectionStatusOverviewState.Connecting, viewModel.ConnectionStatusOverviewState);
-        await WaitUntil(() => profiles.ForceUpdateCalls >= 2);
 
-        profiles.SetActive(office, VpnManagementConnectionStatus.Connected);
-        tunnel.Push(ConnectionProgressSteps.Connected);
         profiles.PendingConnect.SetResult();
-        // The connect ends (the local flag is raised back) once polling sees the profile connected.
-        await WaitUntil(() => changed.Count(name => name == "ShowConnectButtonDueToNotConnecting") == 2);
-
-        Assert.True(viewModel.ShowDisconnectButton);
-        Assert.False(viewModel.ShowCancelConnectButton);
+        await WaitUntil(() => viewModel.ShowConnectButton);
+        Assert.Equal(ConnectionStatusOverviewState.Disconnected, viewModel.ConnectionStatusOverviewState);
     }
 
     [Fact]

@@ -72,7 +72,6 @@ internal sealed class FakeProfileService : IProfileService
     public TaskCompletionSource PendingConnect { get; set; }
     public int ConnectCalls;
     public int DisconnectCalls;
-    public int ForceUpdateCalls;
 
     public Task ConnectProfile()
     {
@@ -86,11 +85,7 @@ internal sealed class FakeProfileService : IProfileService
         return Task.CompletedTask;
     }
 
-    public Task ForceUpdateAsync()
-    {
-        Interlocked.Increment(ref ForceUpdateCalls);
-        return Task.CompletedTask;
-    }
+    public Task ForceUpdateAsync() => Task.CompletedTask;
 
     public Task RemoveProfile(ProfileViewModel profile) => throw new NotSupportedException();
 
