@@ -40,8 +40,8 @@ public static class Program
     {
         AnotarLogger.ErrorException($"Unhandled exception: {e.Message}; Callstack: {e.Exception.StackTrace}", e.Exception);
         NLog.LogManager.Flush();
-        // Exception data goes in a second entry written after the flush. An exception with no data
-        // logs only the message and stack trace.
+        // Exception data goes in a second entry, flushed too. An exception with no data logs only
+        // the message and stack trace.
         if (e.Exception.Data.Count <= 0) return;
         // Serialization errors are marked handled, so a value that cannot be serialized never
         // throws inside the crash handler.
@@ -59,6 +59,7 @@ public static class Program
         }
 
         AnotarLogger.Error("For unhandled exception, this is the data:\r\n" + string.Join("\r\n", extraData));
+        NLog.LogManager.Flush();
     }
 
     private static void HandleAppDomainUnhandledException(object sender, System.UnhandledExceptionEventArgs e)

@@ -499,6 +499,7 @@ namespace wolfSSL.CSharp
                 if (receivedMessage.ActualLength > sz)
                 {
                     log(ERROR_LOG, "wolfssl DTLS packet received was bigger than buffer");
+                    receivedMessage.ReturnToPool();
                     return CBIO_ERR_GENERAL;
                 }
 
@@ -507,6 +508,7 @@ namespace wolfSSL.CSharp
                 if(receivedMessage.ActualLength == 0)
                 {
                     log(ERROR_LOG, "Received 0 bytes from server");
+                    receivedMessage.ReturnToPool();
                     return CBIO_ERR_WANT_READ;
                 }
 
@@ -732,7 +734,7 @@ namespace wolfSSL.CSharp
             wolfSSL_CTX_SetIOSend(wolfsslSession, send_delegate);
 
             /* logging */
-            loggingCb setLog_delegate = new loggingCb(DebugLog);
+            loggingCb setLog_delegate = debugLogCallback;
             gchCtx.set_log(GCHandle.Alloc(setLog_delegate));
             WolfSsl.wolfSSL_SetLoggingCb(setLog_delegate);
 
@@ -1192,6 +1194,12 @@ namespace wolfSSL.CSharp
             }
             return sslInForm;
         }
+
+        /// <summary>
+        /// The one delegate of DebugLog that CtxDtlsNew installs; a static field keeps it reachable
+        /// after CtxFree, since native logging holds it until another callback is set.
+        /// </summary>
+        private static readonly loggingCb debugLogCallback = new loggingCb(DebugLog);
 
         /// <summary>
         /// Default logging callback installed by CtxDtlsNew; it discards every message, so native

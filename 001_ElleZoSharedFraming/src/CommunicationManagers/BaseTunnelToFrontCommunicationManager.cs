@@ -168,16 +168,28 @@ namespace ElleZo.Shared.Framing.CommunicationManagers
                 {
                     if (controlNamedPipeStream != null)
                     {
-                        await controlNamedPipeStream.FlushAsync().ConfigureAwait(false);
-                        controlNamedPipeStream.Dispose();
+                        try
+                        {
+                            await controlNamedPipeStream.FlushAsync().ConfigureAwait(false);
+                        }
+                        finally
+                        {
+                            controlNamedPipeStream.Dispose();
+                        }
                     }
                 },
                 async () =>
                 {
                     if (dataNamedPipeStream != null)
                     {
-                        await dataNamedPipeStream.FlushAsync().ConfigureAwait(false);
-                        dataNamedPipeStream.Dispose();
+                        try
+                        {
+                            await dataNamedPipeStream.FlushAsync().ConfigureAwait(false);
+                        }
+                        finally
+                        {
+                            dataNamedPipeStream.Dispose();
+                        }
                     }
                 }
             };

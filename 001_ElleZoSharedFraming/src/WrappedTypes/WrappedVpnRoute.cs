@@ -20,6 +20,6 @@ public sealed class WrappedVpnRoute
 
     public override string ToString()
     {
-        return $"{Address.RawName}/{PrefixSize}";
+        return $"{Address?.RawName}/{PrefixSize}";
     }
 }

@@ -15,9 +15,9 @@ namespace ElleZo.UserInterface.Config
         {
             get
             {
-                // This is the location of the assembly that defines System.Environment, not of the
-                // app's own executable, so the result is the folder that assembly was loaded from.
-                var location = typeof(System.Environment).Assembly.Location;
+                // The folder the app was started from, also in a framework-dependent or single-file
+                // deployment; GetDirectoryName drops its trailing separator.
+                var location = System.AppContext.BaseDirectory;
 
                 if (location == null)
                 {

@@ -175,8 +175,8 @@ namespace ElleZo.UserInterface.Dtls
 
                 int connectResult;
                 int connectError;
-                // Each pass either completes, fails with a non-WANT_READ error and leaves the
-                // loop, or waits for a packet or the retransmit timeout before retrying Connect.
+                // Each pass either completes, fails with a non-WANT_READ error and throws, or
+                // waits for a packet or the retransmit timeout before retrying Connect.
                 do
                 {
                     // First, create a new scope to ensure mutex is released before awaiting.
@@ -201,8 +201,8 @@ namespace ElleZo.UserInterface.Dtls
                         connectError = WolfSsl.GetErrorCode(wolfSslSession);
                     }
 
-                    // Any error other than WANT_READ ends the loop without throwing, so callers
-                    // cannot assume success when this returns.
+                    // Any error other than WANT_READ ends the handshake with an exception (below), so
+                    // a return means the channel is up.
                     if (connectError == WolfSsl.WOLFSSL_ERROR_WANT_READ)
                     {
                         TimeSpan wolfSslTimeout;
@@ -232,6 +232,10 @@ namespace ElleZo.UserInterface.Dtls
                                 }
                             }
                         }
+                    }
+                    else
+                    {
+                        throw new InvalidOperationException($"DTLS handshake failed with wolfSSL error {connectError}");
                     }
                 } while (connectError == WolfSsl.WOLFSSL_ERROR_WANT_READ);
             }

@@ -228,9 +228,19 @@ namespace ElleZo.UserInterface.FrontGuiCommunication
 
             // Initialised top-down: the calls manager first, then the call framer, and the stream
             // last, so reading starts only once every layer above can take frames.
-            await callsManager.Initialize(callStreamFramer, callback).ConfigureAwait(false);
-            await callStreamFramer.InitializeWithStreamFramer(streamFramer).ConfigureAwait(false);
-            await streamFramer.Initialize(stream).ConfigureAwait(false);
+            try
+            {
+                await callsManager.Initialize(callStreamFramer, callback).ConfigureAwait(false);
+                await callStreamFramer.InitializeWithStreamFramer(streamFramer).ConfigureAwait(false);
+                await streamFramer.Initialize(stream).ConfigureAwait(false);
+            }
+            catch
+            {
+                await callsManager.DisposeAsync().ConfigureAwait(false);
+                await callStreamFramer.DisposeAsync().ConfigureAwait(false);
+                await streamFramer.DisposeAsync().ConfigureAwait(false);
+                throw;
+            }
 
             return (streamFramer, callsManager, callStreamFramer);
         }

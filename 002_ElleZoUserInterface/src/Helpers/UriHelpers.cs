@@ -29,10 +29,11 @@ namespace ElleZo.UserInterface.Helpers
             int port = -1;
 
             // With zero or one colon this is a plain host with an optional port, e.g.
-            // "vpn.example:8443" gives host "vpn.example" and port 8443.
+            // "vpn.example:8443" gives host "vpn.example" and port 8443. A port ends at the first
+            // slash, so "vpn.example:8443/" gives the same.
             if (ipPortSplit.Length <= 2)
             {
-                port = ipPortSplit.Length == 1 ? -1 : GetPort(ipPortSplit[1]);
+                port = ipPortSplit.Length == 1 ? -1 : GetPort(ipPortSplit[1].Split('/')[0]);
                 endpoint = ipPortSplit[0].TrimEnd('/');
             }
             else if (ipPortSplit.Length > 2)
@@ -42,7 +43,7 @@ namespace ElleZo.UserInterface.Helpers
                 if (ipPortSplit[0].StartsWith("[") && ipPortSplit[ipPortSplit.Length - 2].EndsWith("]"))
                 {
                     endpoint = string.Join(":", ipPortSplit.Take(ipPortSplit.Length - 1).ToArray());
-                    port = GetPort(ipPortSplit[ipPortSplit.Length - 1]);
+                    port = GetPort(ipPortSplit[ipPortSplit.Length - 1].Split('/')[0]);
                 }
                 else
                 {

@@ -100,9 +100,9 @@ public sealed class ConnectionStatusService : IConnectionStatusService, INotifyP
         if (!frontCommunicationServerCaller.IsConnected)
         {
             // When the front connection drops, the status is replaced with an empty one on the UI
-            // context. This goes through the setter, so it raises change notifications but does
-            // not refresh the taskbar.
-            synchronizationContext.Post(_ => { ConnectionStatus = new ConnectionStatus(); }, null);
+            // context. This goes through the setter, so it raises change notifications, and the
+            // taskbar and badge follow it.
+            synchronizationContext.Post(_ => { ConnectionStatus = new ConnectionStatus(); Taskbar(); }, null);
         }
     }
 

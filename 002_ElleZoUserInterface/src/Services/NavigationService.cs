@@ -48,9 +48,9 @@ public class NavigationService : INavigationService
 
         if (replaceUntilNewParentIsTypeOrRoot != null && replaceUntilNewParentIsTypeOrRoot.Any() && rootFrame.BackStack.Any())
         {
-            int indexToGoTo = rootFrame.BackStack.Count;
+            int indexToGoTo = 0;
             // The loop keeps the last matching entry, which is the one nearest the top of the back
-            // stack. If nothing matches, indexToGoTo stays at Count and no page is popped.
+            // stack. If nothing matches, indexToGoTo stays at 0 and the frame returns to its root.
             for (int index = 0; index < rootFrame.BackStack.Count; index++)
             {
                 PageStackEntry entry = rootFrame.BackStack[index];

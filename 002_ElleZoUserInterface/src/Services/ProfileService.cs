@@ -229,14 +229,14 @@ namespace ElleZo.UserInterface.Services
 
         /// <summary>
         /// Deletes saved credentials whose profile name, compared case-insensitively, has no
-        /// matching profile with SaveCredential set. It holds the reader lock so the profiles list
-        /// is not being rewritten by a create, update or delete.
+        /// matching profile with SaveCredential set. It holds the writer lock so the profiles list
+        /// is not being rewritten by a poll pass, a create, an update or a delete.
         /// </summary>
         private async Task RemoveCredentialsForInvalidProfiles(CancellationToken cancellationToken)
         {
             using var combinedCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenSource.Token, cancellationToken);
             cancellationToken = combinedCancellation.Token;
-            using (await profilesSynchronization.ReaderLockAsync(cancellationTokenSource.Token))
+            using (await profilesSynchronization.WriterLockAsync(cancellationTokenSource.Token))
             {
                 var savedCredentials = await passwordService.GetAllSavedCredentials(cancellationToken);
                 var profiles = savedCredentials.Select((x) => x.Item1)
@@ -408,18 +408,30 @@ namespace ElleZo.UserInterface.Services
 
                         // Only the first pass restores the last connected profile from settings.
                         // It overrides any Connected or Connecting profile found in this pass; a
-                        // later pass switches back when that status is seen again. Credentials for
-                        // profiles that no longer exist are pruned once here.
+                        // later pass switches back when that status is seen again.
                         if (firstIteration)
                         {
-                            firstIteration = false;
                             if (settingsService.TryGetValue<string>(LastProfileAppDataKey, out var lastProfile)
                                 && !string.IsNullOrWhiteSpace(lastProfile))
                             {
                                 ActiveProfile = Profiles.FirstOrDefault(x => x.Name == lastProfile);
                             }
+                        }
+                    }
 
+                    // Credentials for profiles that no longer exist are pruned once, after this
+                    // pass has let go of its lock (the prune takes the lock itself). A failing
+                    // password store is only logged, like a failing profile fetch.
+                    if (firstIteration)
+                    {
+                        firstIteration = false;
+                        try
+                        {
                             await RemoveCredentialsForInvalidProfiles(CancellationToken.None);
+                        }
+                        catch (Exception ex) when (ex is not OperationCanceledException)
+                        {
+                            AnotarLogger.ErrorException("Exception while removing credentials of removed profiles", ex);
                         }
                     }
 

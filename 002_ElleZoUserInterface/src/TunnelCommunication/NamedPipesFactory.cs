@@ -132,8 +132,11 @@ namespace ElleZo.UserInterface.TunnelCommunication
 					throw new Win32Exception();
 				}
 
-				uint sessionId = processToken.GetInfo<uint>(AdvApi32.TOKEN_INFORMATION_CLASS.TokenSessionId);
-				return sessionId;
+				using (processToken)
+				{
+					uint sessionId = processToken.GetInfo<uint>(AdvApi32.TOKEN_INFORMATION_CLASS.TokenSessionId);
+					return sessionId;
+				}
 			}
 		}
 

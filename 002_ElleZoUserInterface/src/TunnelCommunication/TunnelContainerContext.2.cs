@@ -105,7 +105,14 @@ namespace ElleZo.UserInterface.TunnelCommunication
 
             foreach (var currentCancellationToken in currentConnectCancellationTokenSources.Keys.ToList())
             {
-                currentCancellationToken.Cancel();
+                // An attempt that ended after the snapshot has disposed its source already.
+                try
+                {
+                    currentCancellationToken.Cancel();
+                }
+                catch (ObjectDisposedException)
+                {
+                }
             }
 
             using (await disconnectRequestMutexTask.ConfigureAwait(false))

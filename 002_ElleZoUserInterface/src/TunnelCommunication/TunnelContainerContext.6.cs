@@ -168,7 +168,7 @@ public sealed partial class TunnelContainerContext : IDisposable
     {
         try
         {
-            var udpEventArgs = new UdpAwaitableSocketAsyncEventArgs();
+            using var udpEventArgs = new UdpAwaitableSocketAsyncEventArgs();
             var remoteEp = udpClient.Client.RemoteEndPoint;
 
             while (!cancellationToken.IsCancellationRequested)

@@ -171,13 +171,16 @@ namespace ElleZo.UserInterface.TunnelCommunication
                         {
                             AnotarLogger.Debug("Method: 'Void RunEncapsulateLoop()'. Line: ~225. " + "No control channel TLS Stream Buffered Write found");
                         }
-                        // Without a control channel the packet is dropped, and its buffers are not
-                        // returned by the finally block below.
+                        // Without a control channel the packet is dropped, and its buffers go back
+                        // here, as the finally block below is not reached.
+                        byteArrayPool.ReturnToPool();
+                        PacketHeaderHelpers.ReturnPacketHeader(wrappedHeader);
                         continue;
                     }
                     if (wrappedHeader is null)
                     {
                         AnotarLogger.Error("Method: 'Void RunEncapsulateLoop()'. Line: ~234. " + "No packet header found");
+                        byteArrayPool.ReturnToPool();
                         continue;
                     }
                     try

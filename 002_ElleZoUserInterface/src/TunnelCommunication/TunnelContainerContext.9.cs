@@ -102,6 +102,7 @@ public sealed partial class TunnelContainerContext : IDisposable
                 catch
                 {
                     //Port in use try next
+                    listener.Close();
                 }
             }
 

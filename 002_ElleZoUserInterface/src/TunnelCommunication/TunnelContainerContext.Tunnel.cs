@@ -40,7 +40,12 @@ namespace ElleZo.UserInterface.TunnelCommunication {
 				
 				foreach (var otherToken in this.currentConnectCancellationTokenSources.Keys.ToList()) {
 					if (otherToken != connectCancellationToken) {
-						otherToken.Cancel();
+						// An attempt that ended after the snapshot has disposed its source already.
+						try {
+							otherToken.Cancel();
+						}
+						catch (ObjectDisposedException) {
+						}
 					}
 				}
 				

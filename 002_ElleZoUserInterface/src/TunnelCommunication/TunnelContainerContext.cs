@@ -160,8 +160,9 @@ public sealed partial class TunnelContainerContext : IDisposable
   bool antivirusIsUpToDate = false;
   try
   {
-   var searcher = new System.Management.ManagementObjectSearcher(@"root\SecurityCenter2", "SELECT * FROM AntivirusProduct");
-   foreach (var antivirusObject in searcher.Get())
+   using var searcher = new System.Management.ManagementObjectSearcher(@"root\SecurityCenter2", "SELECT * FROM AntivirusProduct");
+   using var antivirusObjects = searcher.Get();
+   foreach (var antivirusObject in antivirusObjects)
    {
     // ProductState is formatted as hex, and the code reads digits 1-2 as the active state and
     // digits 3-4 as the signature state. A value with fewer than five hex digits makes Substring

@@ -89,6 +89,7 @@ namespace ElleZo.UserInterface.ViewModel
             ConnectionStatusService.PropertyChanged += HandleConnectionStatusServicePropertyChanged;
             UpdateShowConnectButtonDueToConnectionStatusIsDisconnected();
             UpdateConnectionStatusOverviewState();
+            UpdateOpenMyAppsState();
         }
 
         private void HandleConnectionStatusServicePropertyChanged(object sender, PropertyChangedEventArgs e)

@@ -129,7 +129,7 @@ public class DtlsSessionTests
 
     /// <summary>
     /// A full handshake with a server whose Diffie-Hellman group has fewer than 2048 bits does not
-    /// complete: the client ends it with a handshake failure alert.
+    /// complete: the client ends it with a handshake failure alert, and the caller gets an error.
     /// </summary>
     [Fact]
     public async Task RefusesServerDiffieHellmanGroupsUnder2048Bits()
@@ -144,7 +144,7 @@ public class DtlsSessionTests
         {
             using var dtlsSession = new DtlsSession();
             using var udp = Drive(dtlsSession, port, cts.Token, dheCipher);
-            await dtlsSession.ConnectAsync(cts.Token);
+            await Assert.ThrowsAsync<InvalidOperationException>(() => dtlsSession.ConnectAsync(cts.Token));
 
             Assert.Equal("ERROR", await server.StandardError.ReadLineAsync(cts.Token));
             Assert.Contains("alert handshake failure", await server.StandardError.ReadLineAsync(cts.Token));

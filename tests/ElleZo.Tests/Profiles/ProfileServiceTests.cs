@@ -33,9 +33,10 @@ public class ProfileServiceTests
     private sealed class FakePasswordService : IPasswordService
     {
         public List<string> Removed { get; } = new();
+        public bool Fail { get; init; }
 
         public ValueTask<IEnumerable<(string profileName, string username)>> GetAllSavedCredentials(CancellationToken cancellationToken) =>
-            new(new[] { ("Gone", "anna") });
+            Fail ? throw new InvalidOperationException("vault failed") : new(new[] { ("Gone", "anna") });
 
         public ValueTask RemoveSavedCredentialsForProfile(string profileName, CancellationToken cancellationToken)
         {
@@ -74,5 +75,14 @@ public class ProfileServiceTests
         Assert.Equal(new[] { "Gone" }, passwords.Removed);
         Assert.Null(service.ActiveProfile);
         Assert.False(service.HasAnyProfiles);
+    }
+
+    [Fact]
+    public async Task A_failing_password_store_does_not_end_the_poll()
+    {
+        using var service = new ProfileService(new NoProfilesAgent(), new FakePasswordService { Fail = true }, () => new ProfileViewModel(), new NoPhoneBook(), new FakeSettingsService());
+
+        await service.InitialUpdateDone.WaitAsync(TimeSpan.FromSeconds(10));
+        await service.ForceUpdateAsync().WaitAsync(TimeSpan.FromSeconds(10));
     }
 }

@@ -46,11 +46,12 @@ public class ConnectionStatusTests
         Assert.Contains(nameof(IConnectionStatusService.ConnectedForDuration), changed);
         Assert.True(service.ConnectedForDuration >= TimeSpan.FromSeconds(90));
         Assert.Equal(BadgeValues.Connected, badges.Values.Last());
-        Assert.EndsWith("badge-available.ico", taskbar.OverlayIconPath);
+        // The icons lie at the package root, the folder above the program's own.
+        Assert.Equal(Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "Resources", "Icons", "badge-available.ico")), taskbar.OverlayIconPath);
     }
 
     [Fact]
-    public void Losing_the_tunnel_process_resets_the_status_to_disconnected()
+    public void Losing_the_tunnel_process_resets_the_status_taskbar_and_badge_to_disconnected()
     {
         Push(new ConnectionStatus { ConnectionProgress = ConnectionProgressSteps.Connected });
         var changed = new List<string>();
@@ -62,6 +63,8 @@ public class ConnectionStatusTests
         Assert.True(service.ConnectionStatus.IsDisconnected);
         Assert.Null(service.ConnectedForDuration);
         Assert.Contains(nameof(IConnectionStatusService.ConnectionStatus), changed);
+        Assert.Null(taskbar.OverlayIconPath);
+        Assert.Null(badges.Values.Last());
     }
 
     [Theory]

@@ -73,8 +73,9 @@ namespace ElleZo.UserInterface.Services.Dialogs
                 // Only place where ShowAsync should be called
                 var iAsyncOperation = contentDialog.ShowAsync(contentDialogPlacement);
 
-                // Hide the dialog when the operation is cancelled
-                await using (cancellationToken.Register(() => contentDialog.Hide()))
+                // Hide the dialog when the operation is cancelled, on this (the UI) thread whatever
+                // thread cancels
+                await using (cancellationToken.Register(() => contentDialog.Hide(), useSynchronizationContext: true))
                 {
                     // The lock is held until the dialog closes, whether the user closed it or
                     // cancellation hid it. Releasing it earlier would let a second dialog open
