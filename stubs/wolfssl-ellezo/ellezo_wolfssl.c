@@ -1,7 +1,7 @@
 /*
  * Stand-in for the ellezo_wolfSSL_* calls that the program's own wolfssl.dll exports on Windows (a
  * wolfSSL build with a few calls of its own), which cannot be had here. Built off Windows as
- * wolfssl.dll.so over Debian's libwolfssl (see 003_wolfSSLCSharp/wolfSSL.CSharp.csproj); every other
+ * wolfssl.dll.so over Debian's libwolfssl (see wolfSSL.CSharp/wolfSSL.CSharp.csproj); every other
  * wolfSSL call of the wrapper resolves through that library.
  *
  * wolfSSL exports no setters for a session's id and master secret, so the client session is
