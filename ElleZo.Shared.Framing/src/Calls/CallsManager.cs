@@ -65,7 +65,7 @@ namespace ElleZo.Shared.Framing.Calls
 
             try
             {
-                var request1 = CallHelpers.SerializeCallMessage(new CallMessage { Request = request });
+                var requestText = CallHelpers.SerializeCallMessage(new CallMessage { Request = request });
                 var guid = Guid.NewGuid();
                 using var outgoingCall = new OutgoingCall(guid, cancellationToken);
                 // ReSharper disable once MethodSupportsCancellation
@@ -87,7 +87,7 @@ namespace ElleZo.Shared.Framing.Calls
                     if (!outgoingCalls.TryAdd(guid, outgoingCall))
                         throw new InvalidOperationException("Failed to add outgoing call to dictionary");
 
-                    await callStreamFramer.WriteCallOperation(guid, CallOperationTypeCode.RequestNew, request1,
+                    await callStreamFramer.WriteCallOperation(guid, CallOperationTypeCode.RequestNew, requestText,
                         outgoingCall.CancellationToken).ConfigureAwait(false);
 
                     var result = (TResponse)await outgoingCall.ResponseTask.ConfigureAwait(false);
@@ -129,11 +129,11 @@ namespace ElleZo.Shared.Framing.Calls
             {
                 case CallOperationTypeCode.RequestNew:
                 {
-                    if (incomingCalls.TryGetValue(parameters.OperationId, out var canceledOperation))
+                    if (incomingCalls.TryGetValue(parameters.OperationId, out var existingOperation))
                     {
                         Logger.Fatal($"Got an additional request for already existing operation id: {parameters.OperationId}");
                         // This should never happen...
-                        canceledOperation.Dispose();
+                        existingOperation.Dispose();
                         break;
                     }
 

@@ -215,14 +215,8 @@ namespace ElleZo.Shared.Framing.CommunicationManagers
 
             using var _ = await mutex.WriterLockAsync(CancellationToken.None).ConfigureAwait(false);
 
-            var c0 = controlCallsManager;
-            var c1 = controlCallStreamFramer;
-            var c2 = controlStreamFramer;
-            var c3 = controlNamedPipeStream;
-            var c4 = dataStreamFramer;
-            var c5 = dataNamedPipeStream;
-
-            await DisposeFraming(c0, c1, c2, c3, c4, c5).ConfigureAwait(false);
+            await DisposeFraming(controlCallsManager, controlCallStreamFramer, controlStreamFramer, controlNamedPipeStream,
+                dataStreamFramer, dataNamedPipeStream).ConfigureAwait(false);
         }
 
         public Task DisposedTask => disposedTaskCompletionSource.Task;

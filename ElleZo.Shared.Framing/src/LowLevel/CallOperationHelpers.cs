@@ -23,10 +23,10 @@ public static class CallOperationHelpers
         // Null text is sent as empty, so the reader gets "" back, never null.
         if (text == null) { text = ""; }
         var textLength = string.IsNullOrEmpty(text) ? 0 : Encoding.UTF8.GetByteCount(text);
-        var payloadWithNullLength = HeaderLength + textLength;
+        var bufferLength = HeaderLength + textLength;
 #pragma warning disable IDISP013, IDISP004, IDISP003 // Await in using.
         // The pool can return a larger buffer, so only the computed length is ever written.
-        using var buffer = MemoryPool<byte>.Shared.Rent(payloadWithNullLength);
+        using var buffer = MemoryPool<byte>.Shared.Rent(bufferLength);
         if (!guid.TryWriteBytes(buffer.Memory.Span.Slice(0, GuidLength))) { throw new InvalidOperationException("Failed to write GUID"); }
         buffer.Memory.Span[GuidLength] = (byte)typeCode;
         var bytesWritten = textLength <= 0 ? 0 : Encoding.UTF8.GetBytes(text, buffer.Memory.Span.Slice(HeaderLength, textLength));
@@ -40,14 +40,14 @@ public static class CallOperationHelpers
 #pragma warning restore IDISP013, IDISP004, IDISP003 // Await in using.
     }
 
-    public static (Guid handle, CallOperationTypeCode typeCode, string text) ReadCallOperation(Memory<byte> memory)
+    public static (Guid operationId, CallOperationTypeCode typeCode, string text) ReadCallOperation(Memory<byte> memory)
     {
         // Anything after the 17-byte header is treated as text; exactly 17 bytes yields empty
         // text.
         if (memory.Length < HeaderLength) { throw new ArgumentOutOfRangeException(nameof(memory), $"Too short, must be at least {HeaderLength}"); }
-        var handle = new Guid(memory[..GuidLength].Span.ToArrayOrSpanPolyfill());
+        var operationId = new Guid(memory[..GuidLength].Span.ToArrayOrSpanPolyfill());
         var typeCode = (CallOperationTypeCode)memory.Span[GuidLength];
         var text = Encoding.UTF8.GetString(memory.Slice(HeaderLength, memory.Length - HeaderLength).Span.ToArrayOrSpanPolyfill());
-        return (handle, typeCode, text);
+        return (operationId, typeCode, text);
     }
 }
