@@ -118,8 +118,7 @@ namespace ElleZo.Shared.Framing.Calls
                 TypeNameHandling = TypeNameHandling.Objects,
                 StringEscapeHandling = StringEscapeHandling.EscapeNonAscii,
             };
-            var converters = settings.Converters;
-            ApplyJsonConverters(converters);
+            ApplyJsonConverters(settings.Converters);
             return settings;
         }
 
