@@ -450,14 +450,14 @@ namespace wolfSSL.CSharp
                 // The packet must outlive this call, so the native bytes are copied into a fresh
                 // pooled buffer of exactly sz bytes, and that buffer is handed on to the caller's
                 // send action.
-                ByteArrayPool commandToSend = new ByteArrayPool(sz);
-                Marshal.Copy(buf, commandToSend.ByteArray, 0, commandToSend.ActualLength);
+                ByteArrayPool packetToSend = new ByteArrayPool(sz);
+                Marshal.Copy(buf, packetToSend.ByteArray, 0, packetToSend.ActualLength);
 
-                dtlsContext.TryQueueSendPacket?.Invoke(commandToSend);
+                dtlsContext.TryQueueSendPacket?.Invoke(packetToSend);
                 // Returning the full copied length tells the library the whole record went out,
                 // e.g. sz 77 returns 77. If TryQueueSendPacket is null, the ?. skips the call and
                 // the same length is still returned.
-                return commandToSend.ActualLength;
+                return packetToSend.ActualLength;
             }
             catch (Exception ex)
             {
@@ -712,8 +712,8 @@ namespace wolfSSL.CSharp
         {
             // Takes the method pointer from UseDtlsV12Client; a zero method or a native allocation
             // failure ends up here as OutOfMemoryException.
-            IntPtr wolfsslSession = wolfSSL_CTX_new(method);
-            if (wolfsslSession == IntPtr.Zero)
+            IntPtr wolfsslContext = wolfSSL_CTX_new(method);
+            if (wolfsslContext == IntPtr.Zero)
             {
                 throw new OutOfMemoryException("Could not create new WolfSSL context");
             }
@@ -722,16 +722,16 @@ namespace wolfSSL.CSharp
             // Each delegate is held by a normal GCHandle in the ctx_handle until CtxFree, and the
             // ctx_handle itself is pinned and returned as the caller's ctx.
             ctx_handle gchCtx = new ctx_handle();
-            gchCtx.set_ctx(wolfsslSession);
+            gchCtx.set_ctx(wolfsslContext);
 
             /* register the wrapper for I/O callbacks */
             CallbackIORecv_delegate recv_delegate = new CallbackIORecv_delegate(wolfSSL_dtlsCbIORecv);
             gchCtx.set_receive(GCHandle.Alloc(recv_delegate));
-            wolfSSL_CTX_SetIORecv(wolfsslSession, recv_delegate);
+            wolfSSL_CTX_SetIORecv(wolfsslContext, recv_delegate);
 
             CallbackIOSend_delegate send_delegate = new CallbackIOSend_delegate(wolfSSL_dtlsCbIOSend);
             gchCtx.set_send(GCHandle.Alloc(send_delegate));
-            wolfSSL_CTX_SetIOSend(wolfsslSession, send_delegate);
+            wolfSSL_CTX_SetIOSend(wolfsslContext, send_delegate);
 
             /* logging */
             loggingCb setLog_delegate = debugLogCallback;
@@ -1153,21 +1153,21 @@ namespace wolfSSL.CSharp
             int result;
 
             int originalLength = count;
-            int lengthWithTcpHeader = originalLength + 1;
+            int lengthWithHeader = originalLength + 1;
 
-            ByteArrayPool bytesToSendToSecure = new ByteArrayPool(lengthWithTcpHeader);
+            ByteArrayPool bytesToSendToSecure = new ByteArrayPool(lengthWithHeader);
 
             try
             {
                 bytesToSendToSecure.ByteArray[0] = header;
 
-                Memory<byte> T = bytesToSendToSecure.ByteArray.AsMemory();
-                Memory<byte> U = data.AsMemory();
-                U = U.Slice(offset, count);
-                U.CopyTo(T.Slice(1));
+                Memory<byte> plaintext = bytesToSendToSecure.ByteArray.AsMemory();
+                Memory<byte> payload = data.AsMemory();
+                payload = payload.Slice(offset, count);
+                payload.CopyTo(plaintext.Slice(1));
 
                 // The pin keeps the buffer fixed while native code reads from it.
-                using (var h = T.Pin())
+                using (var h = plaintext.Pin())
                 {
                     IntPtr bytesForWolfSsl = (IntPtr)h.Pointer;
                     result = wolfSSL_write(sslInForm, bytesForWolfSsl, 1 + originalLength);
