@@ -604,15 +604,7 @@ namespace wolfSSL.CSharp
             // receive queue runs empty. The caller then checks GetErrorCode for
             // WOLFSSL_ERROR_WANT_READ, enqueues more datagrams and calls Connect again until it
             // returns SUCCESS.
-            int ret = wolfSSL_connect(UnPackSslPointerAndValidateValue(ssl));
-            if (ret == WolfSsl.SUCCESS)
-            {
-                GCHandle ssl_handle_gch = GCHandle.FromIntPtr(ssl);
-                ssl_handle gch_ssl = (ssl_handle)ssl_handle_gch.Target;
-                GCHandle fd_pin = gch_ssl.get_fd();
-                DTLS_con con = (DTLS_con)fd_pin.Target;
-            }
-            return ret;
+            return wolfSSL_connect(UnPackSslPointerAndValidateValue(ssl));
         }
 
         /// <summary>
@@ -734,9 +726,8 @@ namespace wolfSSL.CSharp
             wolfSSL_CTX_SetIOSend(wolfsslContext, send_delegate);
 
             /* logging */
-            loggingCb setLog_delegate = debugLogCallback;
-            gchCtx.set_log(GCHandle.Alloc(setLog_delegate));
-            WolfSsl.wolfSSL_SetLoggingCb(setLog_delegate);
+            gchCtx.set_log(GCHandle.Alloc(debugLogCallback));
+            WolfSsl.wolfSSL_SetLoggingCb(debugLogCallback);
 
             return GCHandle.ToIntPtr(GCHandle.Alloc(gchCtx, GCHandleType.Pinned));
         }
@@ -801,16 +792,13 @@ namespace wolfSSL.CSharp
             GCHandle ssl_handle_gch = GCHandle.FromIntPtr(ssl);
             ssl_handle gch_ssl = (ssl_handle)ssl_handle_gch.Target;
 
-            GCHandle fd_pin = new GCHandle();
-            IntPtr fd = new IntPtr();
-
             /* set context of callbacks with address of allocated structure */
             DTLS_con con = new DTLS_con();
             con.TryQueueSendPacket = tryQueueSendPacket;
             con.ReceiveQueue = queue;
-            fd_pin = GCHandle.Alloc(con);
+            GCHandle fd_pin = GCHandle.Alloc(con);
             gch_ssl.set_fd(fd_pin);
-            fd = GCHandle.ToIntPtr(fd_pin);
+            IntPtr fd = GCHandle.ToIntPtr(fd_pin);
             wolfSSL_SetIOWriteCtx(gch_ssl.get_ssl(), fd);
             wolfSSL_SetIOReadCtx(gch_ssl.get_ssl(), fd);
         }
@@ -1141,7 +1129,6 @@ namespace wolfSSL.CSharp
             GCHandle ssl_handle_gch = GCHandle.FromIntPtr(ssl);
             ssl_handle gch_ssl = (ssl_handle)ssl_handle_gch.Target;
             GCHandle fd_pin = gch_ssl.get_fd();
-            DTLS_con con = (DTLS_con)fd_pin.Target;
             IntPtr fd = GCHandle.ToIntPtr(fd_pin);
             // Points the session's write context at its DTLS_con again before every write.
             wolfSSL_SetIOWriteCtx(gch_ssl.get_ssl(), fd);
@@ -1152,8 +1139,7 @@ namespace wolfSSL.CSharp
             }
             int result;
 
-            int originalLength = count;
-            int lengthWithHeader = originalLength + 1;
+            int lengthWithHeader = count + 1;
 
             ByteArrayPool bytesToSendToSecure = new ByteArrayPool(lengthWithHeader);
 
@@ -1170,7 +1156,7 @@ namespace wolfSSL.CSharp
                 using (var h = plaintext.Pin())
                 {
                     IntPtr bytesForWolfSsl = (IntPtr)h.Pointer;
-                    result = wolfSSL_write(sslInForm, bytesForWolfSsl, 1 + originalLength);
+                    result = wolfSSL_write(sslInForm, bytesForWolfSsl, lengthWithHeader);
                 }
             }
             finally
