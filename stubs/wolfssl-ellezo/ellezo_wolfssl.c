@@ -15,8 +15,6 @@
 #include <string.h>
 #include <time.h>
 
-#define SECRET_LENGTH 48
-
 static int get_session_bytes(WOLFSSL* ssl, unsigned char** bytes)
 {
     WOLFSSL_SESSION* session = wolfSSL_get_session(ssl);
@@ -52,7 +50,7 @@ int ellezo_wolfSSL_SetSessionId(WOLFSSL* ssl, const unsigned char* id, int sz)
     unsigned char* session;
     int oldLength = get_session_bytes(ssl, &old);
     int length, afterSecret, version;
-    if (oldLength < 0 || sz <= 0 || sz > 32) { if (oldLength >= 0) free(old); return -1; }
+    if (oldLength < 0 || sz <= 0 || sz > SSL_MAX_SSL_SESSION_ID_LENGTH) { if (oldLength >= 0) free(old); return -1; }
     length = oldLength - old[9] + sz;
     if ((session = malloc(length)) == NULL) { free(old); return -1; }
     session[0] = 1; /* client side */
@@ -64,7 +62,7 @@ int ellezo_wolfSSL_SetSessionId(WOLFSSL* ssl, const unsigned char* id, int sz)
     free(old);
     /* The client offers the extended master secret by default, and a fresh session has no alternate
        id and no peer certificates, so the version follows 3 bytes after the flag. */
-    afterSecret = 10 + sz + SECRET_LENGTH;
+    afterSecret = 10 + sz + WOLFSSL_MAX_MASTER_KEY_LENGTH;
     session[afterSecret] = 1;
     version = wolfSSL_version(ssl);
     session[afterSecret + 3] = (unsigned char)(version >> 8);
@@ -77,7 +75,7 @@ int ellezo_wolfSSL_SetPreMasterSecret(WOLFSSL* ssl, const unsigned char* secret,
     unsigned char* session;
     int length = get_session_bytes(ssl, &session);
     if (length < 0) return -1;
-    memcpy(session + 10 + session[9], secret, sz < SECRET_LENGTH ? sz : SECRET_LENGTH);
+    memcpy(session + 10 + session[9], secret, sz < WOLFSSL_MAX_MASTER_KEY_LENGTH ? sz : WOLFSSL_MAX_MASTER_KEY_LENGTH);
     return set_session_bytes(ssl, session, length);
 }
 
