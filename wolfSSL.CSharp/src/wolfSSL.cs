@@ -1129,6 +1129,7 @@ namespace wolfSSL.CSharp
             GCHandle ssl_handle_gch = GCHandle.FromIntPtr(ssl);
             ssl_handle gch_ssl = (ssl_handle)ssl_handle_gch.Target;
             GCHandle fd_pin = gch_ssl.get_fd();
+            DTLS_con con = (DTLS_con)fd_pin.Target;
             IntPtr fd = GCHandle.ToIntPtr(fd_pin);
             // Points the session's write context at its DTLS_con again before every write.
             wolfSSL_SetIOWriteCtx(gch_ssl.get_ssl(), fd);
