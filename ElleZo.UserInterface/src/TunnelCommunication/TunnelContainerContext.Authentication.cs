@@ -186,7 +186,7 @@ public sealed partial class TunnelContainerContext : IDisposable
                         case Authenticator.SAML:
                             {
                                 authenticator = Authenticator.SAML;
-                                await UpdateConnectionStatus(cs => cs.OneTouchMessage = ElleZo1Text.SingleSignOn);
+                                await UpdateConnectionStatus(cs => cs.OneTouchMessage = ElleZoText.SingleSignOn);
                                 break;
                             }
                         case Authenticator.OIDC:

@@ -3,7 +3,7 @@ namespace ElleZo.UserInterface.TunnelCommunication;
 /// <summary>
 /// Texts the tunnel shows while the user signs in elsewhere.
 /// </summary>
-internal static class ElleZo1Text
+internal static class ElleZoText
 {
     public const string SingleSignOn = "Complete the single sign-on in your web browser";
 }
