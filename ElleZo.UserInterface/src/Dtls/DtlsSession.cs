@@ -168,10 +168,10 @@ namespace ElleZo.UserInterface.Dtls
         {
             // Links the session's own token with the caller's, so either Dispose or the caller can
             // abort the handshake.
-            using (CancellationTokenSource timeoutTokenSource = CancellationTokenSource.CreateLinkedTokenSource(this.cancellationToken, cancellationToken))
+            using (CancellationTokenSource linkedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(this.cancellationToken, cancellationToken))
             {
                 // Shadows the parameter so every check below sees the linked token.
-                cancellationToken = timeoutTokenSource.Token;
+                cancellationToken = linkedTokenSource.Token;
 
                 int connectResult;
                 int connectError;

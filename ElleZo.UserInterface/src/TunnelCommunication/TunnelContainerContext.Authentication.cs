@@ -62,7 +62,7 @@ public sealed partial class TunnelContainerContext : IDisposable
             var httpClient = new HttpClient(elleZoMessageHandler, disposeHandler: false);
             try
             {
-                var useragent = httpClient.DefaultRequestHeaders;
+                var requestHeaders = httpClient.DefaultRequestHeaders;
                 Windows.ApplicationModel.PackageVersion clientVersion = Package.Current.Id.Version;
 
                 var credentialsUsername = GetLocalUsername();
@@ -74,13 +74,13 @@ public sealed partial class TunnelContainerContext : IDisposable
                 // the same across runs for the same machine and user.
                 StringBuilder sb = new();
                 using (var alg = SHA256.Create())
-                using (MemoryStream sysTemIdStream = new())
+                using (MemoryStream systemIdStream = new())
                 {
-                    await systemId.Id.AsStream().CopyToAsync(sysTemIdStream, cancellationToken).ConfigureAwait(false);
-                    await sysTemIdStream.WriteAsync(Encoding.UTF8.GetBytes(credentialsUsername), cancellationToken).ConfigureAwait(false);
+                    await systemId.Id.AsStream().CopyToAsync(systemIdStream, cancellationToken).ConfigureAwait(false);
+                    await systemIdStream.WriteAsync(Encoding.UTF8.GetBytes(credentialsUsername), cancellationToken).ConfigureAwait(false);
                     // ToArray hashes the whole buffer whatever the stream position, so no seek
                     // back to the start is needed after the writes.
-                    byte[] result = alg.ComputeHash(sysTemIdStream.ToArray());
+                    byte[] result = alg.ComputeHash(systemIdStream.ToArray());
                     for (int i = 0; i < result.Length; i++)
                     {
                         sb.Append(result[i].ToString("x2"));
@@ -98,24 +98,24 @@ public sealed partial class TunnelContainerContext : IDisposable
                     UID = sb.ToString()
                 };
 
-                useragent.UserAgent.Add(new ProductInfoHeaderValue("ElleZo", environment.ClientVersion));
-                useragent.UserAgent.Add(new ProductInfoHeaderValue("(Albetro ElleZo VPN)"));
+                requestHeaders.UserAgent.Add(new ProductInfoHeaderValue("ElleZo", environment.ClientVersion));
+                requestHeaders.UserAgent.Add(new ProductInfoHeaderValue("(Albetro ElleZo VPN)"));
                 HttpResponseMessage? httpResponse = null;
 
                 // Send auth request.
                 TunnelConfiguration = new TunnelConfiguration();
 
-                useragent.Add("X-CSTP-Version", "1");
-                useragent.Add("X-CSTP-Base-MTU", "1500");
-                useragent.Add("X-CSTP-Address-Type", "IPv4");
+                requestHeaders.Add("X-CSTP-Version", "1");
+                requestHeaders.Add("X-CSTP-Base-MTU", "1500");
+                requestHeaders.Add("X-CSTP-Address-Type", "IPv4");
                 // PSK-NEGOTIATE is always listed first, ahead of the configured DTLS cipher
                 // suites. The list is joined with ':'.
-                useragent.Add("X-DTLS-CipherSuite", string.Join(":", new[] { "PSK-NEGOTIATE" }.Concat(TunnelConfiguration.DtlsAllowedCipherSuites)));
-                useragent.Add("X-DTLS12-CipherSuite", string.Join(":", TunnelConfiguration.Dtls12AllowedCipherSuites));
-                useragent.Add("X-DTLS-Accept-Encoding", "identity");
+                requestHeaders.Add("X-DTLS-CipherSuite", string.Join(":", new[] { "PSK-NEGOTIATE" }.Concat(TunnelConfiguration.DtlsAllowedCipherSuites)));
+                requestHeaders.Add("X-DTLS12-CipherSuite", string.Join(":", TunnelConfiguration.Dtls12AllowedCipherSuites));
+                requestHeaders.Add("X-DTLS-Accept-Encoding", "identity");
                 // The secret is sent as uppercase hex with no separators, so a 48-byte secret
                 // becomes 96 characters.
-                useragent.Add("X-DTLS-Master-Secret", BitConverter.ToString(TunnelConfiguration.DtlsPreMasterSecret).Replace("-", ""));
+                requestHeaders.Add("X-DTLS-Master-Secret", BitConverter.ToString(TunnelConfiguration.DtlsPreMasterSecret).Replace("-", ""));
 
 
                 // When a token is given, no credential exchange happens. Ellezo attempt
@@ -125,7 +125,7 @@ public sealed partial class TunnelContainerContext : IDisposable
                 {
                     AnotarLogger.Info($"Session token found and used");
                     var cookieHeaderName = "Cookie";
-                    useragent.Add(cookieHeaderName, $"webvpn={currentSessionToken}");
+                    requestHeaders.Add(cookieHeaderName, $"webvpn={currentSessionToken}");
                     var success = await SendAndReceiveControlMessage(httpClient).ConfigureAwait(false);
 
                     if (success && TunnelConfiguration.IsValidForConnection())

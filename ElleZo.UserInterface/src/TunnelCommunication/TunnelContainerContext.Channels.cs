@@ -66,14 +66,14 @@ public sealed partial class TunnelContainerContext : IDisposable
                         (currentPacketHeader, dataBufferPooled, dataBufferPooled.ByteArray.AsMemory()[..dataBufferPooled.ActualLength]);
 
                     // Use 8 attempts (spin wait) to insert an item into the packets queue
-                    var configuredTrySend = false;
+                    var didWrite = false;
                     // Enqueueing escalates in stages: up to 8 non-blocking attempts with a yield
                     // between them, then one more try, then a wait of up to 100 ms on the event,
                     // and only then an awaited write.
                     for (var i = 0; i < 8; i++)
                     {
-                        configuredTrySend = packetsToEncapsulateChannel.Writer.TryWrite(packetToEncapsulate);
-                        if (configuredTrySend)
+                        didWrite = packetsToEncapsulateChannel.Writer.TryWrite(packetToEncapsulate);
+                        if (didWrite)
                             break;
 
                         // The event is reset once, on the first failed attempt, so a later Wait
@@ -87,16 +87,16 @@ public sealed partial class TunnelContainerContext : IDisposable
                             break;
                     }
 
-                    configuredTrySend = configuredTrySend || packetsToEncapsulateChannel.Writer.TryWrite(packetToEncapsulate);
-                    if (!configuredTrySend)
+                    didWrite = didWrite || packetsToEncapsulateChannel.Writer.TryWrite(packetToEncapsulate);
+                    if (!didWrite)
                     {
                         // This is a blocking wait on the current thread. It is bounded to 100 ms
                         // and observes the instance cancellation token, not the per-call one.
                         packetsToEncapsulateChannelEvent.Wait(TimeSpan.FromMilliseconds(100), this.cancellationToken);
-                        configuredTrySend = packetsToEncapsulateChannel.Writer.TryWrite(packetToEncapsulate);
+                        didWrite = packetsToEncapsulateChannel.Writer.TryWrite(packetToEncapsulate);
                     }
 
-                    if (!configuredTrySend)
+                    if (!didWrite)
                     {
                         await packetsToEncapsulateChannel.Writer.WriteAsync(packetToEncapsulate, this.cancellationToken);
                     }
@@ -204,8 +204,8 @@ public sealed partial class TunnelContainerContext : IDisposable
                     }
                     else
                     {
-                        var numSent = udpClient.Client.Receive(dataMemory.Span);
-                        if (numSent == 0)
+                        var numReceived = udpClient.Client.Receive(dataMemory.Span);
+                        if (numReceived == 0)
                         {
                             dataBuffer.ReturnToPool();
 
@@ -216,7 +216,7 @@ public sealed partial class TunnelContainerContext : IDisposable
                         }
                         else
                         {
-                            dataBuffer = dataBuffer.ShrinkTo(numSent);
+                            dataBuffer = dataBuffer.ShrinkTo(numReceived);
                         }
                     }
 

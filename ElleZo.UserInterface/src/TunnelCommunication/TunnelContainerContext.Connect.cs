@@ -29,7 +29,7 @@ namespace ElleZo.UserInterface.TunnelCommunication {
 			// attempt.
 			using var connectCancellationToken = CancellationTokenSource.CreateLinkedTokenSource(this.cancellationToken, cancellationToken);
 			this.currentConnectCancellationTokenSources.TryAdd(connectCancellationToken, null);
-			string? connectedWith = null;
+			string? sessionToken = null;
 			this.notificationService.ClearDisconnectMessage();
 
 			try {
@@ -74,15 +74,15 @@ namespace ElleZo.UserInterface.TunnelCommunication {
 						serverUri = new Uri(phoneNumber, UriKind.Absolute);
 					}
 					
-					var (remoteIpAddress, username, shouldResetConnection) = await SetupAndAuthenticate(serverUri, currentSessionToken, cancellationToken).ConfigureAwait(false);
+					var (remoteIpAddress, newSessionToken, shouldResetConnection) = await SetupAndAuthenticate(serverUri, currentSessionToken, cancellationToken).ConfigureAwait(false);
 					// The second login passes no session token, so it does a fresh authentication.
 					// Its reset flag is ignored, so a connection is reset at most once.
 					if (shouldResetConnection) {
 						AnotarLogger.Info("Reset connection to reconnect to firewall");
 						
-						(remoteIpAddress, username, _) = await SetupAndAuthenticate(serverUri, null, cancellationToken).ConfigureAwait(false);
+						(remoteIpAddress, newSessionToken, _) = await SetupAndAuthenticate(serverUri, null, cancellationToken).ConfigureAwait(false);
 					}
-					connectedWith = username;
+					sessionToken = newSessionToken;
 			
 					var response = await tunnelCommunicationManager.Invoke<VpnConnectCreateSocketsAndAssociateToChannelRequest, VpnConnectCreateSocketsAndAssociateToChannelResponse>(new VpnConnectCreateSocketsAndAssociateToChannelRequest {
 						ChannelReference = CallerReference,
@@ -152,7 +152,7 @@ namespace ElleZo.UserInterface.TunnelCommunication {
 					IsConnected = true;
 					await UpdateConnectionStatus(connectionStatus => connectionStatus.ConnectionProgress = ConnectionProgressSteps.Connected);
 
-					return connectedWith!;
+					return sessionToken!;
 				}
 				catch (Exception ex) {
 					// This must be read before the Cancel below. A set flag here means a newer
@@ -197,9 +197,9 @@ namespace ElleZo.UserInterface.TunnelCommunication {
 						await UpdateConnectionStatus(connectionStatus => connectionStatus.ConnectionProgress = shouldFail ? ConnectionProgressSteps.ConnectFailed : ConnectionProgressSteps.Disconnected);
 					}
 
-					// On the error path this is the authenticated username if login got that far,
+					// On the error path this is the session token if login got that far,
 					// otherwise null, even though the return type is non-nullable.
-					return connectedWith!;
+					return sessionToken!;
 				}
 			}
 			finally {

@@ -291,20 +291,20 @@ namespace ElleZo.UserInterface.TunnelCommunication
 
         internal (uint outputMaxSizeFromMtu, uint minimumConstraintsMtuSize) GetMaxOutputSizeForDataChannel()
         {
-            DtlsSession? closingDtlsSession;
+            DtlsSession? currentDtlsSession;
             lock (lockObject)
             {
-                closingDtlsSession = dtlsSession;
+                currentDtlsSession = dtlsSession;
             }
 
-            if (closingDtlsSession == null)
+            if (currentDtlsSession == null)
             {
                 // A size cannot be worked out without a session, so callers must hold an active
                 // DTLS session.
                 throw new InvalidOperationException("Can not calculate sizes without DTLS session");
             }
 
-            var mtu = closingDtlsSession.GetMaxMtu();
+            var mtu = currentDtlsSession.GetMaxMtu();
             if (TunnelConfiguration.CstpMtuBaseSize > 0)
             {
                 mtu = Math.Min(mtu, TunnelConfiguration.CstpMtuBaseSize);
@@ -314,14 +314,14 @@ namespace ElleZo.UserInterface.TunnelCommunication
             // off. For example, an MTU of 1400 gives 1400 - 29 - 1 = 1370 before the DTLS cap is
             // applied.
             int headerBytes = 8/* CSTP header */ + 20 + 1;
-            var maxSizeV = mtu - headerBytes - 1;
+            var maxSize = mtu - headerBytes - 1;
 
             if (TunnelConfiguration.DtlsMtuSize > 0)
             {
-                maxSizeV = Math.Min(maxSizeV, TunnelConfiguration.DtlsMtuSize);
+                maxSize = Math.Min(maxSize, TunnelConfiguration.DtlsMtuSize);
             }
 
-            return ((uint)maxSizeV, mtu);
+            return ((uint)maxSize, mtu);
         }
         #endregion
     }

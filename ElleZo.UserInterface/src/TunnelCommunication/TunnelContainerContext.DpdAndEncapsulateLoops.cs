@@ -18,7 +18,7 @@ namespace ElleZo.UserInterface.TunnelCommunication
         {
             try
             {
-                bool onceFlag = false;
+                bool stopwatchesRestarted = false;
                 var dpdTimers = new TimeSpan[dpdContexts.Length];
                 var dpdTimer = DpdLoopInterval;
                 while (true)
@@ -27,7 +27,7 @@ namespace ElleZo.UserInterface.TunnelCommunication
                     {
                         // The first connected pass only restarts the stopwatches, so time spent
                         // disconnected is not counted as silence on the new connection.
-                        if (onceFlag)
+                        if (stopwatchesRestarted)
                         {
                             dpdTimers[0] = TunnelConfiguration?.CstpDpd ?? TimeSpan.Zero;
                             // With UDP down, the UDP timer is zero, which skips both probing and
@@ -88,14 +88,14 @@ namespace ElleZo.UserInterface.TunnelCommunication
                         }
                         else
                         {
-                            onceFlag = true;
+                            stopwatchesRestarted = true;
                             foreach (var context in dpdContexts)
                                 context.RestartStopwatch();
                         }
                     }
                     else
                     {
-                        onceFlag = false;
+                        stopwatchesRestarted = false;
                         // This blocks until a connection is signalled. After it, the delay below
                         // still runs before the next check.
                         await isConnectedEvent.WaitAsync(cancellationToken: cancellationToken).ConfigureAwait(false);

@@ -36,7 +36,7 @@ namespace ElleZo.UserInterface.TunnelCommunication;
 /// </summary>
 public sealed partial class TunnelContainerContext : IDisposable
 {
-    private async Task<(IPEndPoint remote, string currentSessionToken, bool dcOnlyConnection)> SetupAndAuthenticate
+    private async Task<(IPEndPoint remote, string currentSessionToken, bool shouldResetConnection)> SetupAndAuthenticate
         (Uri serverUri, string currentSessionToken, CancellationToken cancellationToken)
     {
         // The TLS control channel must be up before its remote endpoint can be read from the TCP
@@ -48,9 +48,9 @@ public sealed partial class TunnelContainerContext : IDisposable
 
         // The session token returned by the handshake replaces the one passed in and is what the
         // caller must keep.
-        var (currentSessionToken2, dcOnlyConnection) =
+        var (newSessionToken, shouldResetConnection) =
             await AuthenticateAndHandshake(serverUri, currentSessionToken, cancellationToken).ConfigureAwait(false);
-        return (remote, currentSessionToken2, dcOnlyConnection);
+        return (remote, newSessionToken, shouldResetConnection);
     }
 
     private async Task<(string accessToken, string refreshToken, string albetro_url)> StartWebServerWaitOnResponse(string address, string clientId, string nonce, CancellationToken cancellationToken)
@@ -62,11 +62,11 @@ public sealed partial class TunnelContainerContext : IDisposable
         try
         {
             //find and try start listener on a valid ip and port
-            var randomPortNr = 49215;
+            var portNr = 49215;
             // Ports are tried one by one from 49215 upward; a port whose Start throws is skipped,
             // and if every port fails the loop ends with a listener that is not listening, caught
             // by the check below.
-            for (; randomPortNr < 65535; randomPortNr++)
+            for (; portNr < 65535; portNr++)
             {
                 // A fresh HttpListener is built on every attempt because the prefix of a failed
                 // one is already added.
@@ -90,7 +90,7 @@ public sealed partial class TunnelContainerContext : IDisposable
                 }
 
                 //Setup web prefix
-                dynamicRedirectUri = $"http://{loopbackAddress}:{randomPortNr}/ellezo/oauth/";
+                dynamicRedirectUri = $"http://{loopbackAddress}:{portNr}/ellezo/oauth/";
                 AnotarLogger.Info($"redirect URI: {dynamicRedirectUri}");
 
                 listener.Prefixes.Add(dynamicRedirectUri);
@@ -142,7 +142,7 @@ public sealed partial class TunnelContainerContext : IDisposable
 
             var tcs = new TaskCompletionSource<object>();
             var contextTask = listener.GetContextAsync();
-            using var regitration = cancellationToken.Register(state => ((TaskCompletionSource<object>)state).TrySetResult(null), tcs);
+            using var registration = cancellationToken.Register(state => ((TaskCompletionSource<object>)state).TrySetResult(null), tcs);
             await Task.WhenAny(contextTask, tcs.Task).ConfigureAwait(false);
             // Must follow WhenAny: if the token fired, this throws before contextTask.Result,
             // which would otherwise block until a browser request arrives.
@@ -160,7 +160,7 @@ public sealed partial class TunnelContainerContext : IDisposable
                 .ProcessResponseAsync(url, state, cancellationToken: cancellationToken)
                 .ConfigureAwait(false);
 
-            string clickOnce = "";
+            string metaRefreshAttributes = "";
             string responseText =
                 "Authentication is done and the browser can be closed.";
                                             
@@ -182,7 +182,7 @@ public sealed partial class TunnelContainerContext : IDisposable
                 {
                     // The meta refresh sends the browser to the portal after 10 seconds; the
                     // address is HTML-encoded because it sits inside an attribute.
-                    clickOnce = @$" http-equiv='refresh' content='10;url={WebUtility.HtmlEncode(albetro_url)}'";
+                    metaRefreshAttributes = @$" http-equiv='refresh' content='10;url={WebUtility.HtmlEncode(albetro_url)}'";
                     responseText = "Your Single Sign-On portal is being prepared. Please wait to be redirected.";
                 }                                
             }
@@ -195,7 +195,7 @@ public sealed partial class TunnelContainerContext : IDisposable
             string responseString =
                 @$"<html>
 	<head>
-		<meta{clickOnce}>
+		<meta{metaRefreshAttributes}>
 	</head>
 		<body style=""background-color:#457ea4"">
 			<div style=""display:block; position:relative; width:100%; height:500px "">
