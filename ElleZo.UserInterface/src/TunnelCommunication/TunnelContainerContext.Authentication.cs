@@ -124,8 +124,7 @@ public sealed partial class TunnelContainerContext : IDisposable
                 if (!string.IsNullOrWhiteSpace(currentSessionToken))
                 {
                     AnotarLogger.Info($"Session token found and used");
-                    var cookieHeaderName = "Cookie";
-                    requestHeaders.Add(cookieHeaderName, $"webvpn={currentSessionToken}");
+                    requestHeaders.Add("Cookie", $"webvpn={currentSessionToken}");
                     var success = await SendAndReceiveControlMessage(httpClient).ConfigureAwait(false);
 
                     if (success && TunnelConfiguration.IsValidForConnection())
@@ -321,8 +320,7 @@ public sealed partial class TunnelContainerContext : IDisposable
         async ValueTask<bool> SendAndReceiveControlMessage(HttpClient httpClient)
         {
             // The CONNECT request fills the current TunnelConfiguration from the server's headers.
-            var success = await HandshakeTunnel(httpClient, serverUri, myAppsUrlFromIdToken, cancellationToken);
-            return success;
+            return await HandshakeTunnel(httpClient, serverUri, myAppsUrlFromIdToken, cancellationToken);
         }
     }
 }

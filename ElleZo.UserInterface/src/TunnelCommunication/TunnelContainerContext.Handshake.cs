@@ -30,10 +30,8 @@ namespace ElleZo.UserInterface.TunnelCommunication
 
             // ResponseHeadersRead returns once the headers arrive, without buffering a body. For
             // CONNECT, the tunnel settings are carried in the headers.
-            var httpResponse = await httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead,
+            this.httpResponse = await httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead,
                 cancellationToken).ConfigureAwait(false);
-
-            this.httpResponse = httpResponse;
 
             AnotarLogger.Debug($"Connect response: {this.httpResponse.Headers}");
 

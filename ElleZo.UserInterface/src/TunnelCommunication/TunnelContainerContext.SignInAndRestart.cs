@@ -171,8 +171,7 @@ public sealed partial class TunnelContainerContext : IDisposable
                 var jwt = jwtHandler.ReadJwtToken(result.IdentityToken);
                 // Only the first albetro_url claim is taken; a missing claim leaves the portal
                 // address null.
-                var t = jwt.Claims.FirstOrDefault(x => x.Type == "albetro_url");
-                albetro_url = t?.Value;
+                albetro_url = jwt.Claims.FirstOrDefault(x => x.Type == "albetro_url")?.Value;
 
                 // The page only redirects when the claim is an absolute http or https address, so
                 // other schemes never end up in the refresh meta tag.
@@ -252,8 +251,7 @@ public sealed partial class TunnelContainerContext : IDisposable
         }
         catch (Exception e)
         {
-            string history = "Failed to disconnect VPN tunnel";
-            AnotarLogger.Error(e, history);
+            AnotarLogger.Error(e, "Failed to disconnect VPN tunnel");
         }
 
         // The message is shown even if closing the tunnel failed, since the exception is logged
@@ -277,8 +275,7 @@ public sealed partial class TunnelContainerContext : IDisposable
                 var restart = Interlocked.Exchange(ref restartAction, null);
                 if (restart != null)
                 {
-                    string history = "Try restart the tunnel";
-                    AnotarLogger.Info(history);
+                    AnotarLogger.Info("Try restart the tunnel");
                     // The restart action runs before the tunnel is closed, and reconnecting is
                     // queued on the thread pool so this method does not wait for the new
                     // connection.
@@ -291,8 +288,7 @@ public sealed partial class TunnelContainerContext : IDisposable
         }
         catch (Exception e)
         {
-            string history = "Failed to reconnect VPN tunnel";
-            AnotarLogger.Error(e, history);
+            AnotarLogger.Error(e, "Failed to reconnect VPN tunnel");
         }
     }
 }

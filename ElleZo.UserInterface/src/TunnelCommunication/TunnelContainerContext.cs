@@ -532,8 +532,7 @@ public sealed partial class TunnelContainerContext : IDisposable
  public string ProfileName => this.profile?.ProfileName;
  public void Dispose()
  {
-  var s = "Dispose called";
-  AnotarLogger.Info(s);
+  AnotarLogger.Info("Dispose called");
   this.cancellationTokenSource.Cancel();
  }
  private void DisposeInternal()

@@ -33,12 +33,9 @@ public sealed class TunnelContainerManager : ITunnelContainerManager
 
     public async void BeginRunTunnel(SynchronizationContext synchronizationContext, Application application)
     {
-        string l;
-
         try
         {
-            l = "Starting tunnel container";
-            AnotarLogger.Info("Method: 'Void BeginRunTunnel(SynchronizationContext, Application)'. Line: ~48. " + l);
+            AnotarLogger.Info("Method: 'Void BeginRunTunnel(SynchronizationContext, Application)'. Line: ~48. " + "Starting tunnel container");
             SetupWolfSsl();
 
             try
@@ -65,15 +62,11 @@ public sealed class TunnelContainerManager : ITunnelContainerManager
         }
         catch (Exception e)
         {
-            const string m = "Unhandled exception";
-
-            l = m;
-            AnotarLogger.FatalException("Method: 'Void BeginRunTunnel(SynchronizationContext, Application)'. Line: ~73. " + l, e);
+            AnotarLogger.FatalException("Method: 'Void BeginRunTunnel(SynchronizationContext, Application)'. Line: ~73. " + "Unhandled exception", e);
         }
         finally
         {
-            l = "Stopped tunnel container";
-            AnotarLogger.Info("Method: 'Void BeginRunTunnel(SynchronizationContext, Application)'. Line: ~79. " + l);
+            AnotarLogger.Info("Method: 'Void BeginRunTunnel(SynchronizationContext, Application)'. Line: ~79. " + "Stopped tunnel container");
             LogManager.Flush();
             // Whether the tunnel stops normally or fails, the app is always closed on the UI
             // context. The log is flushed first so the last messages are written before exit.
@@ -102,20 +95,17 @@ public sealed class TunnelContainerManager : ITunnelContainerManager
         {
             case 0:
                 {
-                    string l = msg.ToString();
-                    AnotarLogger.Error("Method: 'Void WolfSslLoggingCallback(Int32, StringBuilder)'. Line: ~110. " + l);
+                    AnotarLogger.Error("Method: 'Void WolfSslLoggingCallback(Int32, StringBuilder)'. Line: ~110. " + msg.ToString());
                     break;
                 }
             case 1:
                 {
-                    string l = msg.ToString();
-                    AnotarLogger.Info("Method: 'Void WolfSslLoggingCallback(Int32, StringBuilder)'. Line: ~116. " + l);
+                    AnotarLogger.Info("Method: 'Void WolfSslLoggingCallback(Int32, StringBuilder)'. Line: ~116. " + msg.ToString());
                     break;
                 }
             default:
                 {
-                    string l = msg.ToString();
-                    AnotarLogger.Trace("Method: 'Void WolfSslLoggingCallback(Int32, StringBuilder)'. Line: ~122. " + l);
+                    AnotarLogger.Trace("Method: 'Void WolfSslLoggingCallback(Int32, StringBuilder)'. Line: ~122. " + msg.ToString());
                     break;
                 }
         }
