@@ -93,7 +93,7 @@ public sealed partial class TunnelContainerContext : IDisposable
               // The first byte of a DTLS record is the payload type and the rest is the payload; a
               // null read means DTLS has nothing buffered, so the same pass falls through to the
               // TCP buffer.
-              receivedPooledPacket = dtlsSession!.Read((int)Math.Max(frameSize, 1600));
+              receivedPooledPacket = dtlsSession!.Read(Math.Max(frameSize, 1600));
               if (receivedPooledPacket != null)
               {
                 payloadType = (PayloadType)receivedPooledPacket.Value.ByteArray[0];
@@ -136,8 +136,8 @@ public sealed partial class TunnelContainerContext : IDisposable
                   // so the whole frame needs 308 bytes.
                   var payloadLength =
                     (UInt16)(
-                        (UInt16)headerByteArrayPool.ByteArray[5]
-                      | (UInt16)headerByteArrayPool.ByteArray[4] << 8
+                        headerByteArrayPool.ByteArray[5]
+                      | headerByteArrayPool.ByteArray[4] << 8
                     );
 
                   payloadType = (PayloadType)headerByteArrayPool.ByteArray[6];
@@ -201,7 +201,7 @@ public sealed partial class TunnelContainerContext : IDisposable
                     var header = PacketHeaderHelpers.BorrowWrappedVpnPacketBufferHeader();
                     // A payload longer than frameSize is passed on as Fragmented with length 0
                     // rather than as data.
-                    var status = receivedPacket.Length <= (int)frameSize ? WrappedVpnPacketBufferStatus.Ok : WrappedVpnPacketBufferStatus.Fragmented;
+                    var status = receivedPacket.Length <= frameSize ? WrappedVpnPacketBufferStatus.Ok : WrappedVpnPacketBufferStatus.Fragmented;
                     // Capacity is not limited here; Length and Status carry the size that matters.
                     header.Capacity = int.MaxValue;
                     header.Length = status == WrappedVpnPacketBufferStatus.Ok ? receivedPacket.Length : 0;
@@ -219,7 +219,7 @@ public sealed partial class TunnelContainerContext : IDisposable
                 case PayloadType.AC_PKT_DPD_OUT:
                   {
                     var header = PacketHeaderHelpers.BorrowWrappedVpnPacketBufferHeader();
-                    var status = receivedPacket.Length <= (int)frameSize ? WrappedVpnPacketBufferStatus.Ok : WrappedVpnPacketBufferStatus.Fragmented;
+                    var status = receivedPacket.Length <= frameSize ? WrappedVpnPacketBufferStatus.Ok : WrappedVpnPacketBufferStatus.Fragmented;
                     header.Capacity = int.MaxValue;
                     header.Length = status == WrappedVpnPacketBufferStatus.Ok ? receivedPacket.Length : 0;
                     header.Status = status;

@@ -69,11 +69,11 @@ namespace ElleZo.UserInterface.TunnelCommunication
             {
                 case AddressFamily.InterNetwork:
                     this.TunnelConfiguration.AssignedRoutes.Ipv4ExclusionRoutes.Add(
-                        new WrappedVpnRoute(new(remoteAddress.ToString()), (byte)32));
+                        new WrappedVpnRoute(new(remoteAddress.ToString()), 32));
                     break;
                 case AddressFamily.InterNetworkV6:
                     this.TunnelConfiguration.AssignedRoutes.Ipv6ExclusionRoutes.Add(
-                        new WrappedVpnRoute(new(remoteAddress.ToString()), (byte)128));
+                        new WrappedVpnRoute(new(remoteAddress.ToString()), 128));
                     break;
             }
 

@@ -203,7 +203,7 @@ public sealed partial class TunnelContainerContext : IDisposable
   var requestContentLength = (await httpRequest.Content.ReadAsByteArrayAsync(cancellationToken).ConfigureAwait(false)).Length;
   // The X-Pad header pads the request. Example: a 130-byte body gives 130 % 64 = 2, so 62 'X'
   // characters are sent; an exact multiple of 64 still adds 64, so the header is never empty.
-  httpRequest.Headers.Add("X-Pad", new string('X', (int)(64 - (requestContentLength % 64))));
+  httpRequest.Headers.Add("X-Pad", new string('X', 64 - (requestContentLength % 64)));
   var httpResponseMessage = await httpClient.SendAsync(httpRequest, cancellationToken).ConfigureAwait(false);
   return httpResponseMessage;
  }
