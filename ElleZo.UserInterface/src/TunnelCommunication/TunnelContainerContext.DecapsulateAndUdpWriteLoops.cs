@@ -107,9 +107,9 @@ public sealed partial class TunnelContainerContext : IDisposable
 
             // The 8-byte header is peeked, not read, so an incomplete frame stays in the TCP
             // buffer untouched until more bytes arrive.
-            if (shouldUseTcp && receivedEncapsulatedTcpPackets.CanReadAtLeast(8))
+            if (shouldUseTcp && receivedEncapsulatedTcpPackets.CanReadAtLeast(CstpHeaderLength))
             {
-              var headerByteArrayPool = new ByteArrayPool(8);
+              var headerByteArrayPool = new ByteArrayPool(CstpHeaderLength);
               try
               {
                 var headerResult = receivedEncapsulatedTcpPackets.Peek
@@ -150,7 +150,7 @@ public sealed partial class TunnelContainerContext : IDisposable
 
                   // The frame is consumed only once header and payload are both buffered; reading
                   // a partial frame would desynchronise every later header.
-                  var neededEntirePacketSize = payloadLength + 8;
+                  var neededEntirePacketSize = payloadLength + CstpHeaderLength;
                   if (!receivedEncapsulatedTcpPackets.CanReadAtLeast(neededEntirePacketSize))
                   {
                     AnotarLogger.Trace($"Not enough data yet (need {neededEntirePacketSize} bytes)");
@@ -166,7 +166,7 @@ public sealed partial class TunnelContainerContext : IDisposable
                     // The pooled array holds the header too, so the payload view skips the first 8
                     // bytes while the whole array is what goes back to the pool.
                     receivedPacket = receivedPooledPacket.Value.ByteArray
-                      .AsMemory(8, receivedPooledPacket.Value.ActualLength-8);
+                      .AsMemory(CstpHeaderLength, receivedPooledPacket.Value.ActualLength-CstpHeaderLength);
                   }
                 }
               }

@@ -200,10 +200,9 @@ namespace ElleZo.UserInterface.TunnelCommunication
             // @offset 6 - 1b payload type
             // @offset 7 - 1b = 0
 
-            const int n = 8;
-            if (buffer.Length != n)
+            if (buffer.Length != CstpHeaderLength)
             {
-                throw new InvalidOperationException($"Invalid CSTP header length ({buffer.Length} bytes), should be {n} bytes");
+                throw new InvalidOperationException($"Invalid CSTP header length ({buffer.Length} bytes), should be {CstpHeaderLength} bytes");
             }
 
             buffer[0] = 0x53/*S*/;
@@ -313,7 +312,7 @@ namespace ElleZo.UserInterface.TunnelCommunication
             // The overhead is 8 bytes of CSTP header plus 20 plus 1, and one more byte is taken
             // off. For example, an MTU of 1400 gives 1400 - 29 - 1 = 1370 before the DTLS cap is
             // applied.
-            int headerBytes = 8/* CSTP header */ + 20 + 1;
+            int headerBytes = CstpHeaderLength + 20 + 1;
             var maxSize = mtu - headerBytes - 1;
 
             if (TunnelConfiguration.DtlsMtuSize > 0)

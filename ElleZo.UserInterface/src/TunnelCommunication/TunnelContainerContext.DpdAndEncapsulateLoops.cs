@@ -227,7 +227,7 @@ namespace ElleZo.UserInterface.TunnelCommunication
                             // The CSTP header is 8 bytes. Header plus payload must fit in one
                             // frame, so with a frame size of 1500 the largest payload is 1492
                             // bytes.
-                            int headerSize = 8;
+                            int headerSize = CstpHeaderLength;
                             int length = payloadMemory.Length;
                             int frameSizePlusLength = length + headerSize;
                             if (frameSizePlusLength > frameSize)

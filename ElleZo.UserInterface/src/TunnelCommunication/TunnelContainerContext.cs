@@ -40,6 +40,7 @@ using System.Threading.Channels;
 using System.Threading.Tasks;
 using Windows.Foundation.Collections;
 using Windows.Networking.Vpn;
+using Vanara.PInvoke;
 namespace ElleZo.UserInterface.TunnelCommunication;
 public sealed partial class TunnelContainerContext : IDisposable
 {
@@ -139,7 +140,7 @@ public sealed partial class TunnelContainerContext : IDisposable
   bool success = false;
   if (!NativeMethods.GetUserNameEx(NativeMethods.ExtendedNameFormat.NameUserPrincipal, userNameStringBuilder, ref userNameLength))
   {
-   if (Marshal.GetLastPInvokeError() == 234) // "More data is available"
+   if (Marshal.GetLastPInvokeError() == Win32Error.ERROR_MORE_DATA) // "More data is available"
    {
     userNameStringBuilder = new StringBuilder(userNameLength + 1);
     success = NativeMethods.GetUserNameEx(NativeMethods.ExtendedNameFormat.NameUserPrincipal, userNameStringBuilder, ref userNameLength);
@@ -393,7 +394,7 @@ public sealed partial class TunnelContainerContext : IDisposable
    }
    // A SHA-256 hash is always 32 bytes; if the hash cannot be computed, or fewer bytes are
    // written, the certificate counts as not pinned.
-   var certificateHash = new byte[32];
+   var certificateHash = new byte[SHA256.HashSizeInBytes];
    if (!certificate.TryGetCertHash(HashAlgorithmName.SHA256, certificateHash, out var bytesWritten) || bytesWritten != certificateHash.Length)
    {
     AnotarLogger.Warn("Failed to calculate SHA-256 hash for certificate");
