@@ -86,9 +86,9 @@ internal static class AdvApi32
     /// <summary>
     /// SDDL revision 1 is the only one there is.
     /// </summary>
-    public static SafePSECURITY_DESCRIPTOR ConvertStringSecurityDescriptorToSecurityDescriptor(string ssdl)
+    public static SafePSECURITY_DESCRIPTOR ConvertStringSecurityDescriptorToSecurityDescriptor(string sddl)
     {
-        if (!ConvertStringSecurityDescriptorToSecurityDescriptorNative(ssdl, 1, out var securityDescriptor, out var size))
+        if (!ConvertStringSecurityDescriptorToSecurityDescriptorNative(sddl, 1, out var securityDescriptor, out var size))
         {
             throw new System.ComponentModel.Win32Exception();
         }

@@ -67,10 +67,10 @@ namespace ElleZo.UserInterface.TunnelCommunication
 					var appContainerSid = GetAppContainerSidStringFromProcessToken(processToken);
 					uint sessionId = processToken.GetInfo<uint>(AdvApi32.TOKEN_INFORMATION_CLASS.TokenSessionId);
 
-					var ssdl = $@"D:(A;;GA;;;WD)(A;;GA;;;AC)(A;;GA;;;{appContainerSid})S:(ML;;;;;LW)";
+					var sddl = $@"D:(A;;GA;;;WD)(A;;GA;;;AC)(A;;GA;;;{appContainerSid})S:(ML;;;;;LW)";
 					var fullPipeName = $@"\\?\pipe\Sessions\{sessionId}\AppContainerNamedObjects\{appContainerSid}\{namedPipeBaseName}";
 
-					var namedPipeServerStream = CreateNamedPipeServerStream(fullPipeName, ssdl, 1);
+					var namedPipeServerStream = CreateNamedPipeServerStream(fullPipeName, sddl, 1);
 
 					return (namedPipeServerStream, remoteProcessId: process.Id);
 				}
@@ -81,11 +81,11 @@ namespace ElleZo.UserInterface.TunnelCommunication
 		{
 			uint sessionId = GetSessionIdForCurrentProcess();
 
-			var ssdl = @"D:(A;;GA;;;WD)(A;;GA;;;AC)S:(ML;;;;;LW)";
+			var sddl = @"D:(A;;GA;;;WD)(A;;GA;;;AC)S:(ML;;;;;LW)";
 			var frontIntercomPipeName = PipeNames.GetFrontIntercomPipeName();
 			var fullPipeName = $@"\\?\pipe\{frontIntercomPipeName}-session-{sessionId}";
 
-			var namedPipeServerStream = CreateNamedPipeServerStream(fullPipeName, ssdl, 4);
+			var namedPipeServerStream = CreateNamedPipeServerStream(fullPipeName, sddl, 4);
 			return namedPipeServerStream;
 		}
 
@@ -140,9 +140,9 @@ namespace ElleZo.UserInterface.TunnelCommunication
 			}
 		}
 
-		private static NamedPipeServerStream CreateNamedPipeServerStream(string fullPipeName, string ssdl, uint maxInstances)
+		private static NamedPipeServerStream CreateNamedPipeServerStream(string fullPipeName, string sddl, uint maxInstances)
 		{
-			using var securityDescriptor = AdvApi32.ConvertStringSecurityDescriptorToSecurityDescriptor(ssdl);
+			using var securityDescriptor = AdvApi32.ConvertStringSecurityDescriptorToSecurityDescriptor(sddl);
 			SECURITY_ATTRIBUTES securityAttributes = new SECURITY_ATTRIBUTES
 			{
 				bInheritHandle = false,

@@ -74,19 +74,19 @@ namespace ElleZo.UserInterface.TunnelCommunication {
 						serverUri = new Uri(phoneNumber, UriKind.Absolute);
 					}
 					
-					var (remoteIpAddress, newSessionToken, shouldResetConnection) = await SetupAndAuthenticate(serverUri, currentSessionToken, cancellationToken).ConfigureAwait(false);
+					var (remoteEndpoint, newSessionToken, shouldResetConnection) = await SetupAndAuthenticate(serverUri, currentSessionToken, cancellationToken).ConfigureAwait(false);
 					// The second login passes no session token, so it does a fresh authentication.
 					// Its reset flag is ignored, so a connection is reset at most once.
 					if (shouldResetConnection) {
 						AnotarLogger.Info("Reset connection to reconnect to firewall");
 						
-						(remoteIpAddress, newSessionToken, _) = await SetupAndAuthenticate(serverUri, null, cancellationToken).ConfigureAwait(false);
+						(remoteEndpoint, newSessionToken, _) = await SetupAndAuthenticate(serverUri, null, cancellationToken).ConfigureAwait(false);
 					}
 					sessionToken = newSessionToken;
 			
 					var response = await tunnelCommunicationManager.Invoke<VpnConnectCreateSocketsAndAssociateToChannelRequest, VpnConnectCreateSocketsAndAssociateToChannelResponse>(new VpnConnectCreateSocketsAndAssociateToChannelRequest {
 						ChannelReference = CallerReference,
-						RemoteAddress = remoteIpAddress!.Address.ToString()
+						RemoteAddress = remoteEndpoint!.Address.ToString()
 					}, cancellationToken).ConfigureAwait(false);
 
 					// The buffered streams and the packet queue are replaced together under the
@@ -110,7 +110,7 @@ namespace ElleZo.UserInterface.TunnelCommunication {
 						AnotarLogger.Info("Try connect UDP channel");
 						
 						var taskCompletionSource = new TaskCompletionSource();
-						BeginConnectUdp(remoteIpAddress!, taskCompletionSource, cancellationToken);
+						BeginConnectUdp(remoteEndpoint!, taskCompletionSource, cancellationToken);
 						// This waits until BeginConnectUdp completes the source. How a UDP failure
 						// is reported depends on that method.
 						await taskCompletionSource.Task.ConfigureAwait(false);
