@@ -40,6 +40,7 @@ using System.Threading.Channels;
 using System.Threading.Tasks;
 using Windows.Foundation.Collections;
 using Windows.Networking.Vpn;
+using Vanara.PInvoke;
 namespace ElleZo.UserInterface.TunnelCommunication;
 public sealed partial class TunnelContainerContext : IDisposable
 {
@@ -139,7 +140,7 @@ public sealed partial class TunnelContainerContext : IDisposable
   bool success = false;
   if (!NativeMethods.GetUserNameEx(NativeMethods.ExtendedNameFormat.NameUserPrincipal, userNameStringBuilder, ref userNameLength))
   {
-   if (Marshal.GetLastPInvokeError() == 234) // "More data is available"
+   if (Marshal.GetLastPInvokeError() == Win32Error.ERROR_MORE_DATA) // "More data is available"
    {
     userNameStringBuilder = new StringBuilder(userNameLength + 1);
     success = NativeMethods.GetUserNameEx(NativeMethods.ExtendedNameFormat.NameUserPrincipal, userNameStringBuilder, ref userNameLength);
@@ -203,7 +204,7 @@ public sealed partial class TunnelContainerContext : IDisposable
   var requestContentLength = (await httpRequest.Content.ReadAsByteArrayAsync(cancellationToken).ConfigureAwait(false)).Length;
   // The X-Pad header pads the request. Example: a 130-byte body gives 130 % 64 = 2, so 62 'X'
   // characters are sent; an exact multiple of 64 still adds 64, so the header is never empty.
-  httpRequest.Headers.Add("X-Pad", new string('X', (int)(64 - (requestContentLength % 64))));
+  httpRequest.Headers.Add("X-Pad", new string('X', 64 - (requestContentLength % 64)));
   var httpResponseMessage = await httpClient.SendAsync(httpRequest, cancellationToken).ConfigureAwait(false);
   return httpResponseMessage;
  }
@@ -393,7 +394,7 @@ public sealed partial class TunnelContainerContext : IDisposable
    }
    // A SHA-256 hash is always 32 bytes; if the hash cannot be computed, or fewer bytes are
    // written, the certificate counts as not pinned.
-   var certificateHash = new byte[32];
+   var certificateHash = new byte[SHA256.HashSizeInBytes];
    if (!certificate.TryGetCertHash(HashAlgorithmName.SHA256, certificateHash, out var bytesWritten) || bytesWritten != certificateHash.Length)
    {
     AnotarLogger.Warn("Failed to calculate SHA-256 hash for certificate");
@@ -532,8 +533,7 @@ public sealed partial class TunnelContainerContext : IDisposable
  public string ProfileName => this.profile?.ProfileName;
  public void Dispose()
  {
-  var s = "Dispose called";
-  AnotarLogger.Info(s);
+  AnotarLogger.Info("Dispose called");
   this.cancellationTokenSource.Cancel();
  }
  private void DisposeInternal()

@@ -36,7 +36,7 @@ namespace ElleZo.UserInterface.TunnelCommunication;
 /// </summary>
 public sealed partial class TunnelContainerContext : IDisposable
 {
-    private async Task<(IPEndPoint remote, string currentSessionToken, bool dcOnlyConnection)> SetupAndAuthenticate
+    private async Task<(IPEndPoint remote, string currentSessionToken, bool shouldResetConnection)> SetupAndAuthenticate
         (Uri serverUri, string currentSessionToken, CancellationToken cancellationToken)
     {
         // The TLS control channel must be up before its remote endpoint can be read from the TCP
@@ -48,9 +48,9 @@ public sealed partial class TunnelContainerContext : IDisposable
 
         // The session token returned by the handshake replaces the one passed in and is what the
         // caller must keep.
-        var (currentSessionToken2, dcOnlyConnection) =
+        var (newSessionToken, shouldResetConnection) =
             await AuthenticateAndHandshake(serverUri, currentSessionToken, cancellationToken).ConfigureAwait(false);
-        return (remote, currentSessionToken2, dcOnlyConnection);
+        return (remote, newSessionToken, shouldResetConnection);
     }
 
     private async Task<(string accessToken, string refreshToken, string albetro_url)> StartWebServerWaitOnResponse(string address, string clientId, string nonce, CancellationToken cancellationToken)
@@ -62,11 +62,11 @@ public sealed partial class TunnelContainerContext : IDisposable
         try
         {
             //find and try start listener on a valid ip and port
-            var randomPortNr = 49215;
+            var portNr = 49215;
             // Ports are tried one by one from 49215 upward; a port whose Start throws is skipped,
             // and if every port fails the loop ends with a listener that is not listening, caught
             // by the check below.
-            for (; randomPortNr < 65535; randomPortNr++)
+            for (; portNr < 65535; portNr++)
             {
                 // A fresh HttpListener is built on every attempt because the prefix of a failed
                 // one is already added.
@@ -90,7 +90,7 @@ public sealed partial class TunnelContainerContext : IDisposable
                 }
 
                 //Setup web prefix
-                dynamicRedirectUri = $"http://{loopbackAddress}:{randomPortNr}/ellezo/oauth/";
+                dynamicRedirectUri = $"http://{loopbackAddress}:{portNr}/ellezo/oauth/";
                 AnotarLogger.Info($"redirect URI: {dynamicRedirectUri}");
 
                 listener.Prefixes.Add(dynamicRedirectUri);
@@ -142,7 +142,7 @@ public sealed partial class TunnelContainerContext : IDisposable
 
             var tcs = new TaskCompletionSource<object>();
             var contextTask = listener.GetContextAsync();
-            using var regitration = cancellationToken.Register(state => ((TaskCompletionSource<object>)state).TrySetResult(null), tcs);
+            using var registration = cancellationToken.Register(state => ((TaskCompletionSource<object>)state).TrySetResult(null), tcs);
             await Task.WhenAny(contextTask, tcs.Task).ConfigureAwait(false);
             // Must follow WhenAny: if the token fired, this throws before contextTask.Result,
             // which would otherwise block until a browser request arrives.
@@ -160,7 +160,7 @@ public sealed partial class TunnelContainerContext : IDisposable
                 .ProcessResponseAsync(url, state, cancellationToken: cancellationToken)
                 .ConfigureAwait(false);
 
-            string clickOnce = "";
+            string metaRefreshAttributes = "";
             string responseText =
                 "Authentication is done and the browser can be closed.";
                                             
@@ -171,8 +171,7 @@ public sealed partial class TunnelContainerContext : IDisposable
                 var jwt = jwtHandler.ReadJwtToken(result.IdentityToken);
                 // Only the first albetro_url claim is taken; a missing claim leaves the portal
                 // address null.
-                var t = jwt.Claims.FirstOrDefault(x => x.Type == "albetro_url");
-                albetro_url = t?.Value;
+                albetro_url = jwt.Claims.FirstOrDefault(x => x.Type == "albetro_url")?.Value;
 
                 // The page only redirects when the claim is an absolute http or https address, so
                 // other schemes never end up in the refresh meta tag.
@@ -182,7 +181,7 @@ public sealed partial class TunnelContainerContext : IDisposable
                 {
                     // The meta refresh sends the browser to the portal after 10 seconds; the
                     // address is HTML-encoded because it sits inside an attribute.
-                    clickOnce = @$" http-equiv='refresh' content='10;url={WebUtility.HtmlEncode(albetro_url)}'";
+                    metaRefreshAttributes = @$" http-equiv='refresh' content='10;url={WebUtility.HtmlEncode(albetro_url)}'";
                     responseText = "Your Single Sign-On portal is being prepared. Please wait to be redirected.";
                 }                                
             }
@@ -195,7 +194,7 @@ public sealed partial class TunnelContainerContext : IDisposable
             string responseString =
                 @$"<html>
 	<head>
-		<meta{clickOnce}>
+		<meta{metaRefreshAttributes}>
 	</head>
 		<body style=""background-color:#457ea4"">
 			<div style=""display:block; position:relative; width:100%; height:500px "">
@@ -252,8 +251,7 @@ public sealed partial class TunnelContainerContext : IDisposable
         }
         catch (Exception e)
         {
-            string history = "Failed to disconnect VPN tunnel";
-            AnotarLogger.Error(e, history);
+            AnotarLogger.Error(e, "Failed to disconnect VPN tunnel");
         }
 
         // The message is shown even if closing the tunnel failed, since the exception is logged
@@ -277,8 +275,7 @@ public sealed partial class TunnelContainerContext : IDisposable
                 var restart = Interlocked.Exchange(ref restartAction, null);
                 if (restart != null)
                 {
-                    string history = "Try restart the tunnel";
-                    AnotarLogger.Info(history);
+                    AnotarLogger.Info("Try restart the tunnel");
                     // The restart action runs before the tunnel is closed, and reconnecting is
                     // queued on the thread pool so this method does not wait for the new
                     // connection.
@@ -291,8 +288,7 @@ public sealed partial class TunnelContainerContext : IDisposable
         }
         catch (Exception e)
         {
-            string history = "Failed to reconnect VPN tunnel";
-            AnotarLogger.Error(e, history);
+            AnotarLogger.Error(e, "Failed to reconnect VPN tunnel");
         }
     }
 }

@@ -30,10 +30,8 @@ namespace ElleZo.UserInterface.TunnelCommunication
 
             // ResponseHeadersRead returns once the headers arrive, without buffering a body. For
             // CONNECT, the tunnel settings are carried in the headers.
-            var httpResponse = await httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead,
+            this.httpResponse = await httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead,
                 cancellationToken).ConfigureAwait(false);
-
-            this.httpResponse = httpResponse;
 
             AnotarLogger.Debug($"Connect response: {this.httpResponse.Headers}");
 
@@ -71,11 +69,11 @@ namespace ElleZo.UserInterface.TunnelCommunication
             {
                 case AddressFamily.InterNetwork:
                     this.TunnelConfiguration.AssignedRoutes.Ipv4ExclusionRoutes.Add(
-                        new WrappedVpnRoute(new(remoteAddress.ToString()), (byte)32));
+                        new WrappedVpnRoute(new(remoteAddress.ToString()), 32));
                     break;
                 case AddressFamily.InterNetworkV6:
                     this.TunnelConfiguration.AssignedRoutes.Ipv6ExclusionRoutes.Add(
-                        new WrappedVpnRoute(new(remoteAddress.ToString()), (byte)128));
+                        new WrappedVpnRoute(new(remoteAddress.ToString()), 128));
                     break;
             }
 
