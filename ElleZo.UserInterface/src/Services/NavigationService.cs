@@ -15,11 +15,11 @@ public class NavigationService : INavigationService
 {
     private static Logger AnotarLogger = LogManager.GetLogger(typeof(NavigationService).FullName);
 
-    private readonly Lazy<MainWindow> getMainWindow;
+    private readonly Lazy<MainWindow> lazyMainWindow;
 
-    public NavigationService(Lazy<MainWindow> getMainWindow)
+    public NavigationService(Lazy<MainWindow> lazyMainWindow)
     {
-        this.getMainWindow = getMainWindow ?? throw new ArgumentNullException(nameof(getMainWindow));
+        this.lazyMainWindow = lazyMainWindow ?? throw new ArgumentNullException(nameof(lazyMainWindow));
     }
 
     public void Navigate<T>(T viewModel)
@@ -99,21 +99,21 @@ public class NavigationService : INavigationService
 
     private Frame GetRootFrame()
     {
-        return getMainWindow.Value.GetRootFrame();
+        return lazyMainWindow.Value.GetRootFrame();
     }
 
     /// <summary>
     /// Each view model type must be registered in the mapping by its exact runtime type. Subclasses
     /// are not matched, and a missing entry throws.
     /// </summary>
-    private Type GetViewType(Type viewModel)
+    private Type GetViewType(Type viewModelType)
     {
-        if (viewModelToViewMapping.TryGetValue(viewModel, out Type? viewType))
+        if (viewModelToViewMapping.TryGetValue(viewModelType, out Type? viewType))
         {
             return viewType;
         }
 
-        string l = "missing view for " + viewModel?.Name;
+        string l = "missing view for " + viewModelType?.Name;
         AnotarLogger.Warn("Method: 'Type GetViewType(Type)'. Line: ~127. " + l);
         throw new InvalidOperationException("Missing viewmodel to view mapping");
     }

@@ -239,10 +239,10 @@ namespace ElleZo.UserInterface.Services
             using (await profilesSynchronization.WriterLockAsync(cancellationTokenSource.Token))
             {
                 var savedCredentials = await passwordService.GetAllSavedCredentials(cancellationToken);
-                var profiles = savedCredentials.Select((x) => x.Item1)
+                var profileNames = savedCredentials.Select((x) => x.Item1)
                                                .Distinct(StringComparer.OrdinalIgnoreCase)
                                                .ToList();
-                foreach (var profileName in profiles)
+                foreach (var profileName in profileNames)
                 {
                     var profile = this.profiles.FirstOrDefault(x => string.Equals(x.Name, profileName, StringComparison.OrdinalIgnoreCase));
                     if (profile is not null && profile.SaveCredential)
@@ -285,14 +285,14 @@ namespace ElleZo.UserInterface.Services
         /// returns silently without throwing. Only one waiter per name exists because of GetOrAdd,
         /// so concurrent calls for the same name share a completion.
         /// </summary>
-        private async Task WaitUntilProfileUpdate(Func<Task> createProfile, string profileName)
+        private async Task WaitUntilProfileUpdate(Func<Task> profileOperation, string profileName)
         {
             try
             {
                 var taskComplete = waitOnProfileToUpdate.GetOrAdd(profileName, new TaskCompletionSource());
                 using (await profilesSynchronization.WriterLockAsync(cancellationTokenSource.Token).ConfigureAwait(false))
                 {
-                    await createProfile.Invoke().ConfigureAwait(false);
+                    await profileOperation.Invoke().ConfigureAwait(false);
                 }
 
                 // Forces an immediate poll so the change is seen without waiting for the 5 second
@@ -464,10 +464,10 @@ namespace ElleZo.UserInterface.Services
                     // event is reset only after one of them finishes, so a Set arriving during the
                     // pass is not lost. Awaiting the winning task then rethrows cancellation and
                     // leaves the loop.
-                    var timeout = Task.WhenAny(forceUpdateEvent.WaitAsync(cancellationTokenSource.Token), Task.Delay(TimeSpan.FromSeconds(5), cancellationTokenSource.Token));
-                    var what = await timeout;
+                    var forceUpdateOrDelay = Task.WhenAny(forceUpdateEvent.WaitAsync(cancellationTokenSource.Token), Task.Delay(TimeSpan.FromSeconds(5), cancellationTokenSource.Token));
+                    var completedTask = await forceUpdateOrDelay;
                     forceUpdateEvent.Reset();
-                    await what;
+                    await completedTask;
                 }
             }
             catch (OperationCanceledException)

@@ -34,9 +34,9 @@ namespace ElleZo.UserInterface.Services.Activation
                 ActivateWindow = true,
             }, cancellationToken).ConfigureAwait(false);
 
-            // Despite the name, true here means the process still needs launching: the launcher
-            // runs unless the window is confirmed in front.
-            var isRunning = true;
+            // True means the process still needs launching: the launcher runs unless the window
+            // is confirmed in front.
+            var needsLaunch = true;
             if (windowHandleResponse.WindowHandle != null)
             {
                 var foregroundWindow = NativeMethods.GetForegroundWindow();
@@ -44,11 +44,11 @@ namespace ElleZo.UserInterface.Services.Activation
                 // success; a missing handle or another window in front leads to a launch.
                 if (windowHandleResponse.WindowHandle == foregroundWindow)
                 {
-                    isRunning = false;
+                    needsLaunch = false;
                 }
             }
 
-            if (isRunning)
+            if (needsLaunch)
             {
                 await this.guiProcessLauncher.LaunchGuiProcess(cancellationToken).ConfigureAwait(false);
             }

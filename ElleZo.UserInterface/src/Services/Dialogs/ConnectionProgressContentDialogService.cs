@@ -58,8 +58,8 @@ namespace ElleZo.UserInterface.Services.Dialogs
         {
             try
             {
-                var viewModelExceptionTask = Task.CompletedTask;
-                var runnerExceptionTask = Task.CompletedTask;
+                var credentialRequestReadyTask = Task.CompletedTask;
+                var connectionStatusReadyTask = Task.CompletedTask;
                 // Each pass drains at most one item, and a status always takes priority over a
                 // credential request. When neither channel has data, it waits on whichever
                 // WaitToReadAsync finishes first. Both tasks start completed, so the first empty
@@ -83,19 +83,18 @@ namespace ElleZo.UserInterface.Services.Dialogs
                     // is handled on this pass; it only re-arms whichever wait completed.
                     if (credentialsQuery is null && taskCompletionSource is null && cancellationToken == default && connectionStatus is null)
                     {
-                        // The names do not match what the tasks hold. viewModelExceptionTask waits
-                        // on the credential channel, and runnerExceptionTask waits on the status
-                        // channel.
-                        var completedTask = await Task.WhenAny(viewModelExceptionTask, runnerExceptionTask);
+                        // credentialRequestReadyTask waits on the credential channel, and
+                        // connectionStatusReadyTask waits on the status channel.
+                        var completedTask = await Task.WhenAny(credentialRequestReadyTask, connectionStatusReadyTask);
 
-                        if (completedTask == viewModelExceptionTask)
+                        if (completedTask == credentialRequestReadyTask)
                         {
-                            viewModelExceptionTask = credentialsRequestsToUserChannel.Reader.WaitToReadAsync().AsTask();
+                            credentialRequestReadyTask = credentialsRequestsToUserChannel.Reader.WaitToReadAsync().AsTask();
                         }
 
-                        if (completedTask == runnerExceptionTask)
+                        if (completedTask == connectionStatusReadyTask)
                         {
-                            runnerExceptionTask = connectionStatusToUserChannel.Reader.WaitToReadAsync().AsTask();
+                            connectionStatusReadyTask = connectionStatusToUserChannel.Reader.WaitToReadAsync().AsTask();
                         }
                     }
                     else
