@@ -45,7 +45,7 @@ public sealed class ConnectionStatusService : IConnectionStatusService, INotifyP
 
         // The first taskbar update is posted to the UI context, because the taskbar and badge are
         // touched from that context.
-        this.synchronizationContext.Post(_ => Taskbar(), null);
+        this.synchronizationContext.Post(_ => UpdateTaskbarAndBadge(), null);
     }
 
     public ConnectionStatus ConnectionStatus
@@ -81,7 +81,7 @@ public sealed class ConnectionStatusService : IConnectionStatusService, INotifyP
             connectedSinceStopwatch.Reset();
         }
 
-        Taskbar();
+        UpdateTaskbarAndBadge();
         OnPropertyChanged(nameof(ConnectedForDuration));
     }
 
@@ -102,11 +102,11 @@ public sealed class ConnectionStatusService : IConnectionStatusService, INotifyP
             // When the front connection drops, the status is replaced with an empty one on the UI
             // context. This goes through the setter, so it raises change notifications, and the
             // taskbar and badge follow it.
-            synchronizationContext.Post(_ => { ConnectionStatus = new ConnectionStatus(); Taskbar(); }, null);
+            synchronizationContext.Post(_ => { ConnectionStatus = new ConnectionStatus(); UpdateTaskbarAndBadge(); }, null);
         }
     }
 
-    private void Taskbar()
+    private void UpdateTaskbarAndBadge()
     {
         // Taskbar failures are logged and swallowed so that a status update is never lost because
         // of them.

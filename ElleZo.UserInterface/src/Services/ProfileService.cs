@@ -56,7 +56,7 @@ namespace ElleZo.UserInterface.Services
             this.settingsService = settingsService ?? throw new ArgumentNullException(nameof(settingsService));
             // Keeps HasAnyProfiles in sync with every add or remove made by the poll loop.
             profiles.CollectionChanged += HandleProfilesCollectionChanged;
-            ProfileChecker();
+            RunProfilePollLoop();
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
@@ -348,7 +348,7 @@ namespace ElleZo.UserInterface.Services
         /// update or delete, which take the writer lock. Because it is async void, every exception
         /// is caught here; an uncaught one would have no awaiter to observe it.
         /// </summary>
-        private async void ProfileChecker()
+        private async void RunProfilePollLoop()
         {
             var waitingUpdateEvents = new List<AsyncManualResetEvent>();
             var firstIteration = true;
