@@ -23,7 +23,7 @@ namespace ElleZo.UserInterface.DeepLinks
             NameValueCollection parseQueryString = HttpUtility.ParseQueryString(uri.Query);
             string portText = parseQueryString.Get("port");
             var isValidPort = ushort.TryParse(portText, out var port);
-            var deepLinkResult = new DeepLinkResult()
+            result = new DeepLinkResult()
             {
                 ProfileName = parseQueryString.Get("desc"),
                 Server = parseQueryString.Get("server"),
@@ -31,7 +31,6 @@ namespace ElleZo.UserInterface.DeepLinks
                 Username = parseQueryString.Get("user"),
                 AlsoTrustAndAllowNameMismatchForCertificateWithSha256HashHexadecimal = parseQueryString.Get("alsoTrustCertificateSha256")
             };
-            result = deepLinkResult;
             return true;
         }
     }

@@ -75,8 +75,7 @@ namespace ElleZo.UserInterface.DeepLinks
             }
             else
             {
-                string errorMessage = "Can not edit a VPN profile that's not created by the ElleZo application";
-                Logger.Error("Method: 'ValueTask HandleDeepLink(DeepLinkResult)'. Line: ~107. " + errorMessage);
+                Logger.Error("Method: 'ValueTask HandleDeepLink(DeepLinkResult)'. Line: ~107. " + "Can not edit a VPN profile that's not created by the ElleZo application");
             }
         }
     }

@@ -20,9 +20,8 @@ namespace ElleZo.UserInterface.FrontGuiCommunication
 		public async Task<TResponse> Call<TRequest, TResponse>(TRequest request, CancellationToken cancellationToken)
 			where TRequest : CallBaseRequest where TResponse : CallBaseResponse
 		{
-			var callResponse = await frontCommunicationServer.Call<TRequest, TResponse>(request, cancellationToken)
+			return await frontCommunicationServer.Call<TRequest, TResponse>(request, cancellationToken)
 				.ConfigureAwait(false);
-			return callResponse;
 		}
 
 		/// <summary>

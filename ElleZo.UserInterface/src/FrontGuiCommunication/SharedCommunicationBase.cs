@@ -97,8 +97,7 @@ namespace ElleZo.UserInterface.FrontGuiCommunication
                 throw new InvalidOperationException("Not connected to remote process");
             }
 
-            var response = await callsManager.Invoke<TRequest, TResponse>(request, cancellationToken).ConfigureAwait(false);
-            return response;
+            return await callsManager.Invoke<TRequest, TResponse>(request, cancellationToken).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -216,8 +215,7 @@ namespace ElleZo.UserInterface.FrontGuiCommunication
         {
             // The callback is non-null here because the loop starts only after Initialize has set
             // it.
-            var callBaseResponse = await callback!(parameters).ConfigureAwait(false);
-            return callBaseResponse;
+            return await callback!(parameters).ConfigureAwait(false);
         }
 
         private async Task<(IStreamFramer StreamFramer, ICallsManager CallsManager, ICallStreamFramer CallStreamFramer)> InitializeFramers(Stream stream, Func<(CallBaseRequest request, CancellationToken cancellationToken), Task<CallBaseResponse>> callback)

@@ -119,10 +119,7 @@ public sealed class ConnectionStatusService : IConnectionStatusService, INotifyP
         }
         catch (Exception e)
         {
-            const string m = "Unhandled exception";
-
-            string l = m;
-            AnotarLogger.ErrorException("Method: 'Void Taskbar()'. Line: ~125. " + l, e);
+            AnotarLogger.ErrorException("Method: 'Void Taskbar()'. Line: ~125. " + "Unhandled exception", e);
         }
     }
 
@@ -171,9 +168,7 @@ public sealed class ConnectionStatusService : IConnectionStatusService, INotifyP
         }
         catch (Exception e)
         {
-            const string m = "Failed to update badge";
-            string l = m;
-            AnotarLogger.ErrorException("Method: 'Void BeginUpdateBadge(BadgeValue)'. Line: ~178. " + l, e);
+            AnotarLogger.ErrorException("Method: 'Void BeginUpdateBadge(BadgeValue)'. Line: ~178. " + "Failed to update badge", e);
         }
     }
 

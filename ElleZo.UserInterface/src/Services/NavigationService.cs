@@ -113,8 +113,7 @@ public class NavigationService : INavigationService
             return viewType;
         }
 
-        string l = "missing view for " + viewModelType?.Name;
-        AnotarLogger.Warn("Method: 'Type GetViewType(Type)'. Line: ~127. " + l);
+        AnotarLogger.Warn("Method: 'Type GetViewType(Type)'. Line: ~127. " + "missing view for " + viewModelType?.Name);
         throw new InvalidOperationException("Missing viewmodel to view mapping");
     }
 

@@ -155,11 +155,9 @@ namespace ElleZo.UserInterface.Services
 
                 // Entries whose resource does not map to a profile name, or that have no username,
                 // are dropped; the list is materialized inside the lock.
-                var safeEnumerable = passwordCredentialListAsEnumerable.Where(x =>
+                return passwordCredentialListAsEnumerable.Where(x =>
                         !(string.IsNullOrWhiteSpace(x.Item1) || string.IsNullOrWhiteSpace(x.Item2)))
                     .ToList();
-
-                return safeEnumerable;
             }
         }
 

@@ -27,8 +27,7 @@ namespace ElleZo.UserInterface.Models.ConnectionProgress
 				var errors = new List<ConnectionStatusError>();
 				foreach (var sourceError in source.Errors)
 				{
-					var error = sourceError;
-					errors.Add(error);
+					errors.Add(sourceError);
 				}
 
 				Errors = errors;

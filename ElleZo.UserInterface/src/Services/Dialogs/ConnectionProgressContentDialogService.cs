@@ -147,8 +147,7 @@ namespace ElleZo.UserInterface.Services.Dialogs
             // The caller's token cancels only the enqueue. After the request is queued, its
             // cancellation goes through the registration that Initialize sets up.
             await credentialsRequestsToUserChannel.Writer.WriteAsync((credentialsQuery, tcs, cancellationToken), cancellationToken).ConfigureAwait(false);
-            var result = await tcs.Task.ConfigureAwait(false);
-            return result;
+            return await tcs.Task.ConfigureAwait(false);
         }
 
         public async ValueTask QueueConnectionStatus(ConnectionStatus connectionStatus, CancellationToken cancellationToken)

@@ -27,8 +27,7 @@ public class NotificationService : INotificationService
         }
         catch (Exception ex)
         {
-            var infoMessage = "Failed to show toast";
-            AnotarLogger.Error(ex, "Method: 'Void NotifyUserAboutDisconnectMessage(String)'. Line: ~32. " + infoMessage);
+            AnotarLogger.Error(ex, "Method: 'Void NotifyUserAboutDisconnectMessage(String)'. Line: ~32. " + "Failed to show toast");
         }
     }
 
