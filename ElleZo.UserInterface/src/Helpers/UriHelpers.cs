@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Net;
 
 namespace ElleZo.UserInterface.Helpers
 {
@@ -62,7 +63,7 @@ namespace ElleZo.UserInterface.Helpers
         private static int GetPort(string p)
         {
 
-            if (!int.TryParse(p, out int port) || port < 0 || port > 65535)
+            if (!int.TryParse(p, out int port) || port < IPEndPoint.MinPort || port > IPEndPoint.MaxPort)
             {
                 throw new FormatException($"Invalid end point port '{p}'");
             }
