@@ -60,12 +60,12 @@ namespace ElleZo.UserInterface.Helpers
         /// <summary>
         /// Rejects text that is not a number from 0 to 65535 with a FormatException.
         /// </summary>
-        private static int GetPort(string p)
+        private static int GetPort(string portText)
         {
 
-            if (!int.TryParse(p, out int port) || port < IPEndPoint.MinPort || port > IPEndPoint.MaxPort)
+            if (!int.TryParse(portText, out int port) || port < IPEndPoint.MinPort || port > IPEndPoint.MaxPort)
             {
-                throw new FormatException($"Invalid end point port '{p}'");
+                throw new FormatException($"Invalid end point port '{portText}'");
             }
 
             return port;

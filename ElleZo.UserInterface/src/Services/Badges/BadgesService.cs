@@ -107,11 +107,11 @@ namespace ElleZo.UserInterface.Services.Badges
                                             // The expiration removes the badge if renewal stops,
                                             // for example when the process exits, so a stale state
                                             // is not left showing.
-                                            var parsedNotification = new BadgeNotification(badgeXml)
+                                            var badgeNotification = new BadgeNotification(badgeXml)
                                             {
                                                 ExpirationTime = DateTimeOffset.Now.Add(this.expiration),
                                             };
-                                            updater.Update(parsedNotification);
+                                            updater.Update(badgeNotification);
                                         }
                                     }
                                 }

@@ -71,7 +71,7 @@ namespace ElleZo.UserInterface.Services.Dialogs
                 }
 
                 // Only place where ShowAsync should be called
-                var iAsyncOperation = contentDialog.ShowAsync(contentDialogPlacement);
+                var showOperation = contentDialog.ShowAsync(contentDialogPlacement);
 
                 // Hide the dialog when the operation is cancelled, on this (the UI) thread whatever
                 // thread cancels
@@ -80,7 +80,7 @@ namespace ElleZo.UserInterface.Services.Dialogs
                     // The lock is held until the dialog closes, whether the user closed it or
                     // cancellation hid it. Releasing it earlier would let a second dialog open
                     // over the first.
-                    await iAsyncOperation.AsTask();
+                    await showOperation.AsTask();
                 }
             }
         }
