@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Net;
 
 namespace ElleZo.UserInterface.Helpers
 {
@@ -59,12 +60,12 @@ namespace ElleZo.UserInterface.Helpers
         /// <summary>
         /// Rejects text that is not a number from 0 to 65535 with a FormatException.
         /// </summary>
-        private static int GetPort(string p)
+        private static int GetPort(string portText)
         {
 
-            if (!int.TryParse(p, out int port) || port < 0 || port > 65535)
+            if (!int.TryParse(portText, out int port) || port < IPEndPoint.MinPort || port > IPEndPoint.MaxPort)
             {
-                throw new FormatException($"Invalid end point port '{p}'");
+                throw new FormatException($"Invalid end point port '{portText}'");
             }
 
             return port;
