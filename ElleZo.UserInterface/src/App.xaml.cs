@@ -209,7 +209,7 @@ namespace ElleZo.UserInterface
                         // When a window process connects or disconnects, the current status is
                         // pushed, so a newly connected window gets the state without waiting for
                         // the next change.
-                        async void FrontCommunicationManagerOnIsConnectedChanged(object? sender, EventArgs e)
+                        async void FrontCommunicationServerOnIsConnectedChanged(object? sender, EventArgs e)
                         {
                             try
                             {
@@ -225,7 +225,7 @@ namespace ElleZo.UserInterface
 
                         // Both handlers are subscribed before the tunnel starts and before the
                         // server initializes, so no change is missed in between.
-                        frontCommunicationServer.IsConnectedChanged += FrontCommunicationManagerOnIsConnectedChanged;
+                        frontCommunicationServer.IsConnectedChanged += FrontCommunicationServerOnIsConnectedChanged;
                         tunnelContainerManager.ConnectionStatusChanged += TunnelContainerManagerOnConnectionStatusChanged;
 
                         tunnelContainerManager.BeginRunTunnel(this.synchronizationContext, this.application);

@@ -28,12 +28,12 @@ namespace ElleZo.UserInterface.Converters
             // when VisibleOnConnect is false.
             if (value is VpnManagementConnectionStatus)
             {
-                var connected = (VpnManagementConnectionStatus)value;
+                var status = (VpnManagementConnectionStatus)value;
                 // Connecting counts as connected so the connected view appears as soon as a
                 // connection starts. Every other status, including Disconnecting, takes the else
                 // branch.
-                if (connected == VpnManagementConnectionStatus.Connected ||
-                    connected == VpnManagementConnectionStatus.Connecting)
+                if (status == VpnManagementConnectionStatus.Connected ||
+                    status == VpnManagementConnectionStatus.Connecting)
                 {
                     return VisibleOnConnect ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
                 }

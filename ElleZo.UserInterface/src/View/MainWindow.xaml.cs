@@ -55,9 +55,9 @@ namespace ElleZo.UserInterface.View
             // Missing resources or ones of another type become null, so the colour stays unset
             // instead of throwing.
             var foregroundAccent = Application.Current.Resources["BrandForegroundAlternative"] as SolidColorBrush;
-            var foregroundBackground = Application.Current.Resources["BackgroundAlternative"] as SolidColorBrush;
-            var foregroundBackgroundPressed = Application.Current.Resources["BackgroundAlternativePressed"] as SolidColorBrush;
-            var foregroundBackgroundHover = Application.Current.Resources["BackgroundAlternativeHover"] as SolidColorBrush;
+            var background = Application.Current.Resources["BackgroundAlternative"] as SolidColorBrush;
+            var backgroundPressed = Application.Current.Resources["BackgroundAlternativePressed"] as SolidColorBrush;
+            var backgroundHover = Application.Current.Resources["BackgroundAlternativeHover"] as SolidColorBrush;
 
             var titleBar = appWindow!.TitleBar;
             titleBar.IconShowOptions = IconShowOptions.HideIconAndSystemMenu;
@@ -65,15 +65,15 @@ namespace ElleZo.UserInterface.View
             // SetDragRegionForCustomTitleBar can drag the window.
             titleBar.ExtendsContentIntoTitleBar = true;
             titleBar.ButtonForegroundColor = foregroundAccent?.Color;
-            titleBar.ButtonBackgroundColor = foregroundBackground?.Color;
+            titleBar.ButtonBackgroundColor = background?.Color;
             titleBar.ButtonHoverForegroundColor = foregroundAccent?.Color;
-            titleBar.ButtonHoverBackgroundColor = foregroundBackgroundHover?.Color;
+            titleBar.ButtonHoverBackgroundColor = backgroundHover?.Color;
             titleBar.ButtonPressedForegroundColor = foregroundAccent?.Color;
-            titleBar.ButtonPressedBackgroundColor = foregroundBackgroundPressed?.Color;
+            titleBar.ButtonPressedBackgroundColor = backgroundPressed?.Color;
             titleBar.InactiveForegroundColor = foregroundAccent?.Color;
-            titleBar.InactiveBackgroundColor = foregroundBackground?.Color;
+            titleBar.InactiveBackgroundColor = background?.Color;
             titleBar.ButtonInactiveForegroundColor = foregroundAccent?.Color;
-            titleBar.ButtonInactiveBackgroundColor = foregroundBackground?.Color;
+            titleBar.ButtonInactiveBackgroundColor = background?.Color;
 
             AppTitleBar.Loaded += AppTitleBar_Loaded;
             AppTitleBar.SizeChanged += AppTitleBar_SizeChanged;

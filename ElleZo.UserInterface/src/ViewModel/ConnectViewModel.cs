@@ -84,7 +84,7 @@ namespace ElleZo.UserInterface.ViewModel
             // two steps is not lost.
             ProfileService.PropertyChanged += HandleProfileServicePropertyChanged;
             UpdateShowConnectButtonDueToAllDisconnected();
-            UpdateShowConnectButtonDueToHavingActiveProfile();
+            UpdateHasActiveProfile();
 
             ConnectionStatusService.PropertyChanged += HandleConnectionStatusServicePropertyChanged;
             UpdateShowConnectButtonDueToConnectionStatusIsDisconnected();
@@ -122,26 +122,26 @@ namespace ElleZo.UserInterface.ViewModel
                 // Arms are checked in order, so the first match wins. A connected tunnel counts as
                 // Connected unless the active profile reports Disconnecting. Otherwise it falls
                 // through to the Disconnecting arm below.
-                case var sctate
-                    when (sctate.IsConnected
+                case var state
+                    when (state.IsConnected
                           && activeProfileConnectionStatus != VpnManagementConnectionStatus.Disconnecting):
                     ConnectionStatusOverviewState = ConnectionStatusOverviewState.Connected;
                     break;
                 // This arm also matches while a connect started from this view is still running
                 // (the flag is false). The screen shows Connecting at once, before either status
                 // source reports it.
-                case var sctate
-                    when sctate.IsConnecting
+                case var state
+                    when state.IsConnecting
                          || activeProfileConnectionStatus == VpnManagementConnectionStatus.Connecting
                          || !ShowConnectButtonDueToNotConnecting:
                     ConnectionStatusOverviewState = ConnectionStatusOverviewState.Connecting;
                     break;
-                case var sctate
-                    when sctate.IsDisconnected:
+                case var state
+                    when state.IsDisconnected:
                     ConnectionStatusOverviewState = ConnectionStatusOverviewState.Disconnected;
                     break;
-                case var sctate
-                    when sctate.IsDisconnecting
+                case var state
+                    when state.IsDisconnecting
                          || activeProfileConnectionStatus == VpnManagementConnectionStatus.Disconnecting:
                     ConnectionStatusOverviewState = ConnectionStatusOverviewState.Disconnecting;
                     break;
@@ -170,7 +170,7 @@ namespace ElleZo.UserInterface.ViewModel
                     break;
 
                 case nameof(IProfileService.ActiveProfile):
-                    UpdateShowConnectButtonDueToHavingActiveProfile();
+                    UpdateHasActiveProfile();
                     UpdateConnectionStatusOverviewState();
                     break;
                 case nameof(IProfileService.ActiveProfileConnectionStatus):
@@ -297,13 +297,13 @@ namespace ElleZo.UserInterface.ViewModel
 
         public ConnectionStatusOverviewState ConnectionStatusOverviewState
         {
-            get => _connectionStatus;
+            get => _connectionStatusOverviewState;
             set
             {
-                if (_connectionStatus == value)
+                if (_connectionStatusOverviewState == value)
                     return;
 
-                _connectionStatus = value;
+                _connectionStatusOverviewState = value;
                 OnPropertyChanged(nameof(EnableDisconnectButton));
                 OnPropertyChanged(nameof(ShowCancelConnectButton));
                 OnPropertyChanged(nameof(ShowDisconnectButton));
@@ -448,7 +448,7 @@ namespace ElleZo.UserInterface.ViewModel
         }
 
 
-        private void UpdateShowConnectButtonDueToHavingActiveProfile()
+        private void UpdateHasActiveProfile()
         {
             HasActiveProfile = ProfileService.ActiveProfile != null;
         }
@@ -480,7 +480,7 @@ namespace ElleZo.UserInterface.ViewModel
         private bool _showOpenMyApps;
 
         private ConnectionStatusOverviewState
-            _connectionStatus;
+            _connectionStatusOverviewState;
 
         private bool _showConnectButtonDueToConnectionStatusIsDisconnected;
         private bool _showConnectButtonDueToAllDisconnected;

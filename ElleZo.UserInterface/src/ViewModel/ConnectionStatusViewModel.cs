@@ -95,13 +95,13 @@ namespace ElleZo.UserInterface.ViewModel
             get
             {
                 // Without a duration the string is null rather than a zero time.
-                if (TotalTimeConnected is not { } tmp)
+                if (TotalTimeConnected is not { } duration)
                     return null;
 
                 // One day or more adds a day field: 1 day 2h 3m 4s gives "1d:02:03:04". Under a
                 // day, 2h 3m 4s gives "02:03:04".
-                var format = tmp.Days >= 1 ? TimeFormatDays : TimeFormat;
-                return tmp.ToString(format);
+                var format = duration.Days >= 1 ? TimeFormatDays : TimeFormat;
+                return duration.ToString(format);
             }
         }
 
@@ -208,10 +208,10 @@ namespace ElleZo.UserInterface.ViewModel
         {
             // Don't lock during raising the event. Copy the event first since we will acquire the lock
             // during the execution of PropertyChanged. This could lead to a deadlock.
-            PropertyChangedEventHandler tmp;
+            PropertyChangedEventHandler handler;
             lock (lockObject)
-                tmp = propertyChangedEventSubscribers;
-            tmp?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+                handler = propertyChangedEventSubscribers;
+            handler?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
 
         /// <summary>
@@ -269,7 +269,7 @@ namespace ElleZo.UserInterface.ViewModel
             private void HandleConnectionStatusServicePropertyChanged(object sender, PropertyChangedEventArgs e)
             {
                 // Collected manager: detach from the service and skip the update.
-                if (!weakBindingManager.TryGetTarget(out var tmp))
+                if (!weakBindingManager.TryGetTarget(out var bindingManager))
                 {
                     Unregister();
                     return;
@@ -278,7 +278,7 @@ namespace ElleZo.UserInterface.ViewModel
                 switch (e.PropertyName)
                 {
                     case nameof(IConnectionStatusService.ConnectionStatus):
-                        UpdateConnectionStatus(tmp);
+                        UpdateConnectionStatus(bindingManager);
                         break;
                     default:
                         // Don't need to update

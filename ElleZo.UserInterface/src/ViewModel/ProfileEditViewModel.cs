@@ -203,14 +203,14 @@ public class ProfileEditViewModel : INotifyPropertyChanged
             Errors.Add(StringResources.ProfileEditViewModel_InvalidPortMustNotBeZero());
         }
 
-        var fastConnectionAddress = $"{Uri.UriSchemeHttps}{Uri.SchemeDelimiter}{ProfileViewModel.Address}";
+        var httpsAddress = $"{Uri.UriSchemeHttps}{Uri.SchemeDelimiter}{ProfileViewModel.Address}";
         if (string.IsNullOrWhiteSpace(ProfileViewModel.Address))
         {
             Errors.Add(StringResources.ProfileEditViewModel_AddressCantBeEmpty());
         }
         else if (!Uri.IsWellFormedUriString(ProfileViewModel.Port == default
-                     ? fastConnectionAddress
-                     : $"{fastConnectionAddress}:{ProfileViewModel.Port}", UriKind.Absolute))
+                     ? httpsAddress
+                     : $"{httpsAddress}:{ProfileViewModel.Port}", UriKind.Absolute))
         {
             Errors.Add(StringResources.ProfileEditViewModel_AddressFormatIsBad());
         }
