@@ -20,7 +20,7 @@ namespace ElleZo.UserInterface.View
         {
             if (e.Parameter is ConnectViewModel oViewModel)
             {
-                (RootGrid as FrameworkElement).DataContext = oViewModel;
+                RootGrid.DataContext = oViewModel;
             }
 
             base.OnNavigatedTo(e);

@@ -20,7 +20,7 @@ namespace ElleZo.UserInterface.View
             // Other parameter types, including null, leave the grid's data context unchanged.
             if (e.Parameter is ProfileEditViewModel oViewModel)
             {
-                (RootGrid as FrameworkElement).DataContext = oViewModel;
+                RootGrid.DataContext = oViewModel;
             }
 
             base.OnNavigatedTo(e);

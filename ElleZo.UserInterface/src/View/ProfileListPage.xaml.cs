@@ -25,7 +25,7 @@ namespace ElleZo.UserInterface.View
             // Other parameters leave the data context unchanged.
             if (e.Parameter is ProfileListViewModel oViewModel)
             {
-                (RootGrid as FrameworkElement).DataContext = oViewModel;
+                RootGrid.DataContext = oViewModel;
             }
 
             base.OnNavigatedTo(e);
