@@ -152,8 +152,7 @@ namespace ElleZo.UserInterface
             }
             catch (Exception ex)
             {
-                var fatalMessage = "Unhandled exception, failed to start";
-                AnotarLogger.FatalException("Method: 'Void OnLaunched(LaunchActivatedEventArgs)'. Line: ~138. " + fatalMessage, ex);
+                AnotarLogger.FatalException("Method: 'Void OnLaunched(LaunchActivatedEventArgs)'. Line: ~138. " + "Unhandled exception, failed to start", ex);
 
                 Current.ExitProperly();
             }
@@ -237,8 +236,7 @@ namespace ElleZo.UserInterface
             else
             {
                 // A second tunnel process is not supported. It logs the problem and exits.
-                var fatalMessage = "Tunnel process started, but was not the first process - this should not happen";
-                AnotarLogger.Fatal("Method: 'Void HandleTunnelProcessStart(Boolean)'. Line: ~98. " + fatalMessage);
+                AnotarLogger.Fatal("Method: 'Void HandleTunnelProcessStart(Boolean)'. Line: ~98. " + "Tunnel process started, but was not the first process - this should not happen");
 
                 application!.ExitProperly();
             }
@@ -297,8 +295,7 @@ namespace ElleZo.UserInterface
                     }
                     catch (Exception ex)
                     {
-                        var fatalMessage = "Failed to start Gui";
-                        AnotarLogger.FatalException("Method: 'Void HandleGuiProcessStart(Boolean, LaunchActivatedEventArgs)'. Line: ~80. " + fatalMessage, ex);
+                        AnotarLogger.FatalException("Method: 'Void HandleGuiProcessStart(Boolean, LaunchActivatedEventArgs)'. Line: ~80. " + "Failed to start Gui", ex);
 
                         application!.ExitProperly();
                     }
@@ -338,7 +335,7 @@ namespace ElleZo.UserInterface
         {
             // Runs on the UI thread through taskScheduler. Unwrap waits for the inner async work,
             // not just its start.
-            var response = await Task.Factory.StartNew(async () => {
+            return await Task.Factory.StartNew(async () => {
                 GetWindowHandleResponse result = new GetWindowHandleResponse();
 
                 if (mainWindow != null)
@@ -372,8 +369,6 @@ namespace ElleZo.UserInterface
 
                 return result;
             }, cancellationToken, TaskCreationOptions.DenyChildAttach, taskScheduler).Unwrap().ConfigureAwait(false);
-
-            return response;
         }
 
         /// <summary>
@@ -645,7 +640,7 @@ namespace ElleZo.UserInterface
             CancellationToken cancellationToken)
         {
             // Runs on the UI thread, because it touches the window and the view model.
-            var response = await Task.Factory.StartNew(async () => {
+            return await Task.Factory.StartNew(async () => {
 
                 // A request can arrive before the main window exists. The call then fails.
                 if (this.mainWindow == null)
@@ -681,8 +676,6 @@ namespace ElleZo.UserInterface
                 return new SingletonActivationResponse() {WindowHandleToActivate = windowHandle};
 
             }, cancellationToken, TaskCreationOptions.DenyChildAttach, taskScheduler).Unwrap().ConfigureAwait(false);
-
-            return response;
         }
     }
 }

@@ -88,13 +88,11 @@ namespace ElleZo.UserInterface.Dependencies
 
             container.RegisterDelegate(resolverContext => new Func<ProfileViewModel>(() =>
             {
-                var profileViewModel = new ProfileViewModel();
-                return profileViewModel;
+                return new ProfileViewModel();
             }), Reuse.Transient);
             container.RegisterDelegate(resolverContext => new Func<ProfileViewModel, ProfileViewModel>(source =>
             {
-                var profileViewModel = new ProfileViewModel(source);
-                return profileViewModel;
+                return new ProfileViewModel(source);
             }), Reuse.Transient);
             container.Register<IBadgesService, BadgesService>(Reuse.Singleton);
             container.Register<ITaskbarListWrapper, TaskbarListWrapper>(Reuse.Singleton);

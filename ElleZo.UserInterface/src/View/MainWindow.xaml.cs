@@ -178,8 +178,7 @@ namespace ElleZo.UserInterface.View
         {
             try
             {
-                AppWindow? apw = GetAppWindow();
-                apw?.SetIcon(Path.Combine(environmentConfiguration.PackageRootDirectory, "Resources", "Icons", "app.ico"));
+                GetAppWindow()?.SetIcon(Path.Combine(environmentConfiguration.PackageRootDirectory, "Resources", "Icons", "app.ico"));
             }
             catch (Exception ex)
             {

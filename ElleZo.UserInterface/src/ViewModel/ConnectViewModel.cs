@@ -103,10 +103,8 @@ namespace ElleZo.UserInterface.ViewModel
         {
             // This is recomputed only from connection status changes. A change in profile state
             // alone does not update the MyApps button.
-            var openMyAppsState = ConnectionStatusOverviewState == ConnectionStatusOverviewState.Connected &&
+            ShowOpenMyApps = ConnectionStatusOverviewState == ConnectionStatusOverviewState.Connected &&
                                   ConnectionStatusService.ConnectionStatus?.MyAppsAddress != null;
-
-            ShowOpenMyApps = openMyAppsState;
         }
 
         private void UpdateConnectionStatusOverviewState()
