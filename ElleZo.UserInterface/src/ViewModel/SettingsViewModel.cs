@@ -14,7 +14,7 @@ using Windows.System;
 namespace ElleZo.UserInterface.ViewModel
 {
 	/// <summary>
-	/// The view model for settings view that is bound to <see cref="View.SettingsPage"/>.
+	/// The view model for settings view that is bound to <see cref="View.SettingPage"/>.
 	/// </summary>
 	public sealed class SettingsViewModel : INotifyPropertyChanged
 	{
